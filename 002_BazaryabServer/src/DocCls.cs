@@ -1,0 +1,164 @@
+using Newtonsoft.Json;
+using SolrirexEntity;
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace Bazaryab_Server
+{
+    internal class DocCls
+    {
+        public DocList Doc;
+        public int VisitorSysCode;
+        public static int _LastDocCode;
+        public static int Ifexists;
+
+        public async Task<string> Insert()
+        {
+            try
+            {
+                List<DocsListResult> DocsListResults = new List<DocsListResult>();
+
+                bool ErrorInFactorDetails = false;
+                for (int iDocMast = 0; iDocMast < Doc.DocMaster.Count(); iDocMast++)
+                {
+
+                    int LastDocCode = await InsertHeader(Doc.DocMaster[iDocMast].DocDate.Trim(), Doc.DocMaster[iDocMast].Comment.Trim(), Doc.DocMaster[iDocMast].DocInternalId, Convert.ToDateTime(Doc.DocMaster[iDocMast].SysDate));
+
+                    _LastDocCode = LastDocCode;
+
+                    if (LastDocCode > 0 && Ifexists == 0)
+                    {
+
+                        for (int iDocDet = 0; iDocDet < Doc.DocMaster[iDocMast].DocDetails.Count(); iDocDet++)
+                        {
+                            int docdetailsns = await InsertDocDetils(Doc.DocMaster[iDocMast].DocDetails[iDocDet].Fk_AccountSyscode, Doc.DocMaster[iDocMast].DocDetails[iDocDet].AmmountIN, Doc.DocMaster[iDocMast].DocDetails[iDocDet].AmmountOUT, Doc.DocMaster[iDocMast].DocDetails[iDocDet].UserRowNo, Doc.DocMaster[iDocMast].DocDetails[iDocDet].SndFk_AccountSyscode, Doc.DocMaster[iDocMast].DocDetails[iDocDet].Comment);
+                            if (docdetailsns >= 0)
+                            {
+                                int accnob = PublicMethods.GetAccountCode0(Doc.DocMaster[iDocMast].DocDetails[iDocDet].Fk_AccountSyscode);
+                                switch (accnob)
+                                {
+                                    case 4://شماره حساب بانک
+                                        InsertBankNo(docdetailsns, Doc.DocMaster[iDocMast].DocDetails[iDocDet].BankNumber);
+                                        break;
+                                    case 9://چک های دریافتی
+                                        InserChequeGetDetail(docdetailsns, Doc.DocMaster[iDocMast].DocDetails[iDocDet]);
+                                        break;
+                                }
+                            }
+                            else
+                            {
+                                ErrorInFactorDetails = true;
+                                PublicFeilds.ErrorOnException = " خطا: جزئیات صورتحساب شماره" + "Error201";
+                                //حذف هدر فاکتور به دلیل عدم ثبت جزئیات
+                                SqlConnection conn = new System.Data.SqlClient.SqlConnection(PublicFeilds.connetionString_CustomerDB);
+                                SqlCommand command = new SqlCommand("Delete from tbl_invoices where invoiceserialno = @InvNo", conn);
+                                command.Parameters.AddWithValue("@InvNo", LastDocCode);
+                                conn.Open();
+                                command.ExecuteNonQuery();
+                                conn.Close();
+                                throw new InvalidOperationException("خطا در ثبت جزیبات فاکتور!");
+                            }
+                        }
+                    }
+                    else if (LastDocCode == -1 || LastDocCode == 0)
+                    {
+                        ErrorInFactorDetails = true;
+                        PublicFeilds.ErrorOnException = "Error202";
+                    }
+
+                    if (!ErrorInFactorDetails)
+                    {
+                        var DocsListResult = new DocsListResult();
+                        DocsListResult.InternalID = Doc.DocMaster[iDocMast].DocInternalId;
+                        DocsListResult.MainDocID = LastDocCode;
+                        DocsListResults.Add(DocsListResult);
+                        PublicFeilds.ErrorOnException = "OK201";
+                    }
+                }
+                PublicFeilds.ErrorOnException = "پایان فرآیند ثبت صورتحساب. ";
+                return JsonConvert.SerializeObject(DocsListResults);
+
+            }
+            catch (Exception EX)
+            {
+                PublicFeilds.ErrorOnException = EX.Message;
+                return null;
+            }
+
+        }
+        static async Task<int> InsertHeader(string Date, string Comment, int DocNo, DateTime SysDate)
+        {
+            MySqlCommand checkCmd = new MySqlCommand(PublicFeilds.connetionString_CustomerDB, "if Exists (select SysCode  from TBL_Vouchers Where SysDate = @SysDate AND NumCode=@Num )  select SysCode  from TBL_Vouchers Where SysDate = @SysDate AND NumCode=@Num else select 0", System.Data.CommandType.Text);
+            checkCmd.Parameters("@SysDate", SysDate, "@Num", DocNo);
+            Ifexists = Convert.ToInt32(checkCmd.ExecuteScalar());
+            if (Ifexists != 0)
+            {
+                return Ifexists;
+            }
+
+            try
+            {
+                MySqlCommand cmd = new MySqlCommand(PublicFeilds.connetionString_CustomerDB, "STP_D_NewVoucherHeader", System.Data.CommandType.StoredProcedure);
+                cmd.Parameters("DocDate", Date, "Comment", Comment, "NumCode", DocNo, "SysDate", SysDate);
+                cmd.Parameter("SysCode", 0, System.Data.ParameterDirection.ReturnValue);
+                cmd.ExecuteScalar();
+                return Convert.ToInt32(cmd.Parameter("SysCode"));
+
+            }
+            catch (Exception EX)
+            {
+                PublicFeilds.ErrorOnException = EX.Message;
+                return -1;
+            }
+        }
+        static async Task<int> InsertDocDetils(int AccountSysCode, decimal AmmountIN, decimal AmmountOut, int RowNo, int Snd_FkAccountSysCode, string Comment)
+        {
+            try
+            {
+                MySqlCommand cmd = new MySqlCommand(PublicFeilds.connetionString_CustomerDB, "STP_D_NewVoucherRow", System.Data.CommandType.StoredProcedure);
+                cmd.Parameters("@DocSysCode", _LastDocCode, "AmountIn", AmmountIN, "@AmountOut", AmmountOut, "Comment", Comment, "Account", AccountSysCode, "SeccondAccount", Snd_FkAccountSysCode);
+                cmd.Parameter("SysCode", 0, System.Data.ParameterDirection.ReturnValue);
+                cmd.ExecuteScalar();
+                return Convert.ToInt32(cmd.Parameter("SysCode"));
+
+            }
+            catch (Exception EX)
+            {
+                PublicFeilds.ErrorOnException = EX.Message;
+                return -1;
+            }
+        }
+        static async void InsertBankNo(int DocDetailCode, decimal Number)
+        {
+            try
+            {
+                MySqlCommand cmd = new MySqlCommand(PublicFeilds.connetionString_CustomerDB, "INSERT INTO [dbo].[TBL_BnkDets] ([Fk_DocDetailsyscode],[Number]) VALUES (@DocDetailCode ,@Number)", System.Data.CommandType.Text);
+                cmd.Parameters("@DocDetailCode", DocDetailCode, "@Number", Number);
+                cmd.ExecuteNonQuery();
+            }
+            catch (Exception)
+            {
+                throw;
+            }
+        }
+        static async void InserChequeGetDetail(int DocDetailCode, DocDetails docDetails)
+        {
+            try
+            {
+                MySqlCommand cmd = new MySqlCommand(PublicFeilds.connetionString_CustomerDB, "STP_NewChequeGet", System.Data.CommandType.StoredProcedure);
+                cmd.Parameters("@DocDetailCode", DocDetailCode, "@SerialNo", docDetails.CheckSerialNo, "@comment", docDetails.CheckComment, "BankName", docDetails.BankName, "CheckDate", docDetails.CheckDate, "Belongto", docDetails.SndFk_AccountSyscode, "@CustomCheckNo", docDetails.CustomCheckNo, "ACCNo", docDetails.AccNo);
+
+                cmd.ExecuteNonQuery();
+            }
+            catch (Exception)
+            {
+                throw;
+            }
+
+        }
+
+    }
+}

@@ -1,0 +1,95 @@
+using Newtonsoft.Json;
+using SolrirexEntity;
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Net;
+using System.Threading.Tasks;
+
+namespace Bazaryab_Server
+{
+    /// <summary>
+    /// Returns product groups from STP_D_ListProductsGroup1 as JSON once the user and password
+    /// resolve to a licence code.
+    /// </summary>
+    internal class ProductsGroup1_RH : HttpRequestHandler
+    {
+        public const string NAME = "/productsgroup1";
+        private string user = "";
+        private string pass = "";
+        /// <summary>
+        /// Json is never reset, so a later failed lookup on the same instance resends the previous
+        /// visitor's groups.
+        /// </summary>
+        private string Json = "[]";
+        private byte[] messageBytes;
+        private Dictionary<string, string> postParams;
+        private VisitorParams ConfigurationJson;
+        private static Task<VisitorParams> Configuration_;
+        private List<ProductsGroup> ProductsGroup;
+        private static Task<List<ProductsGroup>> ProductsGroup_T;
+
+        public async void Handle(HttpListenerContext context)
+        {
+            try
+            {
+                postParams = PublicMethods.GetPostParameters(context);
+                postParams.TryGetValue("user", out user);
+                postParams.TryGetValue("pass", out pass);
+                ConfigurationJson = new VisitorParams();
+                Configuration_ = PublicMethods.GetVisitorParamsInClientSide(user, pass);
+                ConfigurationJson = await Configuration_; ProductsGroup = new List<SolrirexEntity.ProductsGroup>();
+                if (ConfigurationJson.LisenceCode != null)
+                {
+                    ProductsGroup_T = GetAllProductsGroup1ToJson(); ProductsGroup = await ProductsGroup_T;
+                    Json = JsonConvert.SerializeObject(ProductsGroup); }
+                messageBytes = System.Text.Encoding.Default.GetBytes(Json);
+                context.Response.ContentLength64 = messageBytes.Length;
+                using (Stream output = context.Response.OutputStream)
+                {
+                    output.Write(messageBytes, 0, messageBytes.Length);
+                    return;
+                }
+            } catch (Exception ex) { PublicFeilds.ErrorOnException = "Error1 ! :" + ex.Message; }
+        }
+
+        /// <summary>
+        /// Static working fields are shared across all requests; two overlapping calls can mix
+        /// rows. It runs synchronously despite async.
+        /// </summary>
+        public static async Task<List<ProductsGroup>> GetAllProductsGroup1ToJson() //products_Group1
+        {
+            try
+            {
+                ProductsGroup_tmp = new List<ProductsGroup>();
+                CMD = new MySqlCommand(PublicFeilds.connetionString_CustomerDB, "STP_D_ListProductsGroup1", CommandType.StoredProcedure);
+                dt = CMD.ExecuteReader();
+                RecCount = dt.Rows.Count;
+                for (int i = 0; i < RecCount; i++)
+                {
+                    ProdGroup_tmp = new ProductsGroup();
+                    ProdGroup_tmp.groupidsyscode = !Convert.IsDBNull(dt.Rows[i]["GroupID"]) ? Convert.ToInt32(dt.Rows[i]["GroupID"]) : 0;
+                    // A NULL GroupName becomes "" rather than null, unlike GroupID, which falls
+                    // back to 0.
+                    ProdGroup_tmp.groupname = PublicMethods.GetUnicodeString(Convert.ToString(dt.Rows[i]["GroupName"]).Trim());
+                    ProductsGroup_tmp.Add(ProdGroup_tmp);
+                }
+            } catch (Exception ex) { PublicFeilds.ErrorOnException = "Can not open Connection ! :2 " + ex.Message; }
+            // If the first call fails before the list is created this is null; a later failure
+            // returns the previous call's list.
+            return ProductsGroup_tmp;
+        }
+
+        private static ProductsGroup ProdGroup_tmp;
+        private static List<ProductsGroup> ProductsGroup_tmp;
+        private static MySqlCommand CMD;
+        private static DataTable dt;
+        private static int RecCount;
+
+        public string GetName()
+        {
+            return NAME;
+        }
+    }
+}

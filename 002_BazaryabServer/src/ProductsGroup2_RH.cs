@@ -1,0 +1,99 @@
+using Newtonsoft.Json;
+using SolrirexEntity;
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Net;
+using System.Threading.Tasks;
+
+namespace Bazaryab_Server
+{
+    /// <summary>
+    /// Same flow as ProductsGroup1_RH but reads STP_D_ListProductsGroup2; keep the two in step when
+    /// changing either.
+    /// </summary>
+    internal class ProductsGroup2_RH : HttpRequestHandler
+    {
+        public const string NAME = "/productsgroup2";
+        private string user = "";
+        private string pass = "";
+        /// <summary>
+        /// Never reset per request, so a failed licence lookup resends whatever this instance
+        /// served last.
+        /// </summary>
+        private string Json = "[]";
+        private byte[] messageBytes;
+        private Dictionary<string, string> postParams;
+        private VisitorParams ConfigurationJson;
+        private static Task<VisitorParams> Configuration_;
+        private List<ProductsGroup> ProductsGroup;
+        private static Task<List<ProductsGroup>> ProductsGroup_T;
+
+        public async void Handle(HttpListenerContext context)
+        {
+            try
+            {
+                postParams = PublicMethods.GetPostParameters(context);
+                postParams.TryGetValue("user", out user);
+                postParams.TryGetValue("pass", out pass);
+                ConfigurationJson = new VisitorParams();
+                Configuration_ = PublicMethods.GetVisitorParamsInClientSide(user, pass);
+                ConfigurationJson = await Configuration_; ProductsGroup = new List<SolrirexEntity.ProductsGroup>();
+                if (ConfigurationJson.LisenceCode != null)
+                {
+                    // The static task field is shared by every instance and only stores the
+                    // current call.
+                    ProductsGroup_T = GetAllProductsGroup2ToJson(); ProductsGroup = await ProductsGroup_T;
+                    Json = JsonConvert.SerializeObject(ProductsGroup);
+                } 
+                messageBytes = System.Text.Encoding.Default.GetBytes(Json);
+                context.Response.ContentLength64 = messageBytes.Length;
+                using (Stream output = context.Response.OutputStream)
+                {
+                    output.Write(messageBytes, 0, messageBytes.Length);
+                    return;
+                }
+            }
+            catch (Exception ex){ PublicFeilds.ErrorOnException = "Error1 ! :" + ex.Message; }
+        }
+
+        /// <summary>
+        /// Shares static fields across requests, so concurrent calls can overwrite each other's
+        /// rows and command; it runs synchronously despite async.
+        /// </summary>
+        public static async Task<List<ProductsGroup>> GetAllProductsGroup2ToJson() //products_Group2
+        {
+            try
+            {
+                ProductsGroup_tmp = new List<ProductsGroup>();
+                CMD = new MySqlCommand(PublicFeilds.connetionString_CustomerDB, "STP_D_ListProductsGroup2", CommandType.StoredProcedure);
+                dt = CMD.ExecuteReader();
+                RecCount = dt.Rows.Count;
+                for (int i = 0; i < RecCount; i++)
+                {
+                    ProdGroup_tmp = new ProductsGroup();
+                    ProdGroup_tmp.groupidsyscode = !Convert.IsDBNull(dt.Rows[i]["GroupID"]) ? Convert.ToInt32(dt.Rows[i]["GroupID"]) : 0;
+                    // Convert.ToString turns a NULL name into "", and Trim drops padding from
+                    // fixed-width columns.
+                    ProdGroup_tmp.groupname = PublicMethods.GetUnicodeString(Convert.ToString(dt.Rows[i]["GroupName"]).Trim());
+                    ProductsGroup_tmp.Add(ProdGroup_tmp);
+                }
+            } catch (Exception ex){ PublicFeilds.ErrorOnException = "Can not open Connection ! :2 " + ex.Message; }
+            // Null if the very first call fails before the list is built; otherwise a failure
+            // returns the previous list.
+            return ProductsGroup_tmp;
+        }
+
+        private static ProductsGroup ProdGroup_tmp;
+        private static List<ProductsGroup> ProductsGroup_tmp;
+        private static MySqlCommand CMD;
+        private static DataTable dt;
+        private static int RecCount;
+
+        public string GetName()
+        {
+            return NAME;
+        }
+    }
+}

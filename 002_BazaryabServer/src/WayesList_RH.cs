@@ -1,0 +1,140 @@
+using SolrirexEntity;
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using System.Web;
+
+namespace Bazaryab_Server
+{ 
+    /// <summary>
+    /// Handles POST requests on the route in NAME and answers with a JSON array of ways; any
+    /// failure is caught and recorded in PublicFeilds.ErrorOnException.
+    /// </summary>
+    class WayesList_RH : HttpRequestHandler
+    { 
+        public const string NAME = "/waylist";
+
+        public async void Handle(HttpListenerContext context)
+        {
+            try
+            {
+                // Only GET is turned away; any other verb falls through and is treated as a form
+                // post.
+                if (context.Request.HttpMethod == "GET")
+                {
+                    byte[] bufferb = Encoding.Default.GetBytes("Please Send with Post Method!");
+                    context.Response.ContentLength64 = bufferb.Length;
+                    using (System.IO.Stream outputb = context.Response.OutputStream)
+                        outputb.Write(bufferb, 0, bufferb.Length);
+                    return;
+                }
+                HttpListenerRequest request = context.Request;
+                string strPost;
+                using (var reader = new StreamReader(request.InputStream, request.ContentEncoding))
+                    strPost = reader.ReadToEnd();
+
+                var dictionaryPost = new Dictionary<string, string>();
+                foreach (var keyvalue in strPost.Split('&'))
+                {
+                    var split = keyvalue.Split('=');
+                    var paramName = split[0];
+                    // Each pair must contain '=', or split[1] throws; a key that appears twice
+                    // makes Add throw, and either ends the request in the catch below.
+                    var paramValue = HttpUtility.UrlDecode(split[1]);
+                    dictionaryPost.Add(paramName, paramValue);
+                }
+                string UserName = "";
+                // A missing key leaves the out value null, not the empty string set above.
+                dictionaryPost.TryGetValue("user", out UserName);
+                string Password = "";
+                dictionaryPost.TryGetValue("pass", out Password);
+                VisitorParams ShowAllCust = new VisitorParams();
+                ShowAllCust = await PublicMethods.GetVisitorParamsInClientSide(UserName,Password);
+                string strListWays = "[]";
+                // A null LisenceCode counts as a failed sign-in, and the response body stays the
+                // empty array "[]".
+                if (ShowAllCust.LisenceCode != null)
+                {
+                    List<Way> Waylist = new List<Way>();
+                    // The visitor ID from the parsed licence key goes through int and back to
+                    // string, so a value that is not a whole number throws here.
+                    strListWays = JsonConvert.SerializeObject(await GetAllWays2Json(Convert.ToString(Convert.ToInt32(PublicMethods.Parsing_LisenceKey(ShowAllCust.LisenceCode).VisitorID)), ShowAllCust.ShowAllCustomers));
+                }
+                // Encoding.Default is the machine's ANSI code page, so the client must decode with
+                // the same code page for non-ASCII way names.
+                byte[] buffer = System.Text.Encoding.Default.GetBytes(strListWays); 
+                context.Response.ContentLength64 = buffer.Length;
+                using (System.IO.Stream output = context.Response.OutputStream)
+                    output.Write(buffer, 0, buffer.Length);
+            }
+            catch (Exception ex)
+            {
+
+                PublicFeilds.ErrorOnException = "Error ! :" + ex.Message;
+            }
+        }
+         
+        public string GetName()
+        {
+            return NAME;
+        }
+        /// <summary>
+        /// Returns the rows of STP_D_ListWays as Way objects; on any database error it returns the
+        /// rows collected so far, possibly none, instead of throwing.
+        /// </summary>
+        private static async Task<List<Way>> GetAllWays2Json(string visitorID, bool ShowAllCustomers)
+        {
+            List<Way> listWay = new List<Way>();
+            Way _way;
+            SqlConnection con;
+            string query = null;
+            query = @"EXEC [dbo].[STP_D_ListWays] @VisitorID = @VisitorId,@ShowAllCustomers = @ShowAllCust";
+            con = new SqlConnection(PublicFeilds.connetionString_CustomerDB);
+            try
+            {
+                con.Open();
+                SqlCommand cmd = new SqlCommand(query, con);
+                SqlDataReader reader;
+
+                // Add Parameters to SPROC
+                string ShallCustmoers = "1";
+                if (ShowAllCustomers == false)
+                    ShallCustmoers = "0";
+                SqlParameter parameterShowAllCust = new SqlParameter();
+                parameterShowAllCust.ParameterName = "@ShowAllCust";
+                parameterShowAllCust.Value = ShallCustmoers;
+                cmd.Parameters.Add(parameterShowAllCust);
+                SqlParameter parameterVisitorID = new SqlParameter();
+                parameterVisitorID.ParameterName = "@VisitorId";
+                parameterVisitorID.Value = visitorID;
+                cmd.Parameters.Add(parameterVisitorID);
+
+                reader = cmd.ExecuteReader();
+                DataTable dt = new DataTable();
+                dt.Load(reader);
+                int rowCount = dt.Rows.Count;
+                for (int i = 0; i < rowCount; i++)
+                {
+                    _way = new Way();
+                    // A NULL SysCode becomes 0, so 0 cannot tell a missing code from a real one.
+                    _way.syscode = !Convert.IsDBNull(dt.Rows[i]["SysCode"]) ? Convert.ToInt32(dt.Rows[i]["SysCode"]) : 0;
+                    _way.wayname = PublicMethods.GetUnicodeString(Convert.ToString(dt.Rows[i]["WayName"]).Trim());
+                    listWay.Add(_way);
+                }
+            }
+            catch (Exception ex)
+            {
+                PublicFeilds.ErrorOnException = "Can not Open Connection ! :6 " + ex.Message;
+            }       
+                      
+            return listWay;
+        }
+    } 
+     
+}
