@@ -5,8 +5,8 @@ namespace AppConfiguration
         /// <summary>
         /// Format is host\instance,port; an explicit port bypasses SQL Browser instance lookup.
         /// </summary>
-        public static string IP_SolrirexMaster = @"203.0.113.10\sqlserver ,1433";
-        public static string IP_DastyarOwnerCo = @"203.0.113.10\sqlserver ,1433";
+        public static string IP_SolrirexMaster = @"127.0.0.1\sqlserver ,1433";
+        public static string IP_DastyarOwnerCo = @"127.0.0.1\sqlserver ,1433";
 
 
         public static string SQLInstanceName_DastyarOwnerCo = "sqlserver";

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Web;
 using AppConfiguration;
 using Newtonsoft.Json;
-using SolrirexEntity;
+using static SolrirexEntity;
 using System.Data;
 using System.Threading.Tasks;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
-using SolrirexEntity;
+using static SolrirexEntity;
 using System.Web;
 using Newtonsoft.Json;
 using AppConfiguration;

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Web;
 using AppConfiguration;
 using Newtonsoft.Json;
-using SolrirexEntity;
+using static SolrirexEntity;
 using System.Threading.Tasks;
 
 
@@ -66,7 +66,7 @@ namespace Bazaryab_Server
                     // The "[]" check guarantees at least one element, so reading index 0 below
                     // cannot go out of range.
                     List<Customer> customersjson = JsonConvert.DeserializeObject<List<Customer>>(this.Json);
-                    bool stop = customersjson[0].noemalekiat;
+                    var stop = customersjson[0].noemalekiat;
                 }
                 // Encoding.Default is the machine's ANSI code page, so the client must decode with
                 // that same code page.

@@ -5,7 +5,7 @@ using System.Data;
 using System.Net;
 using System.Web;
 using AppConfiguration;
-using SolrirexEntity;
+using static SolrirexEntity;
 using System.Threading.Tasks;
 using System.Text;
 

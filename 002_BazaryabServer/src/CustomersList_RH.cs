@@ -9,7 +9,7 @@ using System.Threading.Tasks;
     
 using Newtonsoft.Json;
 
-using SolrirexEntity;
+using static SolrirexEntity;
     public class CustomersList_RH : HttpRequestHandler
     {
         public const string NAME = "/customerslist";

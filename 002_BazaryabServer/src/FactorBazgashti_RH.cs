@@ -5,7 +5,7 @@ namespace Bazaryab_Server
     using System.Net;
     using System.Text;
     using System.Threading.Tasks;
-    using SolrirexEntity;
+    using static SolrirexEntity;
     using Newtonsoft.Json;
 
     class FactorBazgashti_RH : HttpRequestHandler

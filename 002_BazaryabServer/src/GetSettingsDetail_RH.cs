@@ -6,7 +6,7 @@ using System.Net;
 using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using SolrirexEntity;
+using static SolrirexEntity;
 
 namespace Bazaryab_Server
 {

@@ -1,4 +1,4 @@
-using SolrirexEntity;
+using static SolrirexEntity;
 using System;
 using System.Collections.Generic;
 using System.Data;

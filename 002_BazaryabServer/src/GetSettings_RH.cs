@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Collections.Generic;
-using SolrirexEntity;
+using static SolrirexEntity;
 using Newtonsoft.Json;
 using System.Data.SqlClient;
 using System.Data;

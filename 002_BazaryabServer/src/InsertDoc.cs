@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Text;
-using SolrirexEntity;
+using static SolrirexEntity;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -1,5 +1,4 @@
-using Bazaryab_Server.Comput;
-using SolrirexEntity;
+using static SolrirexEntity;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;

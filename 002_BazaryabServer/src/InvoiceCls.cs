@@ -4,9 +4,8 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Web;
 using System.Data;
-using SolrirexEntity;
+using static SolrirexEntity;
 using Newtonsoft.Json;
-using Bazaryab_Server.Comput;
 using System.Threading.Tasks;
 
 namespace Bazaryab_Server

@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using System.Data.SqlTypes;
-using SolrirexEntity;
+using static SolrirexEntity;
 using Newtonsoft.Json;
 using MessageBox = System.Windows.Forms.MessageBox;
 

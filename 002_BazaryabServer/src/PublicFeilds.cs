@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using System.Data.SqlTypes;
-using SolrirexEntity;
+using static SolrirexEntity;
 using Newtonsoft.Json;
 using MessageBox = System.Windows.Forms.MessageBox;
 

@@ -1,5 +1,5 @@
 using Newtonsoft.Json;
-using SolrirexEntity;
+using static SolrirexEntity;
 using System;
 using System.Collections.Generic;
 using System.Data;
