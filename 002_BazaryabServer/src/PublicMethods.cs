@@ -51,7 +51,7 @@ namespace Bazaryab_Server
 
                 DataTable DurationDataTable = new DataTable();
                 DurationDataTable.Load(MyReader);
-                if (DurationDataTable.Rows.Count <= 0) return null;
+                if (DurationDataTable.Rows.Count <= 0) return VisitorParams;
                 VisitorParams.VisitorName = GetUnicodeString(Convert.ToString(DurationDataTable.Rows[0]["Title"]).Trim());
                 VisitorParams.LisenceCode = (!Convert.IsDBNull(DurationDataTable.Rows[0]["LisenceCode"])) ? Convert.ToString(DurationDataTable.Rows[0]["LisenceCode"]) : "";
                 VisitorParams.GpsInterval = (!Convert.IsDBNull(DurationDataTable.Rows[0]["GpsInterval"])) ? Convert.ToInt32(DurationDataTable.Rows[0]["GpsInterval"]) : 0;

@@ -1,6 +1,100 @@
+-- Stand-in for SQL Server: the tables, views and procedures that the server calls, in their
+-- plainest working form, for SQLite. One database serves every connection string.
+-- Batches are separated by lines that say GO. A procedure is kept in sys_procedures, as SQL Server
+-- keeps its procedures (DROP PROCEDURE takes one away), and is run with the call's parameters by
+-- name; a parameter it is not given is NULL. SET @Name = expression gives an OUTPUT parameter its
+-- value; RETURN expression gives the procedure's return value.
 CREATE TABLE sys_procedures (name TEXT PRIMARY KEY COLLATE NOCASE, body TEXT);
-CREATE TABLE Tbl_LicenseforAll (ServerIP nvarchar, Enable bit, CompanyName nvarchar, CompanyLogo varbinary, Version int);
+
+-- The licence server (the master server and BazaryabDB's licence objects) refuses every question,
+-- whatever is stored: no owner, not enabled, not trusted, no licence.
+CREATE VIEW Tbl_LicenseforAll AS SELECT '' AS ServerIP, 0 AS Enable, '' AS CompanyName, NULL AS CompanyLogo, 0 AS Version WHERE 0;
+CREATE VIEW Tbl_License_Master AS SELECT 0 AS CompanyIDSys, '' AS CompanyName, '' AS Owner, '' AS ServerInstanceName, '' AS ServerIP,
+  '' AS ServerPort, '' AS DbName, 0 AS Enable, '' AS ExpireDate, '' AS PanelToken WHERE 0;
+CREATE VIEW Tbl_License_Details AS SELECT 0 AS CompanyID, 0 AS VisitorIDSys, '' AS VisitorName, '' AS LicenceCode, '' AS MacCode, '' AS Username,
+  '' AS Password, 0 AS GpsInterval, '' AS ExpireDate, 0 AS IsAppExpired, 0 AS IsAppDemo, 0 AS Enable, '' AS DeviceID, NULL AS IconFile, 0 AS fuel,
+  '' AS MobileNumber, 0 AS GroupID, '' AS RegID, 0 AS AccDefCustomer, 0 AS AccViewFactor, 0 AS AccViewRemainHesab, 0 AS AccInsertFactor,
+  0 AS AccInsertFactorBG, 0 AS AccViewVisitList, 0 AS AccViewRemainKala, 0 AS AccView5Price, 0 AS AccViewDiscountPercent, 0 AS AccChangeSettings,
+  0 AS AccChangePrice, 0 AS AccSetDiscount, 0 AS AccViewReports, 0 AS AccManagerAssistant WHERE 0;
+
+-- The customer database.
+CREATE TABLE V_D_Visitors (LisenceCode nvarchar PRIMARY KEY, Title nvarchar, GpsInterval int DEFAULT 0, Enable bit DEFAULT 1,
+  ShowAllCustomers bit DEFAULT 0, AccDefCustomer bit DEFAULT 0, AccViewFactor bit DEFAULT 0, AccViewRemainHesab bit DEFAULT 0,
+  AccInsertFactor bit DEFAULT 0, AccInsertFactorBG bit DEFAULT 0, AccViewVisitList bit DEFAULT 0, AccViewRemainKala bit DEFAULT 0,
+  AccView5Price bit DEFAULT 0, AccViewDiscountPercent bit DEFAULT 0, AccChangeSettings bit DEFAULT 0, AccChangePrice bit DEFAULT 0,
+  AccSetDiscount bit DEFAULT 0, AccViewReports bit DEFAULT 0, AccManagerAssistant bit DEFAULT 0, AccViewListInvoices bit DEFAULT 0,
+  AccViewListInvoiceDetails bit DEFAULT 0, AccViewListBanks bit DEFAULT 0, AccViewListChequeGet bit DEFAULT 0, AccViewListChequeGive bit DEFAULT 0,
+  InvoiceShareSystem bit DEFAULT 0, GPSsystem bit DEFAULT 0, MacAddress nvarchar DEFAULT '', BasePercent float DEFAULT 0);
 CREATE TABLE TBL_PersonsGroup1 (GroupId integer PRIMARY KEY, GroupName nvarchar);
+CREATE TABLE TBL_Zones (SysCode integer PRIMARY KEY, ZoneName nvarchar);
+CREATE TABLE TBL_Ways (SysCode integer PRIMARY KEY, WayName nvarchar);
+CREATE TABLE mob_tbl_visitroute (syscode integer PRIMARY KEY, visitroutname nvarchar, activity nvarchar, description nvarchar);
+CREATE TABLE TBL_AccountsL1 (AccountSysCode integer PRIMARY KEY, FK_AccountSysCode0 int, Title nvarchar, CreditLimit money,
+  BedehkarOnly bit DEFAULT 0, SecureLevel int DEFAULT 0);
+CREATE TABLE TBL_Contacts (ID integer PRIMARY KEY, Name nvarchar, Address nvarchar);
+CREATE TABLE TBL_ContactInfo (SysCode integer PRIMARY KEY, TelBookID int, TelNo nvarchar, TelNoType int);
+CREATE VIEW V_Contacts AS SELECT ID, Name, Address,
+  (SELECT TelNo FROM TBL_ContactInfo WHERE TelBookID = ID AND TelNoType = 1) AS Tel,
+  (SELECT TelNo FROM TBL_ContactInfo WHERE TelBookID = ID AND TelNoType = 2) AS Mobile,
+  (SELECT TelNo FROM TBL_ContactInfo WHERE TelBookID = ID AND TelNoType = 3) AS Fax,
+  (SELECT TelNo FROM TBL_ContactInfo WHERE TelBookID = ID AND TelNoType = 4) AS Email FROM TBL_Contacts;
+CREATE TABLE TBL_PersonAccounts (FK_AccountSysCode int PRIMARY KEY, ContactId int, GroupId1 int, GroupId2 int, GroupId3 int, GroupId4 int,
+  Comment nvarchar, Introducer nvarchar, Code int, SalePriceNo int, VisitorId int, ZoneId int, WayId int, BlackList bit DEFAULT 0,
+  MoarefCode int, Latitude float, Longitude float, SignatureImage image, PersonImage image);
+CREATE TABLE TBL_Banks (FK_AccountSysCode int PRIMARY KEY, AccountNo nvarchar);
+CREATE TABLE TBL_Vouchers (SysCode integer PRIMARY KEY, DocDate nvarchar, Comment nvarchar, NumCode int, SysDate datetime);
+CREATE TABLE TBL_VoucherRows (SysCode integer PRIMARY KEY, FK_DocSysCode int, FK_AccountSysCode int, AmountIn money, AmountOut money,
+  Comment nvarchar, SndFk_AccountSysCode int);
+CREATE TABLE TBL_BnkDets (Fk_DocDetailsyscode int, Number decimal);
+CREATE TABLE TBL_ChequeGet (Fk_DocDetailSysCode int, SerialNo nvarchar, Comment nvarchar, BankName nvarchar, CheckDate nvarchar,
+  Belongto int, CustomCheckNo nvarchar, ACCNo nvarchar, Status nvarchar DEFAULT '');
+CREATE TABLE TBL_ChequeGive (Fk_DocDetailSysCode int, SerialNo nvarchar, Comment nvarchar, BankName nvarchar, CheckDate nvarchar,
+  Belongto int, Status nvarchar DEFAULT '');
+CREATE TABLE TBL_GoodsGroup1 (GroupID integer PRIMARY KEY, GroupName nvarchar);
+CREATE TABLE TBL_GoodsGroup2 (GroupID integer PRIMARY KEY, GroupName nvarchar);
+CREATE TABLE TBL_GoodsGroup3 (GroupID integer PRIMARY KEY, GroupName nvarchar);
+CREATE TABLE TBL_GoodsGroup4 (GroupID integer PRIMARY KEY, GroupName nvarchar);
+CREATE TABLE TBL_Goods (GoodSyscode integer PRIMARY KEY, Title nvarchar, Comment nvarchar, Remain float, BarCode nvarchar, Code nvarchar,
+  UserPrice money, SalePrice1 money, SalePrice2 money, SalePrice3 money, SalePrice4 money, SalePrice5 money, Weight float, UnitRate int,
+  FstUnit nvarchar, SecUnit nvarchar, ThirdUnit nvarchar, ThirdUnitRate int, DiscontPer float, GroupId1 int, GroupId2 int, GroupId3 int,
+  GroupId4 int, TaxPer float);
+CREATE TABLE TBL_Invoices (InvoiceSysCode integer PRIMARY KEY, InvoiceSerialNo int, CustomerName nvarchar, FK_AccountSysCode int,
+  Comment nvarchar, InvoiceDate nvarchar, InvoiceNo int, Type int, VisitorSyscode int, Signature image, OrderPayType nvarchar,
+  ExtSysDate datetime, FK_DocsysCode int, Amani bit DEFAULT 0);
+CREATE TABLE TBL_InvoiceDetails (SysCode integer PRIMARY KEY, FK_InvoiceSysCode int, GoodSysCode int, Comment nvarchar, Quantity float,
+  Fee money, Unit nvarchar, UnitRate int, UserPrice money, DiscountPercent float, Term nvarchar, RowNo int, TaxPer float, Count float,
+  Width float, Length float, HasOffer bit, VisitorPercent float, Offer float, VisitorSysCode int);
+CREATE TABLE TBL_InvoiceHtmls (Id integer PRIMARY KEY, DesignName nvarchar, HeaderHtml nvarchar, DetailHtml nvarchar);
+CREATE TABLE Tbl_D_Data_Details (idx integer PRIMARY KEY, BID int, Latitude nvarchar, Longitude nvarchar, Speed real, UTCDateTime datetime, Status int);
+CREATE TABLE Tbl_D_VisitStatusType (Idx integer PRIMARY KEY, VisitType nvarchar, Description nvarchar, Status int);
+CREATE TABLE TBL_D_VisitStatus (Idx integer PRIMARY KEY, VID int, AccountSyscode int, Date nchar, VisitType int, Description nvarchar);
+CREATE TABLE TBL_Logs (SysCode integer PRIMARY KEY, Log nvarchar, LogType int, LogDate datetime DEFAULT CURRENT_TIMESTAMP);
+-- BazaryabDB's visit types.
+CREATE TABLE Tbl_VisitStatusType (Idx integer PRIMARY KEY, VisitType nvarchar, Description nvarchar, Status int);
+GO
+CREATE PROCEDURE STP_D_GetSettingForOwners AS
+SELECT * FROM Tbl_LicenseforAll;
+GO
+CREATE PROCEDURE STP_D_GetOwnerSettingByID AS
+SELECT 0 AS Enable, '' AS ServerIP, '' AS ServerUser, '' AS ServerPass, NULL AS CompanyLogo, '' AS CompanyName WHERE 0;
+GO
+CREATE PROCEDURE STP_D_MacAddress_Test AS
+RETURN 0;
+GO
+CREATE PROCEDURE STP_D_License_Test AS
+SELECT LicenceCode FROM Tbl_License_Details;
+GO
+CREATE PROCEDURE STP_D_MasterSettingsWithUserAccessByCompanyId AS
+SELECT * FROM Tbl_License_Master;
+GO
+CREATE PROCEDURE STP_D_LicenseCount AS
+SELECT COUNT(*) AS LicenseCount FROM V_D_Visitors;
+GO
+CREATE PROCEDURE STP_D_NewLog AS
+INSERT INTO TBL_Logs (Log, LogType) VALUES (@Log, @LogType);
+GO
+CREATE PROCEDURE STP_D_GetVisitorPer AS
+SELECT BasePercent FROM V_D_Visitors WHERE CAST(substr(LisenceCode, 7, 6) AS int) = @VID;
 GO
 CREATE PROCEDURE STP_D_ListPersonsGroup1 AS
 SELECT GroupId, GroupName FROM TBL_PersonsGroup1 ORDER BY GroupId;

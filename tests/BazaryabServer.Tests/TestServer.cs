@@ -1,28 +1,42 @@
 using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using Bazaryab_Server;
+using SqlServerStandIn;
 using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace BazaryabServer.Tests
 {
     /// <summary>
-    /// Starts the listener as the window does, behind the master server's licence check, which
+    /// A new database in the SQL Server stand-in, the connection strings pointed at it, and the
+    /// listener started as the window does, behind the master server's licence check, which
     /// refuses here; the test then starts the listener itself on a free loopback port.
     /// </summary>
     internal sealed class TestServer : IDisposable
     {
+        private readonly TdsServer database;
         private readonly HttpServer server = new HttpServer();
+        private readonly HttpClient http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
         public readonly string Url;
 
         public TestServer()
         {
-            Assert.False(PublicMethods.LicenseAuth_Master("127.0.0.1"));
+            database = new TdsServer(SqlEngine.Open(":memory:"), IPAddress.Loopback, 0);
+            string login = @"Data Source=127.0.0.1\sqlserver ," + database.EndPoint.Port + ";User ID=u;Password=p;Initial Catalog=";
+            PublicFeilds.connetionString_Master = login + "SolrirexMaster";
+            PublicFeilds.connetionString_BazaryabDB = login + "BazaryabDB";
+            PublicFeilds.connetionString_CustomerDB = login + "CustomerDB";
+            Assert.False(PublicMethods.LicenseAuth_Master(@"127.0.0.1\sqlserver ,1433"));
             Url = "http://127.0.0.1:" + FreePort() + "/";
             server.Start(Url);
         }
 
-        public static int FreePort()
+        private static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -31,9 +45,44 @@ namespace BazaryabServer.Tests
             return port;
         }
 
+        /// <summary>Runs SQL on the customer database with name/value pairs as parameters.</summary>
+        public void Sql(string sql, params object[] nameValues)
+        {
+            using (var connection = new SqlConnection(PublicFeilds.connetionString_CustomerDB))
+            using (var command = new SqlCommand(sql, connection))
+            {
+                for (int i = 0; i < nameValues.Length; i += 2)
+                    command.Parameters.AddWithValue((string)nameValues[i], nameValues[i + 1] ?? DBNull.Value);
+                connection.Open();
+                command.ExecuteNonQuery();
+            }
+        }
+
+        public void Visitor(string licence, bool showAllCustomers = true)
+        {
+            Sql("INSERT INTO V_D_Visitors (LisenceCode, Title, GpsInterval, ShowAllCustomers, AccViewFactor, BasePercent) VALUES (@code, @title, 30, @all, 1, 2.5)",
+                "@code", licence, "@title", "Rep " + licence, "@all", showAllCustomers);
+        }
+
+        /// <summary>Posts a form as the phone does and returns the answer's text.</summary>
+        public string Post(string route, params string[] nameValues)
+        {
+            var form = new List<KeyValuePair<string, string>>();
+            for (int i = 0; i < nameValues.Length; i += 2)
+                form.Add(new KeyValuePair<string, string>(nameValues[i], nameValues[i + 1]));
+            return http.PostAsync(Url + route.TrimStart('/'), new FormUrlEncodedContent(form)).Result.Content.ReadAsStringAsync().Result;
+        }
+
+        public string Get(string path)
+        {
+            return http.GetStringAsync(Url + path).Result;
+        }
+
         public void Dispose()
         {
             server.Stop();
+            database.Stop();
+            http.Dispose();
         }
     }
 }
