@@ -118,8 +118,8 @@ using static SolrirexEntity;
                         cus_tmp.description = PublicMethods.GetUnicodeString(Convert.ToString(dt.Rows[i]["Comment"]).Trim());
 
 
-                        cus_tmp.cuslat = Convert.IsDBNull(dt.Rows[i]["Lat"]) ? 0.0 : Convert.ToDouble(dt.Rows[i]["Long"]);
-                        cus_tmp.cuslong = Convert.IsDBNull(dt.Rows[i]["Long"]) ? 0.0 : Convert.ToDouble(dt.Rows[i]["Lat"]);
+                        cus_tmp.cuslat = Convert.IsDBNull(dt.Rows[i]["Lat"]) ? 0.0 : Convert.ToDouble(dt.Rows[i]["Lat"]);
+                        cus_tmp.cuslong = Convert.IsDBNull(dt.Rows[i]["Long"]) ? 0.0 : Convert.ToDouble(dt.Rows[i]["Long"]);
 
 
                         try

@@ -62,9 +62,9 @@ namespace SqlServerStandIn
         public List<Result> ExecuteBatch(string sql, Dictionary<string, object> vars)
         {
             var run = new Run { Text = sql, Vars = vars };
-            if (Regex.IsMatch(sql, @"^\s*CREATE\s+PROC", RegexOptions.IgnoreCase))
+            if (Regex.IsMatch(sql.Substring(Skip(sql, 0)), @"^CREATE\s+PROC", RegexOptions.IgnoreCase))
             {
-                CreateProcedure(sql);
+                CreateProcedure(sql.Substring(Skip(sql, 0)));
                 return run.Results;
             }
             ExecuteBlock(run, true, false);

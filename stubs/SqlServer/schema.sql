@@ -98,3 +98,84 @@ SELECT BasePercent FROM V_D_Visitors WHERE CAST(substr(LisenceCode, 7, 6) AS int
 GO
 CREATE PROCEDURE STP_D_ListPersonsGroup1 AS
 SELECT GroupId, GroupName FROM TBL_PersonsGroup1 ORDER BY GroupId;
+GO
+-- "Where a procedure takes @ShowAllCustomers, 0 limits the rows to the visitor's own customers."
+CREATE PROCEDURE STP_D_CustomersList AS
+SELECT a.AccountSysCode, a.Title, p.GroupId1, g.GroupName AS GroupName1, p.ZoneId, p.VisitorId, p.Comment, p.Latitude AS Lat,
+  p.Longitude AS Long, (SELECT SUM(r.AmountIn - r.AmountOut) FROM TBL_VoucherRows r WHERE r.FK_AccountSysCode = a.AccountSysCode) AS Remain,
+  a.CreditLimit, c.Address, c.Tel, c.Mobile, c.Fax, c.Email, p.BlackList, p.SalePriceNo AS SalePriceNoId
+FROM TBL_AccountsL1 a JOIN TBL_PersonAccounts p ON p.FK_AccountSysCode = a.AccountSysCode
+  LEFT JOIN TBL_PersonsGroup1 g ON g.GroupId = p.GroupId1 LEFT JOIN V_Contacts c ON c.ID = p.ContactId
+WHERE CAST(@ShowAllCustomers AS int) = 1 OR p.VisitorId = @VisitorId ORDER BY a.AccountSysCode;
+GO
+CREATE PROCEDURE STP_D_CustomersDets AS
+SELECT r.SysCode AS Syscode, r.FK_DocSysCode AS Fk_docSysCode, r.FK_AccountSysCode AS Fk_AccountSyscode, r.AmountIn AS AmmountIN,
+  r.AmountOut AS AmmountOUT, r.SndFk_AccountSysCode AS SndFk_AccountSyscode, r.Comment, a.Title, v.DocDate
+FROM TBL_VoucherRows r JOIN TBL_Vouchers v ON v.SysCode = r.FK_DocSysCode JOIN TBL_AccountsL1 a ON a.AccountSysCode = r.FK_AccountSysCode
+  JOIN TBL_PersonAccounts p ON p.FK_AccountSysCode = r.FK_AccountSysCode
+WHERE CAST(@ShowAllCustomers AS int) = 1 OR p.VisitorId = @VisitorID ORDER BY r.SysCode;
+GO
+-- The accounts that are no other visitor's customers.
+CREATE PROCEDURE STP_D_AccountsList AS
+SELECT a.FK_AccountSysCode0, a.AccountSysCode, a.CreditLimit, a.Title, a.BedehkarOnly
+FROM TBL_AccountsL1 a LEFT JOIN TBL_PersonAccounts p ON p.FK_AccountSysCode = a.AccountSysCode
+WHERE p.VisitorId IS NULL OR p.VisitorId = @VisitorId ORDER BY a.AccountSysCode;
+GO
+CREATE PROCEDURE STP_D_ListWays AS
+SELECT SysCode, WayName FROM TBL_Ways
+WHERE CAST(@ShowAllCustomers AS int) = 1 OR SysCode IN (SELECT WayId FROM TBL_PersonAccounts WHERE VisitorId = @VisitorID) ORDER BY SysCode;
+GO
+CREATE PROCEDURE STP_D_ListZone AS
+SELECT SysCode, ZoneName FROM TBL_Zones
+WHERE CAST(@ShowAllCustomers AS int) = 1 OR SysCode IN (SELECT ZoneId FROM TBL_PersonAccounts WHERE VisitorId = @VisitorID) ORDER BY SysCode;
+GO
+CREATE PROCEDURE STP_D_ListProductsGroup1 AS
+SELECT GroupID, GroupName FROM TBL_GoodsGroup1 ORDER BY GroupID;
+GO
+CREATE PROCEDURE STP_D_ListProductsGroup2 AS
+SELECT GroupID, GroupName FROM TBL_GoodsGroup2 ORDER BY GroupID;
+GO
+CREATE PROCEDURE STP_D_ListProductsGroup3 AS
+SELECT GroupID, GroupName FROM TBL_GoodsGroup3 ORDER BY GroupID;
+GO
+CREATE PROCEDURE STP_D_ListProductsGroup4 AS
+SELECT GroupID, GroupName FROM TBL_GoodsGroup4 ORDER BY GroupID;
+GO
+CREATE PROCEDURE STP_D_ProductList AS
+SELECT * FROM TBL_Goods ORDER BY GoodSyscode;
+GO
+CREATE PROCEDURE STP_D_ListPoints AS
+SELECT idx, Latitude, Longitude, Speed, UTCDateTime FROM Tbl_D_Data_Details ORDER BY idx;
+GO
+CREATE PROCEDURE STP_D_ListBanks AS
+SELECT (SELECT MAX(v.DocDate) FROM TBL_VoucherRows r JOIN TBL_Vouchers v ON v.SysCode = r.FK_DocSysCode WHERE r.FK_AccountSysCode = a.AccountSysCode) AS LastDate,
+  (SELECT SUM(r.AmountIn - r.AmountOut) FROM TBL_VoucherRows r WHERE r.FK_AccountSysCode = a.AccountSysCode) AS Remain, b.AccountNo, a.Title
+FROM TBL_AccountsL1 a JOIN TBL_Banks b ON b.FK_AccountSysCode = a.AccountSysCode ORDER BY a.AccountSysCode;
+GO
+CREATE PROCEDURE STP_D_ListChequeGet AS
+SELECT c.SerialNo, c.CheckDate, c.BankName, r.AmountIn AS AmmountIN, v.DocDate, a.Title AS Belongto, c.Comment, c.Status
+FROM TBL_ChequeGet c JOIN TBL_VoucherRows r ON r.SysCode = c.Fk_DocDetailSysCode JOIN TBL_Vouchers v ON v.SysCode = r.FK_DocSysCode
+  LEFT JOIN TBL_AccountsL1 a ON a.AccountSysCode = c.Belongto LEFT JOIN TBL_PersonAccounts p ON p.FK_AccountSysCode = c.Belongto
+WHERE p.VisitorId IS NULL OR p.VisitorId = @VisitorID ORDER BY r.SysCode;
+GO
+CREATE PROCEDURE STP_D_ListChequeGive AS
+SELECT c.SerialNo, c.CheckDate, c.BankName, r.AmountOut AS AmmountOUT, v.DocDate, a.Title AS Belongto, c.Comment, c.Status
+FROM TBL_ChequeGive c JOIN TBL_VoucherRows r ON r.SysCode = c.Fk_DocDetailSysCode JOIN TBL_Vouchers v ON v.SysCode = r.FK_DocSysCode
+  LEFT JOIN TBL_AccountsL1 a ON a.AccountSysCode = c.Belongto LEFT JOIN TBL_PersonAccounts p ON p.FK_AccountSysCode = c.Belongto
+WHERE p.VisitorId IS NULL OR p.VisitorId = @VisitorID ORDER BY r.SysCode;
+GO
+CREATE PROCEDURE STP_D_ListInvoices AS
+SELECT i.CustomerName, i.InvoiceSerialNo, i.InvoiceDate,
+  (SELECT SUM(d.Quantity * d.Fee) FROM TBL_InvoiceDetails d WHERE d.FK_InvoiceSysCode = i.InvoiceSysCode) AS TotalAmount,
+  i.Comment AS Caption, i.Type, i.FK_DocsysCode, i.Amani
+FROM TBL_Invoices i LEFT JOIN TBL_PersonAccounts p ON p.FK_AccountSysCode = i.FK_AccountSysCode
+WHERE CAST(@ShowAllCustomers AS int) = 1 OR p.VisitorId = @VisitorID ORDER BY i.InvoiceSysCode;
+GO
+CREATE PROCEDURE STP_D_ListInvoiceDetails AS
+SELECT d.GoodSysCode, d.Quantity, d.Fee, d.Unit, d.DiscountPercent, g.Title, d.RowNo, d.Quantity * d.Fee AS TotalFee, d.FK_InvoiceSysCode, d.TaxPer
+FROM TBL_InvoiceDetails d JOIN TBL_Invoices i ON i.InvoiceSysCode = d.FK_InvoiceSysCode LEFT JOIN TBL_Goods g ON g.GoodSyscode = d.GoodSysCode
+  LEFT JOIN TBL_PersonAccounts p ON p.FK_AccountSysCode = i.FK_AccountSysCode
+WHERE CAST(@ShowAllCustomers AS int) = 1 OR p.VisitorId = @VisitorID ORDER BY d.FK_InvoiceSysCode, d.RowNo;
+GO
+CREATE PROCEDURE STP_D_ListInvoiceHtmls AS
+SELECT Id, DesignName, HeaderHtml, DetailHtml FROM TBL_InvoiceHtmls ORDER BY Id;

@@ -10,7 +10,8 @@ namespace BazaryabServer.Tests
             using (var server = new TestServer())
             {
                 server.Visitor("011234000007");
-                server.Sql("INSERT INTO TBL_PersonsGroup1 (GroupId, GroupName) VALUES (3, @a), (5, @b)", "@a", "Shops", "@b", "بقالی");
+                server.Insert("TBL_PersonsGroup1", new { GroupId = 3, GroupName = "Shops" });
+                server.Insert("TBL_PersonsGroup1", new { GroupId = 5, GroupName = "بقالی" });
                 Assert.Equal("[{\"GroupId\":3,\"GroupName\":\"\\\\u0053\\\\u0068\\\\u006f\\\\u0070\\\\u0073\"},{\"GroupId\":5,\"GroupName\":\"\\\\u0628\\\\u0642\\\\u0627\\\\u0644\\\\u06cc\"}]",
                     server.Post("/customersgroup", "user", "android011234000007", "pass", "android"));
                 Assert.Equal("[]", server.Post("/customersgroup", "user", "android011234999999", "pass", "android"));

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Data.SqlClient;
 using System.Net;
 using System.Net.Http;
@@ -58,10 +59,23 @@ namespace BazaryabServer.Tests
             }
         }
 
+        /// <summary>Inserts one row whose columns and values are the properties of row.</summary>
+        public void Insert(string table, object row)
+        {
+            var properties = row.GetType().GetProperties();
+            var nameValues = new List<object>();
+            foreach (var property in properties)
+            {
+                nameValues.Add("@" + property.Name);
+                nameValues.Add(property.GetValue(row));
+            }
+            Sql("INSERT INTO " + table + " (" + string.Join(", ", properties.Select(p => p.Name)) + ") VALUES ("
+                + string.Join(", ", properties.Select(p => "@" + p.Name)) + ")", nameValues.ToArray());
+        }
+
         public void Visitor(string licence, bool showAllCustomers = true)
         {
-            Sql("INSERT INTO V_D_Visitors (LisenceCode, Title, GpsInterval, ShowAllCustomers, AccViewFactor, BasePercent) VALUES (@code, @title, 30, @all, 1, 2.5)",
-                "@code", licence, "@title", "Rep " + licence, "@all", showAllCustomers);
+            Insert("V_D_Visitors", new { LisenceCode = licence, Title = "Rep " + licence, GpsInterval = 30, ShowAllCustomers = showAllCustomers, AccViewFactor = true, BasePercent = 2.5 });
         }
 
         /// <summary>Posts a form as the phone does and returns the answer's text.</summary>
