@@ -25,11 +25,13 @@ namespace Bazaryab_Server
                 // The indexer throws KeyNotFoundException when "jsondata" is absent. The catch
                 // below records it.
                 this.JsonData = postParams["jsondata"];
+                SaveErr(this.JsonData);
             }
             catch (Exception ex)
             {
                 PublicFeilds.ErrorOnException = ex.Message;
             }
+            context.Response.Close();
         }
         /// <summary>
         /// Writes Data to InsertDoc.txt. It reports failure by returning false instead of throwing.

@@ -16,7 +16,6 @@ namespace Bazaryab_Server
     class GetSettings_RH : HttpRequestHandler
     {
         public const string NAME = "/getsettings";        
-        public static string ErrorOnException { get; private set; }
         public async void Handle(HttpListenerContext context)
         {
             try

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Web;
 using System.Data;
 using static SolrirexEntity;
+using static Bazaryab_Server.PublicFeilds;
 using Newtonsoft.Json;
 using System.Threading.Tasks;
 
@@ -27,7 +28,6 @@ namespace Bazaryab_Server
         /// its lines are not inserted again.
         /// </summary>
         static int Ifexists;
-        static string ErrorOnException;
 
         /// <summary>
         /// Returns JSON pairs of (client orderID, invoice serial) for orders that pass. It returns

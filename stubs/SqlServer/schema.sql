@@ -179,3 +179,69 @@ WHERE CAST(@ShowAllCustomers AS int) = 1 OR p.VisitorId = @VisitorID ORDER BY d.
 GO
 CREATE PROCEDURE STP_D_ListInvoiceHtmls AS
 SELECT Id, DesignName, HeaderHtml, DetailHtml FROM TBL_InvoiceHtmls ORDER BY Id;
+GO
+CREATE PROCEDURE STP_D_CheckInvoiceExists AS
+SELECT InvoiceSysCode FROM TBL_Invoices WHERE ExtSysDate = @ExtSysDate AND VisitorSyscode = @VisitorSysCode;
+GO
+CREATE PROCEDURE STP_D_NewInvoice AS
+INSERT INTO TBL_Invoices (CustomerName, FK_AccountSysCode, Comment, InvoiceDate, InvoiceNo, Type, VisitorSyscode, Signature, OrderPayType, ExtSysDate)
+  VALUES (@CustomerName, @FK_AccountSysCode, @Comment, @InvoiceDate, @InvoiceNo, @Type, @VisitorSyscode, @Signature, @OrderPayType, @ExtSysDate);
+SET @ID = last_insert_rowid();
+UPDATE TBL_Invoices SET InvoiceSerialNo = @ID WHERE InvoiceSysCode = @ID;
+GO
+CREATE PROCEDURE STP_D_NewInvoiceDetail AS
+INSERT INTO TBL_InvoiceDetails (GoodSysCode, Comment, Quantity, Fee, Unit, UnitRate, UserPrice, FK_InvoiceSysCode, DiscountPercent, Term, RowNo,
+  TaxPer, Count, Width, Length, HasOffer, VisitorPercent, Offer, VisitorSysCode)
+  VALUES (@GoodSysCode, @Comment, @Quantity, @Fee, @Unit, @UnitRate, @UserPrice, @FK_InvoiceSysCode, @DiscountPercent, @term, @rowNo,
+  @TaxPer, @Count, @Width, @Length, @HasOffer, @VisitorPercent, @Offer, @VisitorSysCode);
+GO
+CREATE PROCEDURE STP_D_InvoiceInfo AS
+SELECT COUNT(d.SysCode) AS RowsCount, ifnull(SUM(d.Quantity), 0) AS RowsQuantity, i.ExtSysDate, ifnull(SUM(d.Quantity * d.Fee), 0) AS TotalFee
+FROM TBL_Invoices i LEFT JOIN TBL_InvoiceDetails d ON d.FK_InvoiceSysCode = i.InvoiceSysCode
+WHERE i.InvoiceSysCode = @InvoiceSysCode GROUP BY i.InvoiceSysCode;
+GO
+CREATE PROCEDURE STP_D_DeleteInvoice AS
+DELETE FROM TBL_InvoiceDetails WHERE FK_InvoiceSysCode IN (SELECT InvoiceSysCode FROM TBL_Invoices WHERE InvoiceSerialNo = @InvoiceSerialNo);
+DELETE FROM TBL_Invoices WHERE InvoiceSerialNo = @InvoiceSerialNo;
+GO
+CREATE PROCEDURE STP_D_NewVoucherHeader AS
+INSERT INTO TBL_Vouchers (DocDate, Comment, NumCode, SysDate) VALUES (@DocDate, @Comment, @NumCode, @SysDate);
+RETURN last_insert_rowid();
+GO
+CREATE PROCEDURE STP_D_NewVoucherRow AS
+INSERT INTO TBL_VoucherRows (FK_DocSysCode, FK_AccountSysCode, AmountIn, AmountOut, Comment, SndFk_AccountSysCode)
+  VALUES (@DocSysCode, @Account, @AmountIn, @AmountOut, @Comment, @SeccondAccount);
+RETURN last_insert_rowid();
+GO
+CREATE PROCEDURE STP_NewChequeGet AS
+INSERT INTO TBL_ChequeGet (Fk_DocDetailSysCode, SerialNo, Comment, BankName, CheckDate, Belongto, CustomCheckNo, ACCNo)
+  VALUES (@DocDetailCode, @SerialNo, @comment, @BankName, @CheckDate, @Belongto, @CustomCheckNo, @ACCNo);
+GO
+CREATE PROCEDURE STP_D_NewCustomer AS
+INSERT INTO TBL_Contacts (Name, Address) VALUES (@Title, @Address);
+SET @ContactId = last_insert_rowid();
+INSERT INTO TBL_ContactInfo (TelBookID, TelNo, TelNoType) SELECT @ContactId, @Tel, 1 WHERE ifnull(@Tel, '') <> '';
+INSERT INTO TBL_ContactInfo (TelBookID, TelNo, TelNoType) SELECT @ContactId, @Mobile, 2 WHERE ifnull(@Mobile, '') <> '';
+INSERT INTO TBL_ContactInfo (TelBookID, TelNo, TelNoType) SELECT @ContactId, @Fax, 3 WHERE ifnull(@Fax, '') <> '';
+INSERT INTO TBL_ContactInfo (TelBookID, TelNo, TelNoType) SELECT @ContactId, @Email, 4 WHERE ifnull(@Email, '') <> '';
+INSERT INTO TBL_AccountsL1 (FK_AccountSysCode0, Title, CreditLimit) VALUES (1, @Title, @CreditLimit);
+SET @CustomerID = last_insert_rowid();
+INSERT INTO TBL_PersonAccounts (FK_AccountSysCode, ContactId, GroupId1, Comment, WayId, ZoneId, Latitude, Longitude, SignatureImage)
+  VALUES (@CustomerID, @ContactId, @GroupId, @Comment, @WayId, @ZoneId, @Latitude, @Longitude, @Signature);
+GO
+CREATE PROCEDURE STP_D_NewContact AS
+INSERT INTO TBL_Contacts (Name, Address) VALUES (@Name, @Address);
+SET @ID = last_insert_rowid();
+GO
+CREATE PROCEDURE STP_D_NewContactInfo AS
+INSERT INTO TBL_ContactInfo (TelBookID, TelNo, TelNoType) VALUES (@TelBookID, @TelNo, @TelNoType);
+GO
+CREATE PROCEDURE STP_D_NewL1Account AS
+INSERT INTO TBL_AccountsL1 (FK_AccountSysCode0, Title, CreditLimit, SecureLevel) VALUES (@code0, @Title, @CreditLimit, @SecureLevel);
+SET @ID = last_insert_rowid();
+GO
+CREATE PROCEDURE STP_D_NewPersonAcc AS
+INSERT INTO TBL_PersonAccounts (FK_AccountSysCode, ContactId, GroupId1, GroupId2, GroupId3, GroupId4, Comment, Introducer, Code, SalePriceNo,
+  VisitorId, ZoneId, WayId, BlackList, MoarefCode, SignatureImage, PersonImage)
+  VALUES (@AccountCode, @ContactId, @GroupId1, @GroupId2, @groupid3, @groupid4, @Comment, @Introducer, @Code, @SalePriceNo,
+  @VisitorId, @ZoneId, @WayId, @BlackList, @MoarefCode, @SignatureImage, @PersonImage);

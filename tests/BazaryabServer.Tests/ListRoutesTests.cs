@@ -264,6 +264,7 @@ namespace BazaryabServer.Tests
                 server.Visitor("011234000007");
                 JObject config = JObject.Parse(server.Post("/getsettings", "lic", "011234000007", "mac", "02:00:00:00:00:01"));
                 Assert.All(config.Properties(), p => Assert.Equal(JTokenType.Null, p.Value.Type));
+                Assert.Equal("لایسنس مورد نظر یافت نشد! ", PublicFeilds.ErrorOnException);
                 Assert.Equal("Owner is not Exists.", (string)JObject.Parse(server.Post("/getsettingsmaster", "lic", "011234000007", "mac", "m"))["Status"]);
                 Assert.Equal("Wrong License Code Length.", (string)JObject.Parse(server.Post("/getsettingsmaster", "lic", "0112", "mac", "m"))["Status"]);
             }

@@ -46,8 +46,8 @@ namespace BazaryabServer.Tests
             return port;
         }
 
-        /// <summary>Runs SQL on the customer database with name/value pairs as parameters.</summary>
-        public void Sql(string sql, params object[] nameValues)
+        /// <summary>Runs SQL on the customer database with name/value pairs as parameters; gives its first value.</summary>
+        public object Sql(string sql, params object[] nameValues)
         {
             using (var connection = new SqlConnection(PublicFeilds.connetionString_CustomerDB))
             using (var command = new SqlCommand(sql, connection))
@@ -55,7 +55,7 @@ namespace BazaryabServer.Tests
                 for (int i = 0; i < nameValues.Length; i += 2)
                     command.Parameters.AddWithValue((string)nameValues[i], nameValues[i + 1] ?? DBNull.Value);
                 connection.Open();
-                command.ExecuteNonQuery();
+                return command.ExecuteScalar();
             }
         }
 
