@@ -150,7 +150,7 @@ namespace SqlServerStandIn
                     reply.Result(result, 0xFD, true);
                 reply.Done(0xFD, 0, 0, 0);
             }
-            catch (SqlError e)
+            catch (Exception e)
             {
                 reply.Error(e);
                 reply.Done(0xFD, 0x02, 0, 0);
@@ -166,20 +166,20 @@ namespace SqlServerStandIn
 
         private void Rpc(byte[] message, TdsWriter reply)
         {
-            var reader = new TdsReader(message, BitConverter.ToInt32(message, 0));
-            int nameLength = reader.UInt16();
-            string procedure = nameLength == 0xFFFF ? (reader.UInt16() == 10 ? "sp_executesql" : "") : reader.Chars(nameLength);
-            reader.UInt16();
-            var parameters = new List<Parameter>();
-            while (reader.More)
-            {
-                var parameter = new Parameter { Name = reader.Chars(reader.Byte()) };
-                parameter.Output = (reader.Byte() & 0x01) != 0;
-                parameter.Value = reader.TypedValue();
-                parameters.Add(parameter);
-            }
             try
             {
+                var reader = new TdsReader(message, BitConverter.ToInt32(message, 0));
+                int nameLength = reader.UInt16();
+                string procedure = nameLength == 0xFFFF ? (reader.UInt16() == 10 ? "sp_executesql" : "") : reader.Chars(nameLength);
+                reader.UInt16();
+                var parameters = new List<Parameter>();
+                while (reader.More)
+                {
+                    var parameter = new Parameter { Name = reader.Chars(reader.Byte()) };
+                    parameter.Output = (reader.Byte() & 0x01) != 0;
+                    parameter.Value = reader.TypedValue();
+                    parameters.Add(parameter);
+                }
                 var results = new List<Result>();
                 var vars = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
                 int status = 0;
@@ -205,7 +205,7 @@ namespace SqlServerStandIn
                         reply.ReturnValue(i, parameters[i].Name, vars.TryGetValue(parameters[i].Name, out object value) ? value : null);
                 reply.Done(0xFE, 0, 0, 0);
             }
-            catch (SqlError e)
+            catch (Exception e)
             {
                 reply.Error(e);
                 reply.Done(0xFE, 0x02, 0, 0);
@@ -350,10 +350,11 @@ namespace SqlServerStandIn
             Bytes(BitConverter.GetBytes(count));
         }
 
-        public void Error(SqlError e)
+        /// <summary>Any failure goes back as an error token, as SQL Server answers every request.</summary>
+        public void Error(Exception e)
         {
             var message = new TdsWriter();
-            message.Int32(e.Number);
+            message.Int32(e is SqlError ? ((SqlError)e).Number : 50000);
             message.Byte(1);
             message.Byte(16);
             message.USVarChar(e.Message);

@@ -76,7 +76,7 @@ namespace BazaryabServer.Tests
         }
 
         [Fact]
-        public void Invoices_WithWrongTotalsAreRolledBack_AndResentOnesAreStoredOnce()
+        public void Invoices_WithWrongTotalsOrRefusedRowsAreRolledBack_AndResentOnesAreStoredOnce()
         {
             using (var server = Server())
             {
@@ -89,6 +89,10 @@ namespace BazaryabServer.Tests
                 Assert.Equal((int)answer[0]["Main_orderID_key"], (int)again.Single()["Main_orderID_key"]);
                 Assert.Single(List(server, "/listinvoices"));
                 Assert.Equal(2L, server.Sql("SELECT COUNT(*) FROM TBL_InvoiceDetails"));
+                server.Sql("DROP PROCEDURE STP_D_NewInvoiceDetail");
+                Assert.Empty(Post(server, "/insertfactor", Invoices(Invoice(703, 10, "2024-05-02T10:00:00", 1735))));
+                Assert.Equal(1L, server.Sql("SELECT COUNT(*) FROM TBL_Invoices"));
+                Assert.Equal(2L, server.Sql("SELECT COUNT(*) FROM TBL_Logs WHERE LogType = @type", "@type", 1));
             }
         }
 

@@ -1,3 +1,4 @@
+using System.Net.Http;
 using Xunit;
 
 namespace BazaryabServer.Tests
@@ -11,6 +12,8 @@ namespace BazaryabServer.Tests
             {
                 Assert.Equal("Good morning Sara!", server.Get("Morning?name=Sara"));
                 Assert.Equal("Good morning stranger!", server.Get("Morning"));
+                using (var http = new HttpClient())
+                    Assert.Equal(404, (int)http.GetAsync(server.Url + "nothing").Result.StatusCode);
             }
         }
     }
