@@ -15,7 +15,7 @@ namespace SqlServerStandIn
 {
     public class TdsServer
     {
-        private const int PacketSize = 4096;
+        internal const int PacketSize = 4096;
         private readonly SqlEngine engine;
         private readonly TcpListener listener;
         public readonly IPEndPoint EndPoint;
@@ -488,7 +488,7 @@ namespace SqlServerStandIn
             byte packet = 1;
             do
             {
-                int size = Math.Min(4096 - 8, data.Length - offset);
+                int size = Math.Min(TdsServer.PacketSize - 8, data.Length - offset);
                 bool last = offset + size >= data.Length;
                 byte[] header = { 0x04, (byte)(last ? 1 : 0), (byte)((size + 8) >> 8), (byte)(size + 8), 0, 0, packet++, 0 };
                 stream.Write(header, 0, 8);
