@@ -438,47 +438,45 @@ namespace SqlServerStandIn
         private void Value(byte type, object value)
         {
             bool isNull = value == null || value is DBNull;
+            bool plp = type == 0xE7 || type == 0xA5;
+            if (isNull)
+            {
+                if (plp) Bytes(BitConverter.GetBytes(ulong.MaxValue));
+                else Byte(0);
+                return;
+            }
+            var data = new TdsWriter();
             switch (type)
             {
-                case 0x38:
-                    if (isNull) { Byte(0); return; }
-                    Byte(4); Bytes(BitConverter.GetBytes(Convert.ToInt32(value)));
-                    return;
-                case 0x26:
-                    if (isNull) { Byte(0); return; }
-                    Byte(8); Bytes(BitConverter.GetBytes(Convert.ToInt64(value)));
-                    return;
-                case 0x68:
-                    if (isNull) { Byte(0); return; }
-                    Byte(1); Byte((byte)(Convert.ToBoolean(value) ? 1 : 0));
-                    return;
-                case 0x6D:
-                    if (isNull) { Byte(0); return; }
-                    Byte(8); Bytes(BitConverter.GetBytes(Convert.ToDouble(value)));
-                    return;
+                case 0x38: data.Int32(Convert.ToInt32(value)); break;
+                case 0x26: data.Bytes(BitConverter.GetBytes(Convert.ToInt64(value))); break;
+                case 0x68: data.Byte((byte)(Convert.ToBoolean(value) ? 1 : 0)); break;
+                case 0x6D: data.Bytes(BitConverter.GetBytes(Convert.ToDouble(value))); break;
                 case 0x6F:
-                    if (isNull) { Byte(0); return; }
                     DateTime date = Convert.ToDateTime(value);
-                    Byte(8);
-                    Int32((date.Date - new DateTime(1900, 1, 1)).Days);
-                    Int32((int)Math.Round(date.TimeOfDay.TotalMilliseconds * 0.3));
-                    return;
+                    data.Int32((date.Date - new DateTime(1900, 1, 1)).Days);
+                    data.Int32((int)Math.Round(date.TimeOfDay.TotalMilliseconds * 0.3));
+                    break;
                 case 0x6A:
-                    if (isNull) { Byte(0); return; }
                     decimal d = Math.Round(Convert.ToDecimal(value), DecimalScale);
                     int[] bits = decimal.GetBits(decimal.Truncate(Math.Abs(d) * 10000m));
-                    Byte(17);
-                    Byte((byte)(d < 0 ? 0 : 1));
-                    Int32(bits[0]); Int32(bits[1]); Int32(bits[2]); Int32(0);
-                    return;
+                    data.Byte((byte)(d < 0 ? 0 : 1));
+                    data.Int32(bits[0]); data.Int32(bits[1]); data.Int32(bits[2]); data.Int32(0);
+                    break;
                 default:
-                    if (isNull) { Bytes(BitConverter.GetBytes(ulong.MaxValue)); return; }
-                    byte[] bytes = type == 0xA5 ? (byte[])value : Encoding.Unicode.GetBytes(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
-                    Bytes(BitConverter.GetBytes((ulong)bytes.Length));
-                    if (bytes.Length > 0) { Int32(bytes.Length); Bytes(bytes); }
-                    Int32(0);
-                    return;
+                    data.Bytes(type == 0xA5 ? (byte[])value : Encoding.Unicode.GetBytes(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture)));
+                    break;
             }
+            byte[] bytes = data.buffer.ToArray();
+            if (!plp)
+            {
+                Byte((byte)bytes.Length);
+                Bytes(bytes);
+                return;
+            }
+            Bytes(BitConverter.GetBytes((ulong)bytes.Length));
+            if (bytes.Length > 0) { Int32(bytes.Length); Bytes(bytes); }
+            Int32(0);
         }
 
         public void Send(Stream stream)
