@@ -61,10 +61,10 @@ namespace SqlServerStandIn
 
         public List<Result> ExecuteBatch(string sql, Dictionary<string, object> vars)
         {
-            var run = new Run { Text = sql, Vars = vars };
-            if (Regex.IsMatch(sql.Substring(Skip(sql, 0)), @"^CREATE\s+PROC", RegexOptions.IgnoreCase))
+            var run = new Run { Text = sql.Substring(Skip(sql, 0)), Vars = vars };
+            if (Regex.IsMatch(run.Text, @"^CREATE\s+PROC", RegexOptions.IgnoreCase))
             {
-                CreateProcedure(sql.Substring(Skip(sql, 0)));
+                CreateProcedure(run.Text);
                 return run.Results;
             }
             ExecuteBlock(run, true, false);
@@ -95,7 +95,7 @@ namespace SqlServerStandIn
 
         private void CreateProcedure(string sql)
         {
-            Match m = Regex.Match(sql, @"^\s*CREATE\s+PROC(?:EDURE)?\s+((?:\[?\w+\]?\.)?\[?(\w+)\]?)[^\n]*?\bAS\b", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            Match m = Regex.Match(sql, @"^CREATE\s+PROC(?:EDURE)?\s+((?:\[?\w+\]?\.)?\[?(\w+)\]?)[^\n]*?\bAS\b", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             if (!m.Success)
                 throw new SqlError(102, "Incorrect syntax near 'CREATE'.");
             Query("INSERT OR REPLACE INTO sys_procedures (name, body) VALUES (@name, @body)",

@@ -120,12 +120,11 @@ namespace SqlServerStandIn
             reply.EnvChange(1, "bazaryab", "master");
             reply.EnvChange(2, "us_english", "");
             reply.EnvChange(4, PacketSize.ToString(), "4096");
-            byte[] collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
             reply.Byte(0xE3);
-            reply.UInt16(3 + collation.Length);
+            reply.UInt16(3 + TdsWriter.Collation.Length);
             reply.Byte(7);
-            reply.Byte((byte)collation.Length);
-            reply.Bytes(collation);
+            reply.Byte((byte)TdsWriter.Collation.Length);
+            reply.Bytes(TdsWriter.Collation);
             reply.Byte(0);
             string program = "SQL Server stand-in";
             reply.Byte(0xAD);
@@ -323,6 +322,8 @@ namespace SqlServerStandIn
     /// <summary>Builds a reply's tokens and sends them as packets.</summary>
     internal class TdsWriter
     {
+        /// <summary>Latin1_General_CI_AS, the collation of every text column and of the login.</summary>
+        public static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
         private readonly MemoryStream buffer = new MemoryStream();
 
         public void Byte(byte b) { buffer.WriteByte(b); }
@@ -429,7 +430,7 @@ namespace SqlServerStandIn
                 case 0x6F: Byte(8); break;
                 case 0x6A: Byte(17); Byte(38); Byte(DecimalScale); break;
                 case 0xA5: UInt16(0xFFFF); break;
-                default: UInt16(0xFFFF); Bytes(new byte[] { 0x09, 0x04, 0xD0, 0x00, 0x34 }); break;
+                default: UInt16(0xFFFF); Bytes(Collation); break;
             }
         }
 
