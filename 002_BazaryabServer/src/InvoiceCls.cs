@@ -35,6 +35,7 @@ namespace Bazaryab_Server
         /// </summary>
         public static async Task<string> Insert_Factor_For_Dastyar(SolrirexEntity.FactorsList Factor, int FactorType, int VisitorSyscode)
         {
+            InsertedInvoiceNo = 0;
             try
             {
                 List<FactorsListResult> FactorsListResult = new List<FactorsListResult>();

@@ -89,10 +89,12 @@ namespace BazaryabServer.Tests
                 Assert.Equal((int)answer[0]["Main_orderID_key"], (int)again.Single()["Main_orderID_key"]);
                 Assert.Single(List(server, "/listinvoices"));
                 Assert.Equal(2L, server.Sql("SELECT COUNT(*) FROM TBL_InvoiceDetails"));
+                Assert.Empty(Post(server, "/insertfactor", ""));
+                Assert.Single(List(server, "/listinvoices"));
                 server.Sql("DROP PROCEDURE STP_D_NewInvoiceDetail");
                 Assert.Empty(Post(server, "/insertfactor", Invoices(Invoice(703, 10, "2024-05-02T10:00:00", 1735))));
                 Assert.Equal(1L, server.Sql("SELECT COUNT(*) FROM TBL_Invoices"));
-                Assert.Equal(2L, server.Sql("SELECT COUNT(*) FROM TBL_Logs WHERE LogType = @type", "@type", 1));
+                Assert.Equal(3L, server.Sql("SELECT COUNT(*) FROM TBL_Logs WHERE LogType = @type", "@type", 1));
             }
         }
 
