@@ -146,7 +146,7 @@ namespace SqlServerStandIn
                 lock (engine.Gate)
                     results = engine.ExecuteBatch(sql, new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase));
                 foreach (Result result in results)
-                    reply.Result(result, 0xFD, true);
+                    reply.Result(result, 0xFD);
                 reply.Done(0xFD, 0, 0, 0);
             }
             catch (Exception e)
@@ -196,7 +196,7 @@ namespace SqlServerStandIn
                     }
                 }
                 foreach (Result result in results)
-                    reply.Result(result, 0xFF, true);
+                    reply.Result(result, 0xFF);
                 reply.Byte(0x79);
                 reply.Int32(status);
                 for (int i = 0; i < parameters.Count; i++)
@@ -367,7 +367,7 @@ namespace SqlServerStandIn
             Bytes(message.buffer.ToArray());
         }
 
-        public void Result(Result result, byte doneToken, bool more)
+        public void Result(Result result, byte doneToken)
         {
             if (result.Columns != null)
             {
@@ -390,7 +390,7 @@ namespace SqlServerStandIn
                         Value(types[c], row[c]);
                 }
             }
-            Done(doneToken, (ushort)((more ? 0x01 : 0) | (result.Count >= 0 ? 0x10 : 0)), result.CurCmd, Math.Max(result.Count, 0));
+            Done(doneToken, (ushort)(0x01 | (result.Count >= 0 ? 0x10 : 0)), result.CurCmd, Math.Max(result.Count, 0));
         }
 
         public void ReturnValue(int ordinal, string name, object value)
