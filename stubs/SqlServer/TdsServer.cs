@@ -9,6 +9,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace SqlServerStandIn
@@ -160,6 +161,7 @@ namespace SqlServerStandIn
         {
             public string Name;
             public bool Output;
+            public bool Default;
             public object Value;
         }
 
@@ -175,7 +177,9 @@ namespace SqlServerStandIn
                 while (reader.More)
                 {
                     var parameter = new Parameter { Name = reader.Chars(reader.Byte()) };
-                    parameter.Output = (reader.Byte() & 0x01) != 0;
+                    byte flags = reader.Byte();
+                    parameter.Output = (flags & 0x01) != 0;
+                    parameter.Default = (flags & 0x02) != 0;
                     parameter.Value = reader.TypedValue();
                     parameters.Add(parameter);
                 }
@@ -186,7 +190,10 @@ namespace SqlServerStandIn
                 {
                     if (procedure.EndsWith("sp_executesql", StringComparison.OrdinalIgnoreCase))
                     {
-                        foreach (Parameter p in parameters.Skip(2)) vars[p.Name] = p.Value;
+                        foreach (Parameter p in parameters.Skip(2).Where(p => !p.Default)) vars[p.Name] = p.Value;
+                        foreach (Match declared in Regex.Matches(Convert.ToString(parameters[1].Value), @"@\w+"))
+                            if (!vars.ContainsKey(declared.Value))
+                                throw new InvalidOperationException("The parameterized query expects the parameter '" + declared.Value + "', which was not supplied.");
                         results = engine.ExecuteBatch(Convert.ToString(parameters[0].Value), vars);
                     }
                     else
