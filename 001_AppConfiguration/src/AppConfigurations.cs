@@ -19,5 +19,11 @@ namespace AppConfiguration
         /// </summary>
         public static string MarketingAssitantPort = "http://*:9096/";
 
+        /// <summary>
+        /// The user and pass that the visit route list (/visitroutlist) answers.
+        /// </summary>
+        public static string VisitRoutesUser = "android";
+        public static string VisitRoutesPass = "android";
+
     }
 }

@@ -25,14 +25,14 @@ namespace Bazaryab_Server
         byte[] messageBytes;
 
         private VisitorParams ConfigurationJson;
-        private static Task<VisitorParams> Configuration_;
+        private Task<VisitorParams> Configuration_;
         private List<Accounts> accounts;
-        private static List<Accounts> AccountsTmp;
-        private static  Task<List<Accounts>> AllAccounts;
+        private List<Accounts> AccountsTmp;
+        private Task<List<Accounts>> AllAccounts;
 
         /// <summary>
         /// This is async void, so the caller cannot observe exceptions. Every failure is caught
-        /// below and only recorded in ErrorOnException, and the response body is then not written.
+        /// below, recorded in ErrorOnException and answered with status 500.
         /// </summary>
         public async void Handle(HttpListenerContext context)
         {
@@ -42,7 +42,6 @@ namespace Bazaryab_Server
                     postParams.TryGetValue("user", out user);
                     postParams.TryGetValue("pass", out pass);
                     this.ConfigurationJson = new VisitorParams();
-                    // Configuration_ is static, so every instance of this handler shares it.
                     Configuration_ = PublicMethods.GetVisitorParamsInClientSide(user, pass);
                     this.ConfigurationJson = await Configuration_;
                     this.accounts = new List<Accounts>();
@@ -54,7 +53,7 @@ namespace Bazaryab_Server
                         // The visitor ID comes from the license key. It goes through
                         // Convert.ToInt32 so the procedure receives plain integer text. A
                         // non-numeric ID throws here and is caught by the outer handler.
-                        AllAccounts = AccountsList.GetAllAccountsToJson(Convert.ToString(Convert.ToInt32(PublicMethods.Parsing_LisenceKey(this.ConfigurationJson.LisenceCode).VisitorID)));
+                        AllAccounts = GetAllAccountsToJson(Convert.ToString(Convert.ToInt32(PublicMethods.Parsing_LisenceKey(this.ConfigurationJson.LisenceCode).VisitorID)));
                         this.accounts = await AllAccounts;
                     }
                     else
@@ -89,16 +88,17 @@ namespace Bazaryab_Server
                 {
 
                     PublicFeilds.ErrorOnException = "Error ! :" + ex.Message;
+                    PublicMethods.CloseWithError(context);
                 }
         }
 
 
         /// <summary>
         /// Nothing in this method is awaited, so the query runs synchronously on the caller.
-        /// AccountsTmp is static and replaced on each call. If the query fails, the rows collected
+        /// AccountsTmp belongs to this request's handler. If the query fails, the rows collected
         /// so far are returned.
         /// </summary>
-        private static async Task<List<Accounts>> GetAllAccountsToJson(string visitorID)
+        private async Task<List<Accounts>> GetAllAccountsToJson(string visitorID)
         {
 
             AccountsTmp = new List<Accounts>();

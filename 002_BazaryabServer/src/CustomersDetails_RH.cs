@@ -30,9 +30,9 @@ namespace Bazaryab_Server
         private List<CustomersDetails> CustomersDets;
 
         /// <summary>
-        /// CustomersDets_1 is static, so every instance of this handler shares it.
+        /// CustomersDets_1 belongs to this request's handler instance.
         /// </summary>
-        private static Task<List<CustomersDetails>> CustomersDets_1;
+        private Task<List<CustomersDetails>> CustomersDets_1;
 
         public async void Handle(HttpListenerContext context)
         {
@@ -81,6 +81,7 @@ namespace Bazaryab_Server
             catch (Exception ex)
             {
                 PublicFeilds.ErrorOnException = "Error ! :" + ex.Message;
+                PublicMethods.CloseWithError(context);
             }
 
         }

@@ -25,9 +25,9 @@ namespace Bazaryab_Server
         Dictionary<string, string> postParams;
         private VisitorParams ConfigurationJson;
         private List<CustomersGroup> CustomersGroup;
-        private static Task<VisitorParams> Configuration_;
-        private static List<CustomersGroup> CustomersGroup_tmp;
-        private static CustomersGroup cusgrp_tmp;
+        private Task<VisitorParams> Configuration_;
+        private List<CustomersGroup> CustomersGroup_tmp;
+        private CustomersGroup cusgrp_tmp;
         byte[] messageBytes;
         private Task<List<CustomersGroup>> CustomersGroup_1;
 
@@ -38,7 +38,6 @@ namespace Bazaryab_Server
                 postParams = PublicMethods.GetPostParameters(context);
                 postParams.TryGetValue("user", out user);
                 postParams.TryGetValue("pass", out pass);
-                // Configuration_ is static, so every instance of this handler shares it.
                 Configuration_ = PublicMethods.GetVisitorParamsInClientSide(user, pass);
                 this.ConfigurationJson = await Configuration_;
 
@@ -46,7 +45,7 @@ namespace Bazaryab_Server
                 // groups are returned or "[]" is sent.
                 if(this.ConfigurationJson.LisenceCode != null)
                 {
-                    this.CustomersGroup_1 = CustomersGroup_RH.GetAllCustomersGroup2Json();
+                    this.CustomersGroup_1 = GetAllCustomersGroup2Json();
                     this.CustomersGroup = await CustomersGroup_1;
                     this.Json = JsonConvert.SerializeObject(this.CustomersGroup);
                     // The list and task references are cleared once serialised, so this instance
@@ -65,6 +64,7 @@ namespace Bazaryab_Server
             catch (Exception ex)
             {
                 PublicFeilds.ErrorOnException = "Error ! :" + ex.Message;
+                PublicMethods.CloseWithError(context);
             }
 
         }
@@ -72,9 +72,9 @@ namespace Bazaryab_Server
         #region GetAllCustomersGroup2Json()
         /// <summary>
         /// The query runs synchronously, because nothing here is awaited. CustomersGroup_tmp and
-        /// cusgrp_tmp are static and shared by all calls.
+        /// cusgrp_tmp belong to this request's handler instance.
         /// </summary>
-        private static async Task<List<CustomersGroup>> GetAllCustomersGroup2Json()
+        private async Task<List<CustomersGroup>> GetAllCustomersGroup2Json()
         {
             CustomersGroup_tmp = new List<CustomersGroup>();
             try

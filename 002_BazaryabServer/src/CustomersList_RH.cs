@@ -24,8 +24,8 @@ using static SolrirexEntity;
 
         Task<List<Customer>> Customers_1;
         List<Customer> Customers;
-        static List<Customer> Customers_tmp;
-        static Customer cus_tmp;
+        List<Customer> Customers_tmp;
+        Customer cus_tmp;
 
 
 
@@ -82,10 +82,11 @@ using static SolrirexEntity;
             catch (Exception ex)
             {
                 PublicFeilds.ErrorOnException = "Error ! :" + ex.Message;
+                PublicMethods.CloseWithError(context);
             }
         }
 
-        static async Task<List<Customer>> GetAllCustomers2Json(string visitorID, bool ShowAllCustomers)
+        async Task<List<Customer>> GetAllCustomers2Json(string visitorID, bool ShowAllCustomers)
         {
             Customers_tmp = new List<Customer>();
 

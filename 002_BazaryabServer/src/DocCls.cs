@@ -12,8 +12,8 @@ namespace Bazaryab_Server
     {
         public DocList Doc;
         public int VisitorSysCode;
-        public static int _LastDocCode;
-        public static int Ifexists;
+        public int _LastDocCode;
+        public int Ifexists;
 
         public async Task<string> Insert()
         {
@@ -24,7 +24,7 @@ namespace Bazaryab_Server
                 bool ErrorInFactorDetails = false;
                 for (int iDocMast = 0; iDocMast < Doc.DocMaster.Count(); iDocMast++)
                 {
-
+                    ErrorInFactorDetails = false;
                     int LastDocCode = await InsertHeader(Doc.DocMaster[iDocMast].DocDate.Trim(), Doc.DocMaster[iDocMast].Comment.Trim(), Doc.DocMaster[iDocMast].DocInternalId, Convert.ToDateTime(Doc.DocMaster[iDocMast].SysDate));
 
                     _LastDocCode = LastDocCode;
@@ -41,10 +41,10 @@ namespace Bazaryab_Server
                                 switch (accnob)
                                 {
                                     case 4://شماره حساب بانک
-                                        InsertBankNo(docdetailsns, Doc.DocMaster[iDocMast].DocDetails[iDocDet].BankNumber);
+                                        await InsertBankNo(docdetailsns, Doc.DocMaster[iDocMast].DocDetails[iDocDet].BankNumber);
                                         break;
                                     case 9://چک های دریافتی
-                                        InserChequeGetDetail(docdetailsns, Doc.DocMaster[iDocMast].DocDetails[iDocDet]);
+                                        await InserChequeGetDetail(docdetailsns, Doc.DocMaster[iDocMast].DocDetails[iDocDet]);
                                         break;
                                 }
                             }
@@ -52,9 +52,9 @@ namespace Bazaryab_Server
                             {
                                 ErrorInFactorDetails = true;
                                 PublicFeilds.ErrorOnException = " خطا: جزئیات صورتحساب شماره" + "Error201";
-                                //حذف هدر فاکتور به دلیل عدم ثبت جزئیات
+                                //حذف هدر سند به دلیل عدم ثبت جزئیات
                                 SqlConnection conn = new System.Data.SqlClient.SqlConnection(PublicFeilds.connetionString_CustomerDB);
-                                SqlCommand command = new SqlCommand("Delete from tbl_invoices where invoiceserialno = @InvNo", conn);
+                                SqlCommand command = new SqlCommand("Delete from TBL_Vouchers where SysCode = @InvNo", conn);
                                 command.Parameters.AddWithValue("@InvNo", LastDocCode);
                                 conn.Open();
                                 command.ExecuteNonQuery();
@@ -89,7 +89,7 @@ namespace Bazaryab_Server
             }
 
         }
-        static async Task<int> InsertHeader(string Date, string Comment, int DocNo, DateTime SysDate)
+        async Task<int> InsertHeader(string Date, string Comment, int DocNo, DateTime SysDate)
         {
             MySqlCommand checkCmd = new MySqlCommand(PublicFeilds.connetionString_CustomerDB, "if Exists (select SysCode  from TBL_Vouchers Where SysDate = @SysDate AND NumCode=@Num )  select SysCode  from TBL_Vouchers Where SysDate = @SysDate AND NumCode=@Num else select 0", System.Data.CommandType.Text);
             checkCmd.Parameters("@SysDate", SysDate, "@Num", DocNo);
@@ -114,7 +114,7 @@ namespace Bazaryab_Server
                 return -1;
             }
         }
-        static async Task<int> InsertDocDetils(int AccountSysCode, decimal AmmountIN, decimal AmmountOut, int RowNo, int Snd_FkAccountSysCode, string Comment)
+        async Task<int> InsertDocDetils(int AccountSysCode, decimal AmmountIN, decimal AmmountOut, int RowNo, int Snd_FkAccountSysCode, string Comment)
         {
             try
             {
@@ -131,7 +131,7 @@ namespace Bazaryab_Server
                 return -1;
             }
         }
-        static async void InsertBankNo(int DocDetailCode, decimal Number)
+        static async Task InsertBankNo(int DocDetailCode, decimal Number)
         {
             try
             {
@@ -144,7 +144,7 @@ namespace Bazaryab_Server
                 throw;
             }
         }
-        static async void InserChequeGetDetail(int DocDetailCode, DocDetails docDetails)
+        static async Task InserChequeGetDetail(int DocDetailCode, DocDetails docDetails)
         {
             try
             {

@@ -66,6 +66,7 @@ namespace Bazaryab_Server
             catch (Exception ex)
             {
                 PublicFeilds.ErrorOnException = ex.Message;
+                PublicMethods.CloseWithError(context);
             }
         }
 

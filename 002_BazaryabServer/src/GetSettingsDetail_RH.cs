@@ -22,16 +22,16 @@ namespace Bazaryab_Server
         private Task<ConfigDataDetail> Configuration_;
         private string Json;
 
-        private static ConfigDataDetail Configs_tmp;
-        private static ConfigDataDetail Configs_result;
+        private ConfigDataDetail Configs_tmp;
+        private ConfigDataDetail Configs_result;
 
-        private static string LicenseKey = "";
-        private static string Owner_ID = "";
-        private static string Company_ID = "";
-        private static string LicenseCode = "";
+        private string LicenseKey = "";
+        private string Owner_ID = "";
+        private string Company_ID = "";
+        private string LicenseCode = "";
 
-        private static string StatusTypeStr = "";
-        private static bool ErrorInVisits = false;
+        private string StatusTypeStr = "";
+        private bool ErrorInVisits = false;
 
         public async void Handle(HttpListenerContext context)
         {
@@ -56,12 +56,13 @@ namespace Bazaryab_Server
             catch (Exception ex)
             {
                 PublicFeilds.ErrorOnException = "Error111 ! :" + ex.Message;
+                PublicMethods.CloseWithError(context);
             }
         }
 
 
 
-        static async Task<ConfigDataDetail> GetConfigDataDetail(string Username, string Password)
+        async Task<ConfigDataDetail> GetConfigDataDetail(string Username, string Password)
         {
             Configs_tmp = new ConfigDataDetail();
             Configs_result = new ConfigDataDetail();
@@ -196,6 +197,7 @@ namespace Bazaryab_Server
             {
                 PublicFeilds.ErrorOnException = "Can not open connection ! :117 " + ex.Message;
             }
+            finally { con2.Close(); }
 
             return Configs_result;
         }

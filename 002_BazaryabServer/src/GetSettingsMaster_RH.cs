@@ -40,6 +40,7 @@ namespace Bazaryab_Server
             catch (Exception exc)
             {
                 ErrorOnException = "Error1 ! :" + exc.Message;
+                PublicMethods.CloseWithError(context);
             }
         }
 

@@ -41,7 +41,7 @@ namespace Bazaryab_Server
                 //Convert request to key-value paires
                 var postParams = new Dictionary<string, string>();
                 foreach (var param in text.Split('&'))
-                { var parts = param.Split('='); var key = parts[0]; var value = System.Web.HttpUtility.UrlDecode(parts[1]); postParams.Add(key, value); }
+                { var parts = param.Split('='); if (parts.Length < 2) continue; var key = parts[0]; var value = System.Web.HttpUtility.UrlDecode(parts[1]); postParams[key] = value; }
 
                 //Client defines which and how much variables are sent. 
                 var LicenceKey = "";
@@ -63,6 +63,7 @@ namespace Bazaryab_Server
             catch (Exception exc)
             {
                 ErrorOnException = "Error1 ! :" + exc.Message;
+                PublicMethods.CloseWithError(context);
             }
         }
         private static async Task<ConfigData> GetConfigData(string LicenceKey, string UniqCode)

@@ -26,9 +26,9 @@ namespace Bazaryab_Server
         private byte[] messageBytes;
         private Dictionary<string, string> postParams;
         private VisitorParams ConfigurationJson;
-        private static Task<VisitorParams> Configuration_;
+        private Task<VisitorParams> Configuration_;
         private List<GpsPoints> gpsPoints;
-        private static Task<List<GpsPoints>> GpsPoints_T;
+        private Task<List<GpsPoints>> GpsPoints_T;
 
         public async void Handle(HttpListenerContext context)
         {
@@ -51,14 +51,14 @@ namespace Bazaryab_Server
                 {
                     output.Write(messageBytes, 0, messageBytes.Length); return;
                 }
-            } catch (Exception ex) { PublicFeilds.ErrorOnException = "Error1 ! :" + ex.Message; }
+            } catch (Exception ex) { PublicFeilds.ErrorOnException = "Error1 ! :" + ex.Message; PublicMethods.CloseWithError(context); }
         }
 
         /// <summary>
-        /// Uses static fields for its working data, so concurrent calls overwrite each other's list
-        /// and command. Despite async it has no await and runs synchronously.
+        /// Uses this request's handler fields for its working data. Despite async it has no await
+        /// and runs synchronously.
         /// </summary>
-        public static async Task<List<GpsPoints>> GetAllPointsToJson() //Points
+        public async Task<List<GpsPoints>> GetAllPointsToJson() //Points
         {
             try
             {
@@ -79,16 +79,15 @@ namespace Bazaryab_Server
                 }
 
             } catch(Exception ex) { PublicFeilds.ErrorOnException = "Can not open Connection ! :2 " + ex.Message; }
-            // If the command constructor throws on the first call, PointsListTmp is still null and
-            // null is returned; later failures return the previous call's list.
+            // A failure returns the points read before it.
             return PointsListTmp;
         }
 
-        private static GpsPoints Points_TMP;
-        private static List<GpsPoints> PointsListTmp;
-        private static MySqlCommand CMD;
-        private static DataTable dt;
-        private static int RecCount;
+        private GpsPoints Points_TMP;
+        private List<GpsPoints> PointsListTmp;
+        private MySqlCommand CMD;
+        private DataTable dt;
+        private int RecCount;
 
         public string GetName()
         {

@@ -46,18 +46,18 @@ namespace Bazaryab_Server
                     text = reader.ReadToEnd();
                 }
                 var postParams = new Dictionary<string, string>();
-                // The body is split by hand: a pair without '=' throws on pair[1], and a repeated
-                // key throws in Add, so the whole request ends up in the catch with no response
-                // body written.
+                // The body is split by hand: a pair without '=' is skipped, and a repeated key
+                // keeps its last value.
                 string[] arrArrs = text.Split('&');
                 for (int i = 0; i < arrArrs.Length; i++)
                 {
                     var pair = arrArrs[i].Split('=');
+                    if (pair.Length < 2) continue;
 
                     var key = pair[0];
                     // Only the value is URL-decoded, so keys must arrive unencoded to be found.
                     var value = HttpUtility.UrlDecode(pair[1]);
-                    postParams.Add(key, value);
+                    postParams[key] = value;
                 }
 
                 string user = "";
@@ -126,9 +126,9 @@ namespace Bazaryab_Server
             }
                     catch (Exception ex)
             {
-                // Errors are only recorded in a shared field; the response is not written, so the
-                // client gets no body from this handler.
+                // Errors are recorded in a shared field and the client gets status 500.
                 PublicFeilds.ErrorOnException = ex.Message;
+                PublicMethods.CloseWithError(context);
             }
 
         }
@@ -139,20 +139,21 @@ namespace Bazaryab_Server
         /// <summary>
         /// Fallback path: for each item it looks for a matching account, and if none is found it
         /// creates a contact, its phone entries, a level-1 account and a person-account link. It
-        /// returns the mapping as JSON, "Not Registered New Customer" when an account cannot be
-        /// created, or "NULL" on an unexpected error.
+        /// returns the mapping as JSON, "Not Registered New Customer" when a contact or account
+        /// cannot be created, or "NULL" on an unexpected error.
         /// </summary>
         static async Task<string> Insert_NewCustomer_For_Dastyar(SolrirexEntity.NewCustomers NewCustomers, int VisitorSyscode)
         {
             try
             {
                 List<SolrirexEntity.NewCustomersRegedResult> NewCustomersRegedResult = new List<SolrirexEntity.NewCustomersRegedResult>();
-                // Never reset inside the loop, so after one failed person-account insert no later
-                // new customer is added to the result, even if it was stored.
+                // Reset for each item, so a failed person-account insert leaves out only that
+                // customer.
                 bool ErrorInRegNewCustomer = false;
 
                 for (int i = 0; i < NewCustomers.NewCustomerItems.Count(); i++)
                 {
+                    ErrorInRegNewCustomer = false;
                     var Title = NewCustomers.NewCustomerItems[i].Title;
                     var Address = NewCustomers.NewCustomerItems[i].Address;
                     var Tel = NewCustomers.NewCustomerItems[i].Tel;
@@ -180,13 +181,14 @@ namespace Bazaryab_Server
                     select 0", conn);
 
                     cmd.Parameters.AddWithValue("@Title", Title);
-                    cmd.Parameters.AddWithValue("@Tel", Tel);
-                    cmd.Parameters.AddWithValue("@Mobile", Mobile);
+                    cmd.Parameters.AddWithValue("@Tel", PublicMethods.NullFilter(Tel, ""));
+                    cmd.Parameters.AddWithValue("@Mobile", PublicMethods.NullFilter(Mobile, ""));
                     cmd.Parameters.AddWithValue("@Address", Address);
                     cmd.Parameters.AddWithValue("@Comment", Comment);
-                    // This connection is opened for each item and never closed or disposed here.
+                    // This connection is opened for each item and closed once the check is read.
                     conn.Open();
                     int Resault = Convert.ToInt32( cmd.ExecuteScalar());
+                    conn.Close();
 
                     // A nonzero result is the existing AccountSysCode, and it is reported back
                     // without inserting anything.
@@ -194,9 +196,11 @@ namespace Bazaryab_Server
                     {
                         //insert Contact
                         var CID = await Insert_Contact_For_Dastyar(NewCustomers.NewCustomerItems[i]);
-                        // Insert_Contact_For_Dastyar returns -1 on failure, and that value is
-                        // still used as the contact ID below.
+                        // Insert_Contact_For_Dastyar returns -1 on failure, and then no account
+                        // is created for this customer.
                         int ContactID = CID;
+                        if (ContactID < 0)
+                            return "Not Registered New Customer";
                         //isert ContactData(tel , mobile,...)
                         await Insert_ContactData_For_Dastyar(NewCustomers.NewCustomerItems[i], ContactID);
                         //STP_D_NewL1Account
@@ -332,8 +336,8 @@ namespace Bazaryab_Server
                                 oCmd.Parameters.Add("@Address", System.Data.SqlDbType.NVarChar, 300).Value = NewCustomers.NewCustomerItems[i].Address;
                                 oCmd.Parameters.Add("@Latitude", System.Data.SqlDbType.Float).Value = NewCustomers.NewCustomerItems[i].Latitude;
                                 oCmd.Parameters.Add("@Longitude", System.Data.SqlDbType.Float).Value = NewCustomers.NewCustomerItems[i].Longitude;
-                                oCmd.Parameters.Add("@Tel", System.Data.SqlDbType.NVarChar, 30).Value = NewCustomers.NewCustomerItems[i].Tel;
-                                oCmd.Parameters.Add("@Mobile", System.Data.SqlDbType.NVarChar, 30).Value = NewCustomers.NewCustomerItems[i].Mobile;
+                                oCmd.Parameters.Add("@Tel", System.Data.SqlDbType.NVarChar, 30).Value = PublicMethods.NullFilter(NewCustomers.NewCustomerItems[i].Tel, "");
+                                oCmd.Parameters.Add("@Mobile", System.Data.SqlDbType.NVarChar, 30).Value = PublicMethods.NullFilter(NewCustomers.NewCustomerItems[i].Mobile, "");
                                 oCmd.Parameters.Add("@Fax", System.Data.SqlDbType.NVarChar, 30).Value = NewCustomers.NewCustomerItems[i].Fax;
                                 oCmd.Parameters.Add("@Email", System.Data.SqlDbType.NVarChar, 30).Value = NewCustomers.NewCustomerItems[i].Email;
                                 // A missing or non-Base64 signature throws, which returns null and
@@ -481,9 +485,8 @@ namespace Bazaryab_Server
                     myConnection.Open();
                     using (SqlCommand oCmd = new SqlCommand(oString, myConnection))
                     {
-                        // A null field is not equal to "" and so is still inserted, passing a null
-                        // value.
-                        if (NewCustomersItems.Tel != "")
+                        // A null or empty field is skipped.
+                        if (!string.IsNullOrEmpty(NewCustomersItems.Tel))
                         {
                             oCmd.Parameters.Add("@TelBookID_", System.Data.SqlDbType.Int).Value = ContactID;
                             oCmd.Parameters.Add("@TelNo_", System.Data.SqlDbType.NVarChar, 50).Value = NewCustomersItems.Tel;
@@ -495,7 +498,7 @@ namespace Bazaryab_Server
 
                     using (SqlCommand oCmd = new SqlCommand(oString, myConnection))
                     {
-                        if (NewCustomersItems.Mobile != "")
+                        if (!string.IsNullOrEmpty(NewCustomersItems.Mobile))
                         {
                             oCmd.Parameters.Add("@TelBookID_", System.Data.SqlDbType.Int).Value = ContactID;
                             oCmd.Parameters.Add("@TelNo_", System.Data.SqlDbType.NVarChar, 50).Value = NewCustomersItems.Mobile;
@@ -506,7 +509,7 @@ namespace Bazaryab_Server
                     }
                     using (SqlCommand oCmd = new SqlCommand(oString, myConnection))
                     {
-                        if (NewCustomersItems.Fax != "")
+                        if (!string.IsNullOrEmpty(NewCustomersItems.Fax))
                         {
                             oCmd.Parameters.Add("@TelBookID_", System.Data.SqlDbType.Int).Value = ContactID;
                             oCmd.Parameters.Add("@TelNo_", System.Data.SqlDbType.NVarChar, 50).Value = NewCustomersItems.Fax;
@@ -517,7 +520,7 @@ namespace Bazaryab_Server
                     }
                     using (SqlCommand oCmd = new SqlCommand(oString, myConnection))
                     {
-                        if (NewCustomersItems.Email != "")
+                        if (!string.IsNullOrEmpty(NewCustomersItems.Email))
                         {
                             oCmd.Parameters.Add("@TelBookID_", System.Data.SqlDbType.Int).Value = ContactID;
                             oCmd.Parameters.Add("@TelNo_", System.Data.SqlDbType.NVarChar, 50).Value = NewCustomersItems.Email;

@@ -62,6 +62,7 @@ namespace Bazaryab_Server
             catch (Exception exc)
             {
                 PublicFeilds.ErrorOnException = exc.Message;
+                PublicMethods.CloseWithError(context);
             }
         }
 

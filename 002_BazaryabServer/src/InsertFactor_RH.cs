@@ -74,8 +74,9 @@ namespace Bazaryab_Server
             }
             catch (Exception ex)
             {
-                // On an error only the shared field is set and no response body is written.
+                // On an error the shared field is set and the client gets status 500.
                 PublicFeilds.ErrorOnException = ex.Message;
+                PublicMethods.CloseWithError(context);
             }
 
         }

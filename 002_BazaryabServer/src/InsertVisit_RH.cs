@@ -31,7 +31,7 @@ namespace Bazaryab_Server
 
         /// <summary>
         /// This is async void, so the caller cannot await it and no exception reaches the caller.
-        /// Every failure ends in the catch below, which only records the message.
+        /// Every failure ends in the catch below, which records the message and answers 500.
         /// </summary>
         public async void Handle(HttpListenerContext context)
         {
@@ -41,7 +41,7 @@ namespace Bazaryab_Server
                 postParams.TryGetValue("user", out this.user);
                 postParams.TryGetValue("pass", out this.pass);
                 // The indexer throws KeyNotFoundException when "jsondata" is absent, unlike
-                // TryGetValue above. The catch then swallows it and no response body is written.
+                // TryGetValue above. The catch then answers with status 500.
                 JsonData = postParams["jsondata"];
                 ConfigurationJson = new VisitorParams();
                 Configuration_ = PublicMethods.GetVisitorParamsInClientSide(user, pass);
@@ -76,6 +76,7 @@ namespace Bazaryab_Server
             catch (Exception ex)
             {
                 PublicFeilds.ErrorOnException = ex.Message;
+                PublicMethods.CloseWithError(context);
                 return;
             }
 
@@ -87,12 +88,6 @@ namespace Bazaryab_Server
         }
 
         /// <summary>
-        /// These are shared static state. Concurrent requests replace and append to the same result
-        /// list, so one response can include another request's rows.
-        /// </summary>
-        static List<VisitsListResult> VisitsListResult = new List<VisitsListResult>();
-        static VisitsListResult VisitsListRes;
-        /// <summary>
         /// Inserts each visit unless an identical one exists and returns JSON pairs of (client
         /// visit_id, server Idx). Any failure on one visit returns "NULL" for the whole batch, and
         /// visits saved before it stay in the table.
@@ -102,7 +97,7 @@ namespace Bazaryab_Server
             int _VisitID;
             try
             {
-                VisitsListResult = new List<VisitsListResult>();
+                List<VisitsListResult> VisitsListResult = new List<VisitsListResult>();
                 bool Err = false;
                 for (int i = 0; i < Visit.VisitMaster.Count(); i++)
                 {
@@ -113,8 +108,7 @@ namespace Bazaryab_Server
                             "\tWHERE VID = @VID AND AccountSyscode = @AccountSyscode AND Date = @Date AND VisitType = @VisitType AND Description = @Description) \r\n" +
                             "                   SELECT Idx FROM TBL_D_VisitStatus WHERE VID = @VID AND AccountSyscode = @AccountSyscode AND Date = @Date AND VisitType = @VisitType AND Description = @Description ELSE SELECT 0";
 
-                    // This connection is never disposed, so one pooled connection stays open for
-                    // each visit until garbage collection.
+                    // This connection is closed once the check is read.
                     SqlConnection CheckConnection = new SqlConnection(PublicFeilds.connetionString_CustomerDB);
                     CheckConnection.Open();
                     SqlCommand Check_CheckCommand = new SqlCommand(VisitorID, CheckConnection);
@@ -124,11 +118,12 @@ namespace Bazaryab_Server
                     // visit_type arrives as text. A null value or non-numeric text throws here,
                     // and the outer catch returns "NULL".
                     Check_CheckCommand.Parameters.Add("@VisitType", System.Data.SqlDbType.Int).Value = Convert.ToInt32(Visit.VisitMaster[i].visit_type.Trim());
-                    Check_CheckCommand.Parameters.Add("@Description", System.Data.SqlDbType.NVarChar, 300).Value = Visit.VisitMaster[i].visit_description;
-                    PublicFeilds.IfexistsVisit = Convert.ToInt32(Check_CheckCommand.ExecuteScalar());
+                    Check_CheckCommand.Parameters.Add("@Description", System.Data.SqlDbType.NVarChar, 300).Value = PublicMethods.NullFilter(Visit.VisitMaster[i].visit_description, "");
+                    int IfexistsVisit = Convert.ToInt32(Check_CheckCommand.ExecuteScalar());
+                    CheckConnection.Close();
 
 
-                    if (PublicFeilds.IfexistsVisit == 0)
+                    if (IfexistsVisit == 0)
                     {
                         try
                         {
@@ -144,19 +139,20 @@ namespace Bazaryab_Server
                                     insertCommand.Parameters.Add("@AccountSyscode", System.Data.SqlDbType.Int).Value = Visit.VisitMaster[i].customer_code;
                                     insertCommand.Parameters.Add("@Date", System.Data.SqlDbType.NChar, 10).Value = Visit.VisitMaster[i].visit_date;
                                     insertCommand.Parameters.Add("@VisitType", System.Data.SqlDbType.Int).Value = Convert.ToInt32(Visit.VisitMaster[i].visit_type.Trim());
-                                    insertCommand.Parameters.Add("@Description", System.Data.SqlDbType.NVarChar, 300).Value = Visit.VisitMaster[i].visit_description;
+                                    insertCommand.Parameters.Add("@Description", System.Data.SqlDbType.NVarChar, 300).Value = PublicMethods.NullFilter(Visit.VisitMaster[i].visit_description, "");
                                     insertCommand.ExecuteNonQuery();
                                 }
                             }
                             using (SqlConnection FCON = new SqlConnection(PublicFeilds.connetionString_CustomerDB))
                             {
-                                // This reads the highest Idx in the whole table rather than the
-                                // row just inserted. A concurrent insert between the two commands
-                                // gives this visit the other row's Idx.
-                                var LastIDQuery = "SELECT TOP 1 [Idx] FROM [Tbl_D_VisitStatus] order by Idx Desc";
+                                // This reads the Idx of the row with this visit's five columns, so
+                                // a concurrent insert of another visit cannot give it that row's Idx.
+                                var LastIDQuery = "SELECT TOP 1 [Idx] FROM [Tbl_D_VisitStatus] WHERE VID = @VID AND AccountSyscode = @AccountSyscode AND Date = @Date AND VisitType = @VisitType AND Description = @Description order by Idx Desc";
                                 FCON.Open();
                                 using (var LastIDCommand = new SqlCommand(LastIDQuery, FCON))
                                 {
+                                    foreach (SqlParameter parameter in Check_CheckCommand.Parameters)
+                                        LastIDCommand.Parameters.Add(((ICloneable)parameter).Clone());
                                     SqlDataReader CmdReader = LastIDCommand.ExecuteReader();
                                     CmdReader.Read();
                                     if (CmdReader.HasRows)
@@ -180,14 +176,14 @@ namespace Bazaryab_Server
                     }
                     else
                     {
-                        _VisitID = PublicFeilds.IfexistsVisit;
+                        _VisitID = IfexistsVisit;
                     }
 
                     // Err is only set on a path that has already returned, so this branch always
                     // runs when execution reaches it.
                     if (Err == false)
                     {
-                        VisitsListRes = new SolrirexEntity.VisitsListResult();
+                        VisitsListResult VisitsListRes = new SolrirexEntity.VisitsListResult();
                         VisitsListRes.Internal_VisitID_key = Visit.VisitMaster[i].visit_id;
                         VisitsListRes.Main_VisitID_key = _VisitID;
                         VisitsListResult.Add(VisitsListRes);

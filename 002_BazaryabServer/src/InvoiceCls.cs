@@ -13,8 +13,8 @@ namespace Bazaryab_Server
 {
     /// <summary>
     /// Saves sales orders and their lines through stored procedures. It verifies each saved order
-    /// against the client's totals and deletes orders that fail. State is kept in static fields, so
-    /// overlapping calls interfere with each other.
+    /// against the client's totals and deletes orders that fail. State is kept in thread-static
+    /// fields: a request runs on one thread from start to end, so overlapping calls keep their own.
     /// </summary>
     class InvoiceCls
     {
@@ -22,12 +22,12 @@ namespace Bazaryab_Server
         /// This holds the last invoice number returned by the insert. RollBack deletes whichever
         /// number is here, so it must be set before any RollBack call.
         /// </summary>
-        static int InsertedInvoiceNo;
+        [ThreadStatic] static int InsertedInvoiceNo;
         /// <summary>
         /// Ifexists is set by each header insert. Non-zero means the order was already stored, so
         /// its lines are not inserted again.
         /// </summary>
-        static int Ifexists;
+        [ThreadStatic] static int Ifexists;
 
         /// <summary>
         /// Returns JSON pairs of (client orderID, invoice serial) for orders that pass. It returns
@@ -42,16 +42,18 @@ namespace Bazaryab_Server
                 bool ErrorInFactorDetails = false;
                 for (int i = 0; i < Factor.FactorMaster.Count(); i++)
                 {
-
-                    // This assigns both the local and the static field. The static copy is what
-                    // RollBack deletes.
-                    int Last_InvoiceSerialNo = InsertedInvoiceNo = await Insert_OrderIntoAccountingSys_For_Dastyar(
+                    ErrorInFactorDetails = false;
+                    InsertedInvoiceNo = 0;
+                    // Only a header created by this call goes into the field that RollBack
+                    // deletes; an order already stored is never deleted.
+                    int Last_InvoiceSerialNo = await Insert_OrderIntoAccountingSys_For_Dastyar(
                         Factor.FactorMaster[i].orderCustomerName_key.Trim(), Factor.FactorMaster[i].orderCustomerID_key,
                         Factor.FactorMaster[i].orderID_key, Factor.FactorMaster[i].orderDescription_key.Trim(),
                         Factor.FactorMaster[i].orderDate_key, FactorType, VisitorSyscode, Factor.FactorMaster[i].signature,
                         Factor.FactorMaster[i].orderPayType_key.Trim(), Factor.FactorMaster[i].RowsCount,
                         Factor.FactorMaster[i].DetailsCount, Factor.FactorMaster[i].TotalFee,
                         Factor.FactorMaster[i].ExtDateTime);
+                    if (Ifexists == 0) InsertedInvoiceNo = Last_InvoiceSerialNo;
 
                     // Lines are inserted only for a header created in this call. For a duplicate,
                     // the existing serial is still checked by AllIsOK below and reported if it
@@ -289,9 +291,9 @@ namespace Bazaryab_Server
 
 
         /// <summary>
-        /// Valid only when exactly one invoice row exists and the timestamp, line count and
-        /// quantity sum match exactly. TotalFee is compared in rounded hundreds, so 12,340 and
-        /// 12,349 both give 123.
+        /// Valid only when exactly one invoice row exists and the timestamp (rounded as SQL Server's
+        /// datetime stores it), line count and quantity sum match exactly. TotalFee is compared in
+        /// rounded hundreds, so 12,340 and 12,349 both give 123.
         /// </summary>
         public static bool AllIsOK(int InvoiceSysCode, int RowsCount, decimal RowsQuantity, decimal TotalFee, DateTime ExtDateTime)
         {
@@ -308,7 +310,7 @@ namespace Bazaryab_Server
                 _extDateTime = Convert.ToDateTime(Datatable.Rows[0]["ExtSysDate"]);
                 _totalFee = Convert.ToDecimal(Datatable.Rows[0]["TotalFee"]);
 
-                if (ExtDateTime == _extDateTime && _rowsCount == RowsCount && _rowsQuantity == RowsQuantity
+                if (new System.Data.SqlTypes.SqlDateTime(ExtDateTime).Value == _extDateTime && _rowsCount == RowsCount && _rowsQuantity == RowsQuantity
                     &&  Math.Round(_totalFee / 100) == Math.Round(TotalFee / 100))
                    
                 {

@@ -52,17 +52,16 @@ namespace Bazaryab_Server
                         text = reader.ReadToEnd();
                     }
                     Dictionary<string, string> data = new Dictionary<string, string>();
-                    // Each pair must contain '='; a pair without one makes par[1] throw, and a
-                    // repeated key makes Add throw, both ending in the catch below with no
-                    // response written.
+                    // A pair without '=' is skipped, and a repeated key keeps its last value.
                     foreach (var item in text.Split('&'))
                     {
                         var par = item.Split('=');
+                        if (par.Length < 2) continue;
                         var key = par[0];
                         // Only the value is URL-decoded; keys are compared as sent, so "user" and
                         // "pass" must arrive unencoded.
                         var val = HttpUtility.UrlDecode(par[1]);
-                        data.Add(key, val);
+                        data[key] = val;
                     }
                     string Json = "[]";
                     string user = "";
@@ -98,6 +97,7 @@ namespace Bazaryab_Server
                 catch (Exception ex)
                 {
                     PublicFeilds.ErrorOnException = "Error ! :" + ex.Message;
+                    PublicMethods.CloseWithError(context);
                 }
 
             }
@@ -118,8 +118,7 @@ namespace Bazaryab_Server
         private async static Task<List<InvoiceHtml>> GetAllInvoiceHtmls2Json(string visitorID)
         {
             List<InvoiceHtml> _listInvoiceHtml = new List<InvoiceHtml>();
-            // The outer catch shows a message box, which blocks that thread until dismissed on a
-            // server with no user to close it.
+            // The outer catch records that the database could not be reached.
             try
             {
                 string tmp = null;
@@ -192,8 +191,7 @@ namespace Bazaryab_Server
             }
             catch (Exception)
             {
-
-                MessageBox.Show("Can not connect to Website!");
+                PublicFeilds.ErrorOnException = "Can not connect to Website!";
             }
             return _listInvoiceHtml;
         }

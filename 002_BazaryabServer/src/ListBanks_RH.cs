@@ -17,8 +17,8 @@ namespace Bazaryab_Server
         public const string NAME = "/listbanks";
 
         /// <summary>
-        /// async void: exceptions only update PublicFeilds.ErrorOnException, and on failure no
-        /// response body is written.
+        /// async void: exceptions update PublicFeilds.ErrorOnException, and on failure the
+        /// response is status 500.
         /// </summary>
         public async void Handle(HttpListenerContext context)
         {
@@ -46,14 +46,14 @@ namespace Bazaryab_Server
                         text = reader.ReadToEnd();
                     }
                     Dictionary<string, string> data = new Dictionary<string, string>();
-                    // Pairs without '=' or repeated keys throw and end the request in the catch
-                    // below.
+                    // Pairs without '=' are skipped, and a repeated key keeps its last value.
                     foreach (var item in text.Split('&'))
                     {
                         var par = item.Split('=');
+                        if (par.Length < 2) continue;
                         var key = par[0];
                         var val = HttpUtility.UrlDecode(par[1]);
-                        data.Add(key, val);
+                        data[key] = val;
                     }
                     string Json = "[]";
                     string user = "";
@@ -88,7 +88,7 @@ namespace Bazaryab_Server
                     if (!File.Exists(path))
                         System.IO.File.WriteAllText(path, "User: " + user + " Data: \n" + Json);
                     // The deserialized list is not used; this only round-trips the JSON, and a
-                    // failure there skips the response.
+                    // failure there answers 500.
                     if (Json != "[]" && Json != "nok")
                     {
                         List<ListBanks> picks = Newtonsoft.Json.JsonConvert.DeserializeObject<List<ListBanks>>(Json);
@@ -107,6 +107,7 @@ namespace Bazaryab_Server
                 catch (Exception ex)
                 {
                     PublicFeilds.ErrorOnException = "Error ! :" + ex.Message;
+                    PublicMethods.CloseWithError(context);
                 }
 
             }

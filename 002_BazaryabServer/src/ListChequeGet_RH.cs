@@ -17,8 +17,8 @@ namespace Bazaryab_Server
         public const string NAME = "/listchequeget";
 
         /// <summary>
-        /// async void: failures are recorded in PublicFeilds.ErrorOnException and leave the
-        /// response unwritten.
+        /// async void: failures are recorded in PublicFeilds.ErrorOnException and answered
+        /// with status 500.
         /// </summary>
         public async void Handle(HttpListenerContext context)
         {
@@ -46,14 +46,14 @@ namespace Bazaryab_Server
                         text = reader.ReadToEnd();
                     }
                     Dictionary<string, string> data = new Dictionary<string, string>();
-                    // Each pair needs '=' and keys must be unique, or parsing throws and no
-                    // response is sent.
+                    // Pairs without '=' are skipped, and a repeated key keeps its last value.
                     foreach (var item in text.Split('&'))
                     {
                         var par = item.Split('=');
+                        if (par.Length < 2) continue;
                         var key = par[0];
                         var val = HttpUtility.UrlDecode(par[1]);
-                        data.Add(key, val);
+                        data[key] = val;
                     }
                     string Json = "[]";
                     string user = "";
@@ -87,7 +87,7 @@ namespace Bazaryab_Server
                     if (!File.Exists(path))
                         System.IO.File.WriteAllText(path, "User: " + user + " Data: \n" + Json);
                     // The parsed list is unused; only a deserialization exception has an effect,
-                    // and it suppresses the response.
+                    // and it turns the response into status 500.
                     if (Json != "[]" && Json != "nok")
                     {
                         List<ListChequeGet> picks = Newtonsoft.Json.JsonConvert.DeserializeObject<List<ListChequeGet>>(Json);
@@ -106,6 +106,7 @@ namespace Bazaryab_Server
                 catch (Exception ex)
                 {
                     PublicFeilds.ErrorOnException = "Error ! :" + ex.Message;
+                    PublicMethods.CloseWithError(context);
                 }
 
             }

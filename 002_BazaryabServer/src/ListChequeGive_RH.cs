@@ -17,8 +17,8 @@ namespace Bazaryab_Server
         public const string NAME = "/listchequegive";
 
         /// <summary>
-        /// async void: exceptions are only stored in PublicFeilds.ErrorOnException, and no response
-        /// is written on failure.
+        /// async void: exceptions are stored in PublicFeilds.ErrorOnException, and a failure is
+        /// answered with status 500.
         /// </summary>
         public async void Handle(HttpListenerContext context)
         {
@@ -46,14 +46,14 @@ namespace Bazaryab_Server
                         text = reader.ReadToEnd();
                     }
                     Dictionary<string, string> data = new Dictionary<string, string>();
-                    // A pair without '=' or a duplicate key throws and ends the request without a
-                    // response.
+                    // Pairs without '=' are skipped, and a repeated key keeps its last value.
                     foreach (var item in text.Split('&'))
                     {
                         var par = item.Split('=');
+                        if (par.Length < 2) continue;
                         var key = par[0];
                         var val = HttpUtility.UrlDecode(par[1]);
-                        data.Add(key, val);
+                        data[key] = val;
                     }
                     string Json = "[]";
                     string user = "";
@@ -106,6 +106,7 @@ namespace Bazaryab_Server
                 catch (Exception ex)
                 {
                     PublicFeilds.ErrorOnException = "Error ! :" + ex.Message;
+                    PublicMethods.CloseWithError(context);
                 }
 
             }

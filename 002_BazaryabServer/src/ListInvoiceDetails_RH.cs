@@ -18,8 +18,8 @@ namespace Bazaryab_Server
         public const string NAME = "/listinvoicedetails";
 
         /// <summary>
-        /// async void: failures are only recorded in PublicFeilds.ErrorOnException and leave the
-        /// response unwritten.
+        /// async void: failures are recorded in PublicFeilds.ErrorOnException and answered with
+        /// status 500.
         /// </summary>
         public async void Handle(HttpListenerContext context)
         {
@@ -47,14 +47,14 @@ namespace Bazaryab_Server
                         text = reader.ReadToEnd();
                     }
                     Dictionary<string, string> data = new Dictionary<string, string>();
-                    // Form pairs must contain '=' and be unique, or the request ends in the catch
-                    // with no body.
+                    // Form pairs without '=' are skipped, and a repeated key keeps its last value.
                     foreach (var item in text.Split('&'))
                     {
                         var par = item.Split('=');
+                        if (par.Length < 2) continue;
                         var key = par[0];
                         var val = HttpUtility.UrlDecode(par[1]);
-                        data.Add(key, val);
+                        data[key] = val;
                     }
                     string Json = "[]";
                     string user = "";
@@ -108,6 +108,7 @@ namespace Bazaryab_Server
                 catch (Exception ex)
                 {
                     PublicFeilds.ErrorOnException = "Error ! :" + ex.Message;
+                    PublicMethods.CloseWithError(context);
                 }
 
             }

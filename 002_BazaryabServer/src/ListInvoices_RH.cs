@@ -21,7 +21,7 @@ namespace Bazaryab_Server
 
         /// <summary>
         /// async void: the listener cannot await or observe this method, so every failure must be
-        /// caught inside and only ends up in PublicFeilds.ErrorOnException.
+        /// caught inside, ends up in PublicFeilds.ErrorOnException and is answered with status 500.
         /// </summary>
         public async void Handle(HttpListenerContext context)
         {
@@ -47,18 +47,18 @@ namespace Bazaryab_Server
                     text = reader.ReadToEnd();
                 }
                 Dictionary<string, string> postParams = new Dictionary<string, string>();
-                // An empty body splits into one empty entry with no '=', so kvals[1] throws and
-                // the catch swallows it without writing a response.
+                // An empty body splits into one empty entry with no '=', which is skipped.
                 string[] vals = text.Split('&');
                 foreach (String val in vals)
                 {
                     string[] kvals = val.Split('=');
+                    if (kvals.Length < 2) continue;
                     string kkey = kvals[0];
                     // Only the value is URL-decoded; the key is used raw, and a second '=' inside
                     // a value cuts off the rest, e.g. "a=b=c" keeps "b".
                     string kval = HttpUtility.UrlDecode(kvals[1]);
-                    // Add throws on a repeated key, so "user=a&user=b" fails the whole request.
-                    postParams.Add(kkey, kval);
+                    // A repeated key keeps its last value.
+                    postParams[kkey] = kval;
                 }
 
                 string Json = "[]";
@@ -110,6 +110,7 @@ namespace Bazaryab_Server
             catch (System.Exception ex)
             {
                 PublicFeilds.ErrorOnException = "Error ! :" + ex.Message;
+                PublicMethods.CloseWithError(context);
             }
         }
         
@@ -147,8 +148,7 @@ namespace Bazaryab_Server
                 pmvisitorID.ParameterName = "@VisitorId";
                 pmvisitorID.Value = visitorID;
                 CMD.Parameters.Add(pmvisitorID);
-                // Reader and connection are never disposed or closed here; each call leaves them
-                // to the garbage collector.
+                // Closing the connection below also closes the reader.
                 dr = CMD.ExecuteReader();
                 dt = new DataTable();
                 dt.Load(dr);
@@ -182,6 +182,7 @@ namespace Bazaryab_Server
             {
                 PublicFeilds.ErrorOnException = "Error in ListInvoices !" + ex.Message;
             }
+            finally { tnx.Close(); }
             return objlistInvoices;
         }
     }

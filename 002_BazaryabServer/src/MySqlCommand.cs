@@ -38,7 +38,7 @@ namespace Bazaryab_Server
 
 
         /// <summary>
-        /// Unlike the other Execute methods, this never closes the reader or the connection.
+        /// Like the other Execute methods, this closes the connection, and with it the reader.
         /// </summary>
         public DataTable ExecuteReader()
         {
@@ -48,6 +48,7 @@ namespace Bazaryab_Server
             {
                 dt.Load(rdr);
             }
+            Connection.Close();
             return dt;
         }
 

@@ -26,9 +26,9 @@ namespace Bazaryab_Server
         private byte[] messageBytes;
         private Dictionary<string, string> postParams;
         private VisitorParams ConfigurationJson;
-        private static Task<VisitorParams> Configuration_;
+        private Task<VisitorParams> Configuration_;
         private List<ProductsGroup> ProductsGroup;
-        private static Task<List<ProductsGroup>> ProductsGroup_T;
+        private Task<List<ProductsGroup>> ProductsGroup_T;
 
         public async void Handle(HttpListenerContext context)
         {
@@ -51,14 +51,14 @@ namespace Bazaryab_Server
                     output.Write(messageBytes, 0, messageBytes.Length);
                     return;
                 }
-            } catch (Exception ex) { PublicFeilds.ErrorOnException = "Error1 ! :" + ex.Message; }
+            } catch (Exception ex) { PublicFeilds.ErrorOnException = "Error1 ! :" + ex.Message; PublicMethods.CloseWithError(context); }
         }
 
         /// <summary>
-        /// Static working fields are shared across all requests; two overlapping calls can mix
-        /// rows. It runs synchronously despite async.
+        /// Its working fields belong to this request's handler instance. It runs synchronously
+        /// despite async.
         /// </summary>
-        public static async Task<List<ProductsGroup>> GetAllProductsGroup1ToJson() //products_Group1
+        public async Task<List<ProductsGroup>> GetAllProductsGroup1ToJson() //products_Group1
         {
             try
             {
@@ -76,16 +76,15 @@ namespace Bazaryab_Server
                     ProductsGroup_tmp.Add(ProdGroup_tmp);
                 }
             } catch (Exception ex) { PublicFeilds.ErrorOnException = "Can not open Connection ! :2 " + ex.Message; }
-            // If the first call fails before the list is created this is null; a later failure
-            // returns the previous call's list.
+            // A failure returns the groups read before it.
             return ProductsGroup_tmp;
         }
 
-        private static ProductsGroup ProdGroup_tmp;
-        private static List<ProductsGroup> ProductsGroup_tmp;
-        private static MySqlCommand CMD;
-        private static DataTable dt;
-        private static int RecCount;
+        private ProductsGroup ProdGroup_tmp;
+        private List<ProductsGroup> ProductsGroup_tmp;
+        private MySqlCommand CMD;
+        private DataTable dt;
+        private int RecCount;
 
         public string GetName()
         {

@@ -26,9 +26,9 @@ namespace Bazaryab_Server
         private byte[] messageBytes;
         private Dictionary<string, string> postParams;
         private VisitorParams ConfigurationJson;
-        private static Task<VisitorParams> Configuration_;
+        private Task<VisitorParams> Configuration_;
         private List<ProductsGroup> ProductsGroup;
-        private static Task<List<ProductsGroup>> ProductsGroup_T;
+        private Task<List<ProductsGroup>> ProductsGroup_T;
 
         public async void Handle(HttpListenerContext context)
         {
@@ -42,8 +42,6 @@ namespace Bazaryab_Server
                 ConfigurationJson = await Configuration_; ProductsGroup = new List<SolrirexEntity.ProductsGroup>();
                 if (ConfigurationJson.LisenceCode != null)
                 {
-                    // The static task field is shared by every instance and only stores the
-                    // current call.
                     ProductsGroup_T = GetAllProductsGroup2ToJson(); ProductsGroup = await ProductsGroup_T;
                     Json = JsonConvert.SerializeObject(ProductsGroup);
                 } 
@@ -55,14 +53,14 @@ namespace Bazaryab_Server
                     return;
                 }
             }
-            catch (Exception ex){ PublicFeilds.ErrorOnException = "Error1 ! :" + ex.Message; }
+            catch (Exception ex){ PublicFeilds.ErrorOnException = "Error1 ! :" + ex.Message; PublicMethods.CloseWithError(context); }
         }
 
         /// <summary>
-        /// Shares static fields across requests, so concurrent calls can overwrite each other's
-        /// rows and command; it runs synchronously despite async.
+        /// Its working fields belong to this request's handler instance; it runs synchronously
+        /// despite async.
         /// </summary>
-        public static async Task<List<ProductsGroup>> GetAllProductsGroup2ToJson() //products_Group2
+        public async Task<List<ProductsGroup>> GetAllProductsGroup2ToJson() //products_Group2
         {
             try
             {
@@ -80,16 +78,15 @@ namespace Bazaryab_Server
                     ProductsGroup_tmp.Add(ProdGroup_tmp);
                 }
             } catch (Exception ex){ PublicFeilds.ErrorOnException = "Can not open Connection ! :2 " + ex.Message; }
-            // Null if the very first call fails before the list is built; otherwise a failure
-            // returns the previous list.
+            // A failure returns the groups read before it.
             return ProductsGroup_tmp;
         }
 
-        private static ProductsGroup ProdGroup_tmp;
-        private static List<ProductsGroup> ProductsGroup_tmp;
-        private static MySqlCommand CMD;
-        private static DataTable dt;
-        private static int RecCount;
+        private ProductsGroup ProdGroup_tmp;
+        private List<ProductsGroup> ProductsGroup_tmp;
+        private MySqlCommand CMD;
+        private DataTable dt;
+        private int RecCount;
 
         public string GetName()
         {

@@ -29,20 +29,20 @@ namespace Bazaryab_Server
         private string pass = "";
         Dictionary<string, string> postParams;
         private VisitorParams ConfigurationJson;
-        private static Task<VisitorParams> Configuration_;
+        private Task<VisitorParams> Configuration_;
         private List<ProductsGroup> ProductsGroup;
-        private static Task<List<ProductsGroup>> ProductsGroup_T;
+        private Task<List<ProductsGroup>> ProductsGroup_T;
         private string Json = "[]";
-        private static ProductsGroup ProdGroup_tmp = null;
+        private ProductsGroup ProdGroup_tmp = null;
         
-        private static List<ProductsGroup> ProductsGroup_tmp = null;
-        private static MySqlCommand CMD;
-        private static DataTable dt;
-        private static int RecCount;
+        private List<ProductsGroup> ProductsGroup_tmp = null;
+        private MySqlCommand CMD;
+        private DataTable dt;
+        private int RecCount;
             
         /// <summary>
-        /// The response is written only on the success path; when an exception is caught, the
-        /// message goes to the shared error field and nothing is written to the output stream.
+        /// The response is written on the success path; when an exception is caught, the message
+        /// goes to the shared error field and the client gets status 500.
         /// </summary>
         public async void Handle(HttpListenerContext context)
         {
@@ -84,14 +84,14 @@ namespace Bazaryab_Server
             catch (Exception e)
             {
                 PublicFeilds.ErrorOnException = "Error1 ! :" + e.Message;
+                PublicMethods.CloseWithError(context);
             }
         }
 
         /// <summary>
-        /// The list, command and table are static, so two overlapping requests share them and can
-        /// interleave rows. On a database error the rows added so far are returned, possibly none.
+        /// The list, command and table belong to this request's handler instance. On a database error the rows added so far are returned, possibly none.
         /// </summary>
-        public static async Task<List<ProductsGroup>> GetAllProductsGroup4ToJson()
+        public async Task<List<ProductsGroup>> GetAllProductsGroup4ToJson()
         {
             ProductsGroup_tmp = new List<ProductsGroup>();
 

@@ -31,13 +31,13 @@ namespace Bazaryab_Server
         private string Json = "[]";
         Dictionary<string, string> postParams;
         private VisitorParams ConfigurationJson;
-        private static Task<VisitorParams> Configuration_;
+        private Task<VisitorParams> Configuration_;
         private List<Product> Products;
-        private static Task<List<Product>> Products_1;
-        private static List<Product> Products_tmp = null;
-        private static DataTable dt;
+        private Task<List<Product>> Products_1;
+        private List<Product> Products_tmp = null;
+        private DataTable dt;
 
-        private static Product prd_tmp;
+        private Product prd_tmp;
 
 
         public async void Handle(HttpListenerContext context)
@@ -61,13 +61,13 @@ namespace Bazaryab_Server
                 {
                     // The visitor id is taken from the licence key, converted to int and back to
                     // string, so a non-numeric id throws here and the request ends in the catch
-                    // without a response.
+                    // with status 500.
                     Products_1 = GetAllProducts2Json(Convert.ToString(Convert.ToInt32(PublicMethods.Parsing_LisenceKey(ConfigurationJson.LisenceCode).VisitorID)));
                     List<Product> list1 = await Products_1;
                     this.Products = list1;
                     Json = JsonConvert.SerializeObject(Products);
                     // The file is written before the response is sent, so a failure while saving
-                    // also suppresses the response.
+                    // also ends in status 500.
                     PublicMethods.SaveJsonData("productslist.txt", Json);
                     Products_1 = null;
                     Products = null;
@@ -85,6 +85,7 @@ namespace Bazaryab_Server
             catch (Exception e)
             {
                 PublicFeilds.ErrorOnException = "Error ! :" + e.Message;
+                PublicMethods.CloseWithError(context);
             }
         }
 
@@ -94,9 +95,9 @@ namespace Bazaryab_Server
         }
 
         //get products from mysql
-        private static async Task<List<Product>> GetAllProducts2Json(string visitorID)
+        private async Task<List<Product>> GetAllProducts2Json(string visitorID)
         {
-            // Products_tmp and prd_tmp are static and shared between concurrent requests.
+            // Products_tmp and prd_tmp belong to this request's handler instance.
             Products_tmp = new List<Product>();
             try
             {
@@ -273,9 +274,9 @@ namespace Bazaryab_Server
 
             catch (Exception e)
             {
-                // Errors while building or running the command show a dialog on the server
-                // machine; the request still gets an empty or partial list.
-                MessageBox.Show(e.Message);
+                // Errors while building or running the command are recorded; the request still
+                // gets an empty or partial list.
+                PublicFeilds.ErrorOnException = e.Message;
             }
 
 

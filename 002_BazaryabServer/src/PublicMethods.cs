@@ -81,6 +81,7 @@ namespace Bazaryab_Server
             {
                 PublicFeilds.ErrorOnException = "Can not open Connection ! :2 " + exp.Message;
             }
+            finally { ConnectionApp.Close(); }
             return VisitorParams;
         }
 
@@ -162,6 +163,7 @@ namespace Bazaryab_Server
             {
                 PublicFeilds.ErrorOnException = "Can not open connection ! :9 " + exp.Message;
             } 
+            finally { ConnectionApp.Close(); }
             return lstCustomersDetails;
         }
       
@@ -216,6 +218,7 @@ namespace Bazaryab_Server
                 PublicFeilds.ErrorOnException = "Can not open Connection ! :2 " + exp.Message;
                 return 0;
             }  
+            finally { ConnectionApp.Close(); }
         }
         
         public static bool LicenseAuth_Master(String IP)
@@ -276,11 +279,22 @@ namespace Bazaryab_Server
             foreach (string item in text.Split(new Char[] { '&' }))
             {
                 string[] keyvalue = item.Split(new Char[] { '=' });
+                if (keyvalue.Length < 2) continue;
                 string key = keyvalue[0];
                 string value = HttpUtility.UrlDecode(keyvalue[1]);
-                parameters.Add(key, value);
+                parameters[key] = value;
             }
             return parameters;
+        }
+
+        /// <summary>
+        /// Ends a request whose handling failed with status 500, or drops the connection when the
+        /// answer had already begun, so that the client is not left waiting.
+        /// </summary>
+        public static void CloseWithError(HttpListenerContext context)
+        {
+            try { context.Response.StatusCode = 500; context.Response.Close(); }
+            catch (Exception) { context.Response.Abort(); }
         }
 
         public static void SaveJsonData(string path, string JsonData)

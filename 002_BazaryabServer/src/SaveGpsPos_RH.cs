@@ -35,9 +35,10 @@ namespace Bazaryab_Server
                 foreach (string item in text.Split(new Char[] { '&' }))
                 {
                     string[] keyvalue = item.Split(new Char[] { '=' });
+                    if (keyvalue.Length < 2) continue;
                     string key = keyvalue[0];
                     string value = HttpUtility.UrlDecode(keyvalue[1]);
-                    parameters.Add(key, value);
+                    parameters[key] = value;
                 }
                 string Json = "[]";
                 string user = "";
@@ -51,7 +52,7 @@ namespace Bazaryab_Server
                 VisitorParams = await PublicMethods.GetVisitorParamsInClientSide(user, pass);
                 DeserializedGpsData = JsonConvert.DeserializeObject<SolrirexEntity.GpsSystemDetail[]>(Json); 
                 if (VisitorParams != null && VisitorParams.LisenceCode != null) {
-                    Insert_GpsPosBazaryab2BazaryabDB(DeserializedGpsData, BazaryabID);
+                    if (await Insert_GpsPosBazaryab2BazaryabDB(DeserializedGpsData, BazaryabID) < 0) Json = "nok";
                 } else { Json = "nok"; }
                 byte[] buffer = System.Text.Encoding.Default.GetBytes(Json);
                 context.Response.ContentLength64 = buffer.Length;
@@ -62,6 +63,7 @@ namespace Bazaryab_Server
             catch (Exception exp)
             {
                 PublicFeilds.ErrorOnException = "Error ! :" + exp.Message;
+                PublicMethods.CloseWithError(context);
             }
         }
 
@@ -95,7 +97,7 @@ namespace Bazaryab_Server
                                 { cmd.Parameters.Add("@Speed", System.DBNull.Value); }
                                 else
                                 {cmd.Parameters.Add("@Speed", System.Data.SqlDbType.Real).Value = item.Speed; }
-                                if (string.IsNullOrEmpty(item.Speed))
+                                if (string.IsNullOrEmpty(item.Date))
                                 { return -1; }
                                 else
                                 {cmd.Parameters.Add("@UTCDateTime", System.Data.SqlDbType.DateTime).Value = DateTime.Now; }

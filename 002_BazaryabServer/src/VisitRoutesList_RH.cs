@@ -1,3 +1,4 @@
+using AppConfiguration;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -34,9 +35,10 @@ namespace Bazaryab_Server
                 foreach (string item in text.Split(new Char[] { '&' }))
                 {
                     string[] keyvalue = item.Split(new Char[] { '=' });
+                    if (keyvalue.Length < 2) continue;
                     string key = keyvalue[0];
                     string value = HttpUtility.UrlDecode(keyvalue[1]);
-                    parameters.Add(key, value);
+                    parameters[key] = value;
                 }
                 string user = "";
                 parameters.TryGetValue("user", out user);
@@ -47,7 +49,7 @@ namespace Bazaryab_Server
                 
                 lstVisitRoute = await GetAllVisitRoutes2Json();
                 string Json;
-                if (user == "android" && pass == "android")
+                if (user == AppConfigurations.VisitRoutesUser && pass == AppConfigurations.VisitRoutesPass)
                 {
                     Json = JsonConvert.SerializeObject(lstVisitRoute);
                 }
@@ -64,6 +66,7 @@ namespace Bazaryab_Server
             catch (Exception exp)
             {
                 PublicFeilds.ErrorOnException = "Error ! :" + exp.Message;
+                PublicMethods.CloseWithError(context);
             }
         }
 
@@ -101,6 +104,7 @@ namespace Bazaryab_Server
             {
                 PublicFeilds.ErrorOnException = "Can not open connection ! :7 " + exp.Message;
             }
+            finally { ConnectionApp.Close(); }
             return lstVisitRoute;
 
         }

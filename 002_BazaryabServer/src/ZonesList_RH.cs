@@ -44,11 +44,11 @@ namespace Bazaryab_Server
                 foreach (var keyvalue in strPost.Split('&'))
                 {
                     var split = keyvalue.Split('=');
+                    if (split.Length < 2) continue;
                     var paramName = split[0];
-                    // Each pair must contain '=', or split[1] throws; a key that appears twice
-                    // makes Add throw, and either ends the request in the catch below.
+                    // A pair without '=' is skipped, and a key that appears twice keeps its last value.
                     var paramValue = HttpUtility.UrlDecode(split[1]);
-                    dictionaryPost.Add(paramName, paramValue);
+                    dictionaryPost[paramName] = paramValue;
                 }
                 string UserName = "";
                 // A missing key leaves the out value null, not the empty string set above.
@@ -77,6 +77,7 @@ namespace Bazaryab_Server
             catch (Exception ex)
                 {
                 PublicFeilds.ErrorOnException = "Error ! :" + ex.Message;
+                PublicMethods.CloseWithError(context);
             }
         }
 
@@ -127,6 +128,7 @@ namespace Bazaryab_Server
             {
                 PublicFeilds.ErrorOnException = "Can not Open Connection ! :6 " + ex.Message;
             }
+            finally { con.Close(); }
             
             return listZone;
         }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using Bazaryab_Server;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -91,10 +92,15 @@ namespace BazaryabServer.Tests
                 Assert.Equal(2L, server.Sql("SELECT COUNT(*) FROM TBL_InvoiceDetails"));
                 Assert.Empty(Post(server, "/insertfactor", ""));
                 Assert.Single(List(server, "/listinvoices"));
+                Assert.Empty(Post(server, "/insertfactor", Invoices(Invoice(704, 10, "2024-05-02T09:00:00", 99999))));
+                Assert.Single(List(server, "/listinvoices"));
+                Assert.Equal(706, (int)Post(server, "/insertfactor", Invoices(Invoice(705, 10, "2024-05-02T09:40:00", 99999), Invoice(706, 10, "2024-05-02T09:45:00.001", 1735))).Single()["Internal_orderID_key"]);
+                Assert.Empty(Post(server, "/insertfactor", Invoices(Invoice(707, 10, "2024-05-02T09:50:00", 1735), Invoice(708, 10, "2024-05-02T09:55:00", 1735).Replace("\"order 708\"", "null"))));
+                Assert.Equal(3, List(server, "/listinvoices").Count);
                 server.Sql("DROP PROCEDURE STP_D_NewInvoiceDetail");
                 Assert.Empty(Post(server, "/insertfactor", Invoices(Invoice(703, 10, "2024-05-02T10:00:00", 1735))));
-                Assert.Equal(1L, server.Sql("SELECT COUNT(*) FROM TBL_Invoices"));
-                Assert.Equal(3L, server.Sql("SELECT COUNT(*) FROM TBL_Logs WHERE LogType = @type", "@type", 1));
+                Assert.Equal(3L, server.Sql("SELECT COUNT(*) FROM TBL_Invoices"));
+                Assert.Equal(4L, server.Sql("SELECT COUNT(*) FROM TBL_Logs WHERE LogType = @type", "@type", 1));
             }
         }
 
@@ -150,8 +156,9 @@ namespace BazaryabServer.Tests
             using (var server = new TestServer())
             {
                 Data.Seed(server, true);
-                JArray answer = Post(server, "/insertcustomer", "{\"NewCustomerItems\":[" + NewCustomer(-1, "New Shop", "021-1") + "," + NewCustomer(-2, "Bakery", "") + "]}");
-                Assert.Equal(new[] { -1, -2 }, answer.Select(a => (int)a["Internal_CustomerID_key"]));
+                string kiosk = NewCustomer(-3, "Kiosk", "").Replace("\"Tel\":\"\"", "\"Tel\":null").Replace("\"0935\"", "null");
+                JArray answer = Post(server, "/insertcustomer", "{\"NewCustomerItems\":[" + NewCustomer(-1, "New Shop", "021-1") + "," + NewCustomer(-2, "Bakery", "") + "," + kiosk + "]}");
+                Assert.Equal(new[] { -1, -2, -3 }, answer.Select(a => (int)a["Internal_CustomerID_key"]));
                 JToken shop = List(server, "/customerslist").Single(c => (int)c["accountsyscode"] == (int)answer[0]["Main_CustomerID_key"]);
                 Assert.Equal(PublicMethods.GetUnicodeString("New Shop"), (string)shop["accountname"]);
                 Assert.Equal("021-1", (string)shop["custel"]);
@@ -179,6 +186,10 @@ namespace BazaryabServer.Tests
                 Assert.Contains(customers, c => (int)c["accountsyscode"] == (int)answer[1]["Main_CustomerID_key"]);
                 JArray again = Post(server, "/insertcustomer", "{\"NewCustomerItems\":[" + NewCustomer(-5, "Grocer", "021-9") + "]}");
                 Assert.Equal((int)answer[0]["Main_CustomerID_key"], (int)again.Single()["Main_CustomerID_key"]);
+                string unsigned = NewCustomer(-7, "Tailor", "021-7").Replace("\"AAEC\"", "null");
+                string noPhone = NewCustomer(-8, "Cobbler", "").Replace("\"Tel\":\"\"", "\"Tel\":null");
+                JArray more = Post(server, "/insertcustomer", "{\"NewCustomerItems\":[" + unsigned + "," + noPhone + "]}");
+                Assert.Equal(-8, (int)more.Single()["Internal_CustomerID_key"]);
             }
         }
 
@@ -195,6 +206,10 @@ namespace BazaryabServer.Tests
                 JArray again = Post(server, "/insertvisits", "{\"VisitMaster\":[" + first + "]}");
                 Assert.Equal((int)answer[0]["Main_VisitID_key"], (int)again.Single()["Main_VisitID_key"]);
                 Assert.Equal(2L, server.Sql("SELECT COUNT(*) FROM TBL_D_VisitStatus"));
+                string silent = "{\"visit_id\":3,\"customer_code\":10,\"visit_date\":\"1403/02/13\",\"visit_type\":\"1\"}";
+                int id = (int)Post(server, "/insertvisits", "{\"VisitMaster\":[" + silent + "]}").Single()["Main_VisitID_key"];
+                Assert.Equal(id, (int)Post(server, "/insertvisits", "{\"VisitMaster\":[" + silent + "]}").Single()["Main_VisitID_key"]);
+                Assert.Equal(3L, server.Sql("SELECT COUNT(*) FROM TBL_D_VisitStatus"));
             }
         }
 
@@ -203,13 +218,26 @@ namespace BazaryabServer.Tests
         {
             using (var server = Server())
             {
-                string points = "[{\"Lat\":\"35.71\",\"Long\":\"51.41\",\"Date\":\"2024-05-01 08:00\",\"Speed\":\"12.5\"},{\"Lat\":\"35.72\",\"Long\":\"51.42\",\"Date\":\"2024-05-01 08:01\",\"Speed\":\"0\"}]";
+                string points = "[{\"Lat\":\"35.71\",\"Long\":\"51.41\",\"Date\":\"2024-05-01 08:00\",\"Speed\":\"12.5\"},{\"Lat\":\"35.72\",\"Long\":\"51.42\",\"Date\":\"2024-05-01 08:01\",\"Speed\":\"\"},"
+                    + "{\"Lat\":\"35.73\",\"Long\":\"51.43\",\"Date\":\"2024-05-01 08:02\",\"Speed\":\"0\"}]";
                 Assert.Equal(points, server.Post("/savegps", "user", Data.Rep7, "pass", "android", "VID", "7", "jsondata", points));
                 JArray listed = List(server, "/GpsPoints");
-                Assert.Equal(new[] { "35.71", "35.72" }, listed.Select(p => (string)p["Lat"]));
+                Assert.Equal(new[] { "35.71", "35.72", "35.73" }, listed.Select(p => (string)p["Lat"]));
+                Assert.Equal("", (string)listed[1]["Speed"]);
                 Assert.Equal("51.42", (string)listed[1]["Long"]);
                 Assert.Equal("12.5", (string)listed[0]["Speed"]);
                 Assert.Equal("nok", server.Post("/savegps", "user", "android011234999999", "pass", "android", "VID", "7", "jsondata", points));
+                Assert.Equal("nok", server.Post("/savegps", "user", Data.Rep7, "pass", "android", "jsondata", points));
+            }
+        }
+
+        [Fact]
+        public void APostWithoutJsondata_IsAnsweredWith500_AndNotLeftOpen()
+        {
+            using (var server = Server())
+            {
+                foreach (string route in new[] { "/insertfactor", "/insertfactorbg", "/insertdoc", "/insertcustomer", "/insertvisits", "/savegps" })
+                    Assert.Equal(HttpStatusCode.InternalServerError, server.Send(route, "user=" + Data.Rep7 + "&pass=android&VID=7").StatusCode);
             }
         }
 

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Net;
 using Bazaryab_Server;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -117,6 +118,12 @@ namespace BazaryabServer.Tests
             Assert.Equal(9f, (float)tea["taxPer"]);
             Assert.Equal("626", (string)tea["barcode"]);
             Assert.Null((string)goods[1]["mojoodiekala"]);
+            using (var server = new TestServer())
+            {
+                server.Visitor("011234000007");
+                server.Sql("DROP PROCEDURE STP_D_ProductList");
+                Assert.Equal("[]", server.Post("/productslist", "user", Data.Rep7, "pass", "android"));
+            }
         }
 
         [Fact]
@@ -267,6 +274,51 @@ namespace BazaryabServer.Tests
                 Assert.Equal("لایسنس مورد نظر یافت نشد! ", PublicFeilds.ErrorOnException);
                 Assert.Equal("Owner is not Exists.", (string)JObject.Parse(server.Post("/getsettingsmaster", "lic", "011234000007", "mac", "m"))["Status"]);
                 Assert.Equal("Wrong License Code Length.", (string)JObject.Parse(server.Post("/getsettingsmaster", "lic", "0112", "mac", "m"))["Status"]);
+            }
+        }
+
+        [Fact]
+        public void ARequestThatFails_IsAnsweredWith500_AndNotLeftOpen()
+        {
+            using (var server = new TestServer())
+            {
+                server.Visitor("0112340000AB");
+                foreach (string route in new[] { "/AccountsList", "/customersdets", "/customerslist", "/productslist", "/listbanks", "/listchequeget",
+                    "/listchequegive", "/listinvoices", "/listinvoicedetails", "/InvoicePrintHtmls", "/waylist", "/zonelist" })
+                    Assert.Equal(HttpStatusCode.InternalServerError, server.Send(route, "user=android0112340000AB&pass=android").StatusCode);
+            }
+        }
+
+        [Fact]
+        public void FormPairsWithoutAValueOrRepeated_AreRead()
+        {
+            using (var server = new TestServer())
+            {
+                Data.Seed(server, true);
+                string form = "user=" + Data.Rep7 + "&pass=android&pass=android&flag&";
+                foreach (string route in new[] { "/customerslist", "/listbanks", "/listchequeget", "/listchequegive", "/listinvoices", "/listinvoicedetails", "/InvoicePrintHtmls", "/waylist", "/zonelist" })
+                    JArray.Parse(server.Send(route, form).Content.ReadAsStringAsync().Result);
+                Assert.Equal(2, JArray.Parse(server.Send("/customerslist", form).Content.ReadAsStringAsync().Result).Count(c => (int)c["visitorid"] == 7));
+                Assert.Equal("[]", server.Send("/savegps", form + "&VID=7&jsondata=%5B%5D").Content.ReadAsStringAsync().Result);
+                Assert.Equal("[]", server.Send("/insertcustomer", form + "&jsondata=%7B%22NewCustomerItems%22%3A%5B%5D%7D").Content.ReadAsStringAsync().Result);
+                Assert.Equal("[]", server.Send("/visitroutlist", "user=android&pass=android&pass&").Content.ReadAsStringAsync().Result);
+            }
+        }
+
+        [Fact]
+        public void RepeatedRequests_GiveTheirConnectionsBack()
+        {
+            using (var server = new TestServer())
+            {
+                Data.Seed(server, true);
+                PublicFeilds.connetionString_CustomerDB += ";Max Pool Size=3;Connect Timeout=2";
+                for (int i = 0; i < 4; i++)
+                {
+                    foreach (string route in new[] { "/customersdets", "/customerslist", "/listinvoices", "/waylist", "/zonelist", "/productslist" })
+                        Assert.NotEmpty(JArray.Parse(server.Post(route, "user", Data.Rep7, "pass", "android")));
+                    Assert.Equal("7", (string)JObject.Parse(server.Post("/getsettingsdetail", "user", Data.Rep7, "pass", "android"))["VisitorID"]);
+                    server.Post("/visitroutlist", "user", "android", "pass", "android");
+                }
             }
         }
     }

@@ -87,6 +87,12 @@ namespace BazaryabServer.Tests
             return http.PostAsync(Url + route.TrimStart('/'), new FormUrlEncodedContent(form)).Result.Content.ReadAsStringAsync().Result;
         }
 
+        /// <summary>Posts the body as it is, such as "user=a&amp;pass", and returns the answer.</summary>
+        public HttpResponseMessage Send(string route, string body)
+        {
+            return http.PostAsync(Url + route.TrimStart('/'), new StringContent(body, System.Text.Encoding.UTF8, "application/x-www-form-urlencoded")).Result;
+        }
+
         public string Get(string path)
         {
             return http.GetStringAsync(Url + path).Result;
