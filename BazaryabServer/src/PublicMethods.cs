@@ -293,7 +293,7 @@ namespace Bazaryab_Server
         /// </summary>
         public static void CloseWithError(HttpListenerContext context)
         {
-            try { context.Response.StatusCode = 500; context.Response.Close(); }
+            try { context.Response.StatusCode = (int)HttpStatusCode.InternalServerError; context.Response.Close(); }
             catch (Exception) { context.Response.Abort(); }
         }
 
