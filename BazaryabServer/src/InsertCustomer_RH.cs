@@ -195,10 +195,9 @@ namespace Bazaryab_Server
                     if (Resault == 0)
                     {
                         //insert Contact
-                        var CID = await Insert_Contact_For_Dastyar(NewCustomers.NewCustomerItems[i]);
+                        int ContactID = await Insert_Contact_For_Dastyar(NewCustomers.NewCustomerItems[i]);
                         // Insert_Contact_For_Dastyar returns -1 on failure, and then no account
                         // is created for this customer.
-                        int ContactID = CID;
                         if (ContactID < 0)
                             return "Not Registered New Customer";
                         //isert ContactData(tel , mobile,...)

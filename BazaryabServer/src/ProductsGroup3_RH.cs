@@ -53,8 +53,7 @@ namespace Bazaryab_Server
                 postParams.TryGetValue("pass", out pass);
                 this.ConfigurationJson = new VisitorParams();
                 Configuration_ = PublicMethods.GetVisitorParamsInClientSide(user, pass);
-                VisitorParams vp = await Configuration_;
-                this.ConfigurationJson = vp;
+                this.ConfigurationJson = await Configuration_;
                         
                 
                 ProductsGroup = new List<ProductsGroup>();
@@ -66,8 +65,7 @@ namespace Bazaryab_Server
                 {
                    
                     ProductsGroup_T = GetAllProductsGroup3ToJson();
-                    List<ProductsGroup> list1 = await ProductsGroup_T;
-                    this.ProductsGroup = list1;
+                    this.ProductsGroup = await ProductsGroup_T;
                     Json = JsonConvert.SerializeObject(ProductsGroup);
 
                 }

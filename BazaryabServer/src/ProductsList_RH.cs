@@ -50,8 +50,7 @@ namespace Bazaryab_Server
 
                 this.ConfigurationJson = new VisitorParams();
                 Configuration_ = PublicMethods.GetVisitorParamsInClientSide(user, pass);
-                VisitorParams vp = await Configuration_;
-                this.ConfigurationJson = vp;
+                this.ConfigurationJson = await Configuration_;
 
                 Products = new List<Product>();
 
@@ -63,8 +62,7 @@ namespace Bazaryab_Server
                     // string, so a non-numeric id throws here and the request ends in the catch
                     // with status 500.
                     Products_1 = GetAllProducts2Json(Convert.ToString(Convert.ToInt32(PublicMethods.Parsing_LisenceKey(ConfigurationJson.LisenceCode).VisitorID)));
-                    List<Product> list1 = await Products_1;
-                    this.Products = list1;
+                    this.Products = await Products_1;
                     Json = JsonConvert.SerializeObject(Products);
                     // The file is written before the response is sent, so a failure while saving
                     // also ends in status 500.

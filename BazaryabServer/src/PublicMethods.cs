@@ -40,7 +40,6 @@ namespace Bazaryab_Server
             {
                 ConnectionApp.Open();
                 CommandSql = new SqlCommand(sql, ConnectionApp);
-                CommandSql = new SqlCommand(sql, ConnectionApp);
                 SqlDataReader MyReader;
                 SqlParameter parameter = new SqlParameter();
                 parameter.ParameterName = "@LisenceCode";
@@ -192,7 +191,6 @@ namespace Bazaryab_Server
  
         public static float GetVisitorPercent(int VID)
         {
-            SolrirexEntity.VisitorParams VisitorParams = new SolrirexEntity.VisitorParams();
             SqlConnection ConnectionApp;
             string sql;
             sql = @"EXEC	[dbo].[STP_D_GetVisitorPer]	@VID = @VID";

@@ -61,7 +61,6 @@ namespace Bazaryab_Server
                 // empty array "[]".
                 if (ShowAllCust.LisenceCode != null)
                 {
-                    List<Way> Waylist = new List<Way>();
                     // The visitor ID from the parsed licence key goes through int and back to
                     // string, so a value that is not a whole number throws here.
                     strListWays = JsonConvert.SerializeObject(await GetAllWays2Json(Convert.ToString(Convert.ToInt32(PublicMethods.Parsing_LisenceKey(ShowAllCust.LisenceCode).VisitorID)), ShowAllCust.ShowAllCustomers));

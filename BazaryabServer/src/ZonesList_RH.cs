@@ -62,7 +62,6 @@ namespace Bazaryab_Server
                 // empty array "[]".
                 if (ShowAllCust.LisenceCode != null)
                 {
-                    List<Zone> ListZone = new List<Zone>();
                     // The visitor ID from the parsed licence key goes through int and back to
                     // string, so a value that is not a whole number throws here.
                     strListZones = JsonConvert.SerializeObject(await GetAllZons2Json(Convert.ToString(Convert.ToInt32(PublicMethods.Parsing_LisenceKey(ShowAllCust.LisenceCode).VisitorID)), ShowAllCust.ShowAllCustomers));
