@@ -119,7 +119,7 @@ namespace Bazaryab_Server
                         CKC.AccountSysCode = Convert.ToInt32(myData.Rows[i]["AccountSysCode"]);
                         // A NULL CreditLimit becomes 0, and a NULL BedehkarOnly below becomes
                         // false.
-                        CKC.CreditLimit = !Convert.IsDBNull(myData.Rows[i]["CreditLimit"]) ? Convert.ToDecimal(myData.Rows[i]["CreditLimit"]) : 0; ;
+                        CKC.CreditLimit = !Convert.IsDBNull(myData.Rows[i]["CreditLimit"]) ? Convert.ToDecimal(myData.Rows[i]["CreditLimit"]) : 0;
                         CKC.Title = PublicMethods.GetUnicodeString(Convert.ToString(myData.Rows[i]["Title"]).Trim());
                         CKC.BedehkarOnly = !Convert.IsDBNull(myData.Rows[i]["BedehkarOnly"]) ? Convert.ToBoolean(myData.Rows[i]["BedehkarOnly"]) : false;
                         AccountsTmp.Add(CKC);

@@ -44,7 +44,7 @@ using static SolrirexEntity;
 
                 if (ConfigurationJson.LisenceCode != null)
                 {
-                    Customers_1 = GetAllCustomers2Json(Convert.ToString((Convert.ToInt32(PublicMethods.Parsing_LisenceKey(ConfigurationJson.LisenceCode).VisitorID))), ConfigurationJson.ShowAllCustomers);
+                    Customers_1 = GetAllCustomers2Json(Convert.ToString(Convert.ToInt32(PublicMethods.Parsing_LisenceKey(ConfigurationJson.LisenceCode).VisitorID)), ConfigurationJson.ShowAllCustomers);
                     Customers = await Customers_1;
                 }
                 else

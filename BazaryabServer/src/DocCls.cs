@@ -25,7 +25,7 @@ namespace Bazaryab_Server
                 for (int iDocMast = 0; iDocMast < Doc.DocMaster.Count(); iDocMast++)
                 {
                     ErrorInFactorDetails = false;
-                    int LastDocCode = await InsertHeader(Doc.DocMaster[iDocMast].DocDate.Trim(), Doc.DocMaster[iDocMast].Comment.Trim(), Doc.DocMaster[iDocMast].DocInternalId, Convert.ToDateTime(Doc.DocMaster[iDocMast].SysDate));
+                    int LastDocCode = await InsertHeader(Doc.DocMaster[iDocMast].DocDate.Trim(), Doc.DocMaster[iDocMast].Comment.Trim(), Doc.DocMaster[iDocMast].DocInternalId, Doc.DocMaster[iDocMast].SysDate);
 
                     _LastDocCode = LastDocCode;
 

@@ -162,7 +162,7 @@ namespace Bazaryab_Server
 
                 Configs_tmp.UnSuccVisitTypes = PublicMethods.GetUnicodeString(StatusTypeStr);
 
-                Configs_tmp.VisitorID = Convert.ToString(Convert.ToInt32(Convert.ToString(LicenseCode).Trim()));
+                Configs_tmp.VisitorID = Convert.ToString(Convert.ToInt32(LicenseCode.Trim()));
 
                 Configs_tmp.GpsInterval = Convert.ToString(dataTable2.Rows[0]["GpsInterval"]).Trim();
                 Configs_tmp.AccDefCustomer = Convert.ToBoolean(dataTable2.Rows[0]["AccDefCustomer"]) == true ? "1" : "0";

@@ -235,7 +235,7 @@ namespace Bazaryab_Server
                                     oCmd.Parameters.Add("@Code_", System.Data.SqlDbType.Int).Value = 0;
                                     oCmd.Parameters.Add("@ContactId_", System.Data.SqlDbType.Int).Value = ContactID;
                                     oCmd.Parameters.Add("@SalePriceNo_", System.Data.SqlDbType.Int).Value = 0;
-                                    oCmd.Parameters.Add("@VisitorId_", System.Data.SqlDbType.Int).Value = VisitorSyscode; ;
+                                    oCmd.Parameters.Add("@VisitorId_", System.Data.SqlDbType.Int).Value = VisitorSyscode;
                                     oCmd.Parameters.Add("@ZoneId_", System.Data.SqlDbType.Int).Value = NewCustomers.NewCustomerItems[i].ZoneId;
                                     oCmd.Parameters.Add("@WayId_", System.Data.SqlDbType.Int).Value = NewCustomers.NewCustomerItems[i].WayId;
                                     oCmd.Parameters.Add("@BlackList_", System.Data.SqlDbType.Bit).Value = false;

@@ -84,15 +84,15 @@ namespace Bazaryab_Server
                             try
                             {
                                 if (string.IsNullOrEmpty(VId.ToString())) { return -1; }
-                                cmd.Parameters.Add("@BID", System.Data.SqlDbType.Int).Value = Convert.ToInt32(VId.ToString());
+                                cmd.Parameters.Add("@BID", System.Data.SqlDbType.Int).Value = Convert.ToInt32(VId);
                                 if (string.IsNullOrEmpty(item.Lat))
                                 { cmd.Parameters.Add("@Latitude", System.DBNull.Value); }
                                 else
-                                { cmd.Parameters.Add("@Latitude", System.Data.SqlDbType.VarChar).Value = item.Lat.ToString(); }
+                                { cmd.Parameters.Add("@Latitude", System.Data.SqlDbType.VarChar).Value = item.Lat; }
                                 if (string.IsNullOrEmpty(item.Long))
                                 { cmd.Parameters.Add("@Longitude", System.DBNull.Value); }
                                 else
-                                { cmd.Parameters.Add("@Longitude", System.Data.SqlDbType.VarChar).Value = item.Long.ToString(); }
+                                { cmd.Parameters.Add("@Longitude", System.Data.SqlDbType.VarChar).Value = item.Long; }
                                 if (string.IsNullOrEmpty(item.Speed))
                                 { cmd.Parameters.Add("@Speed", System.DBNull.Value); }
                                 else
