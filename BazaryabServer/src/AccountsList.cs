@@ -104,7 +104,7 @@ namespace Bazaryab_Server
             AccountsTmp = new List<Accounts>();
             try
             {
-                Accounts CKC;
+                Accounts account;
                 MySqlCommand myCmd = new MySqlCommand(PublicFeilds.connetionString_CustomerDB, "STP_D_AccountsList", CommandType.StoredProcedure);
                 myCmd.Parameters("@VisitorId", visitorID);
                 DataTable myData;
@@ -114,15 +114,15 @@ namespace Bazaryab_Server
                 {
                     try
                     {
-                        CKC = new Accounts();
-                        CKC.FK_AccountSysCode0 = Convert.ToInt32(myData.Rows[i]["FK_AccountSysCode0"]);
-                        CKC.AccountSysCode = Convert.ToInt32(myData.Rows[i]["AccountSysCode"]);
+                        account = new Accounts();
+                        account.FK_AccountSysCode0 = Convert.ToInt32(myData.Rows[i]["FK_AccountSysCode0"]);
+                        account.AccountSysCode = Convert.ToInt32(myData.Rows[i]["AccountSysCode"]);
                         // A NULL CreditLimit becomes 0, and a NULL BedehkarOnly below becomes
                         // false.
-                        CKC.CreditLimit = !Convert.IsDBNull(myData.Rows[i]["CreditLimit"]) ? Convert.ToDecimal(myData.Rows[i]["CreditLimit"]) : 0;
-                        CKC.Title = PublicMethods.GetUnicodeString(Convert.ToString(myData.Rows[i]["Title"]).Trim());
-                        CKC.BedehkarOnly = !Convert.IsDBNull(myData.Rows[i]["BedehkarOnly"]) ? Convert.ToBoolean(myData.Rows[i]["BedehkarOnly"]) : false;
-                        AccountsTmp.Add(CKC);
+                        account.CreditLimit = !Convert.IsDBNull(myData.Rows[i]["CreditLimit"]) ? Convert.ToDecimal(myData.Rows[i]["CreditLimit"]) : 0;
+                        account.Title = PublicMethods.GetUnicodeString(Convert.ToString(myData.Rows[i]["Title"]).Trim());
+                        account.BedehkarOnly = !Convert.IsDBNull(myData.Rows[i]["BedehkarOnly"]) ? Convert.ToBoolean(myData.Rows[i]["BedehkarOnly"]) : false;
+                        AccountsTmp.Add(account);
                     }
                     catch (Exception ex)
                     {

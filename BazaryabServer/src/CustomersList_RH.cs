@@ -64,9 +64,9 @@ using static SolrirexEntity;
 
                 if (Json != "[]" && Json != "nok")
                 {
-                    var tblInvoices_Json = JsonConvert.DeserializeObject<List<SolrirexEntity.Customer>>(Json);
+                    var customersjson = JsonConvert.DeserializeObject<List<SolrirexEntity.Customer>>(Json);
 
-                    var noemalekiat = tblInvoices_Json[0].noemalekiat;
+                    var noemalekiat = customersjson[0].noemalekiat;
                 }
 
                 messageBytes = Encoding.Default.GetBytes(Json);

@@ -21,10 +21,10 @@ namespace Bazaryab_Server
             {
                 List<DocsListResult> DocsListResults = new List<DocsListResult>();
 
-                bool ErrorInFactorDetails = false;
+                bool ErrorInDocDetails = false;
                 for (int iDocMast = 0; iDocMast < Doc.DocMaster.Count(); iDocMast++)
                 {
-                    ErrorInFactorDetails = false;
+                    ErrorInDocDetails = false;
                     int LastDocCode = await InsertHeader(Doc.DocMaster[iDocMast].DocDate.Trim(), Doc.DocMaster[iDocMast].Comment.Trim(), Doc.DocMaster[iDocMast].DocInternalId, Doc.DocMaster[iDocMast].SysDate);
 
                     _LastDocCode = LastDocCode;
@@ -34,23 +34,23 @@ namespace Bazaryab_Server
 
                         for (int iDocDet = 0; iDocDet < Doc.DocMaster[iDocMast].DocDetails.Count(); iDocDet++)
                         {
-                            int docdetailsns = await InsertDocDetils(Doc.DocMaster[iDocMast].DocDetails[iDocDet].Fk_AccountSyscode, Doc.DocMaster[iDocMast].DocDetails[iDocDet].AmmountIN, Doc.DocMaster[iDocMast].DocDetails[iDocDet].AmmountOUT, Doc.DocMaster[iDocMast].DocDetails[iDocDet].UserRowNo, Doc.DocMaster[iDocMast].DocDetails[iDocDet].SndFk_AccountSyscode, Doc.DocMaster[iDocMast].DocDetails[iDocDet].Comment);
-                            if (docdetailsns >= 0)
+                            int docDetailCode = await InsertDocDetils(Doc.DocMaster[iDocMast].DocDetails[iDocDet].Fk_AccountSyscode, Doc.DocMaster[iDocMast].DocDetails[iDocDet].AmmountIN, Doc.DocMaster[iDocMast].DocDetails[iDocDet].AmmountOUT, Doc.DocMaster[iDocMast].DocDetails[iDocDet].UserRowNo, Doc.DocMaster[iDocMast].DocDetails[iDocDet].SndFk_AccountSyscode, Doc.DocMaster[iDocMast].DocDetails[iDocDet].Comment);
+                            if (docDetailCode >= 0)
                             {
-                                int accnob = PublicMethods.GetAccountCode0(Doc.DocMaster[iDocMast].DocDetails[iDocDet].Fk_AccountSyscode);
-                                switch (accnob)
+                                int accountCode0 = PublicMethods.GetAccountCode0(Doc.DocMaster[iDocMast].DocDetails[iDocDet].Fk_AccountSyscode);
+                                switch (accountCode0)
                                 {
                                     case 4://شماره حساب بانک
-                                        await InsertBankNo(docdetailsns, Doc.DocMaster[iDocMast].DocDetails[iDocDet].BankNumber);
+                                        await InsertBankNo(docDetailCode, Doc.DocMaster[iDocMast].DocDetails[iDocDet].BankNumber);
                                         break;
                                     case 9://چک های دریافتی
-                                        await InserChequeGetDetail(docdetailsns, Doc.DocMaster[iDocMast].DocDetails[iDocDet]);
+                                        await InserChequeGetDetail(docDetailCode, Doc.DocMaster[iDocMast].DocDetails[iDocDet]);
                                         break;
                                 }
                             }
                             else
                             {
-                                ErrorInFactorDetails = true;
+                                ErrorInDocDetails = true;
                                 PublicFeilds.ErrorOnException = " خطا: جزئیات صورتحساب شماره" + "Error201";
                                 //حذف هدر سند به دلیل عدم ثبت جزئیات
                                 SqlConnection conn = new System.Data.SqlClient.SqlConnection(PublicFeilds.connetionString_CustomerDB);
@@ -65,11 +65,11 @@ namespace Bazaryab_Server
                     }
                     else if (LastDocCode == -1 || LastDocCode == 0)
                     {
-                        ErrorInFactorDetails = true;
+                        ErrorInDocDetails = true;
                         PublicFeilds.ErrorOnException = "Error202";
                     }
 
-                    if (!ErrorInFactorDetails)
+                    if (!ErrorInDocDetails)
                     {
                         var DocsListResult = new DocsListResult();
                         DocsListResult.InternalID = Doc.DocMaster[iDocMast].DocInternalId;

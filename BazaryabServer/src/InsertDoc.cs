@@ -20,7 +20,7 @@ namespace Bazaryab_Server
         public string JsonData;
         public VisitorParams ConfigurationJson;
         public Task<VisitorParams> Configuration_;
-        public DocList DeserializedFactor;
+        public DocList DeserializedDoc;
         public Dictionary<string, string> postParams;
         public async void Handle(HttpListenerContext context)
         {
@@ -38,13 +38,13 @@ namespace Bazaryab_Server
                 if (ConfigurationJson.LisenceCode != null)
                 {
                     PublicMethods.SaveJsonData(@"InsertDoc.txt", JsonData);
-                    DeserializedFactor = Newtonsoft.Json.JsonConvert.DeserializeObject<DocList>(JsonData);
+                    DeserializedDoc = Newtonsoft.Json.JsonConvert.DeserializeObject<DocList>(JsonData);
                     if (PublicMethods.Parsing_LisenceKey(ConfigurationJson.LisenceCode).VisitorID != null)
                     {
-                        var Doc_Insert1 = new DocCls();
-                        Doc_Insert1.Doc = DeserializedFactor;
-                        Doc_Insert1.VisitorSysCode = Convert.ToInt32(PublicMethods.Parsing_LisenceKey(ConfigurationJson.LisenceCode).VisitorID);
-                        var Doc_Result = await Doc_Insert1.Insert();
+                        var DocInsert = new DocCls();
+                        DocInsert.Doc = DeserializedDoc;
+                        DocInsert.VisitorSysCode = Convert.ToInt32(PublicMethods.Parsing_LisenceKey(ConfigurationJson.LisenceCode).VisitorID);
+                        var Doc_Result = await DocInsert.Insert();
                         if(Doc_Result != null)
                         {
                             Json = Doc_Result;

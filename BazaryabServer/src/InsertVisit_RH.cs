@@ -104,22 +104,22 @@ namespace Bazaryab_Server
                     // A visit counts as a duplicate only when all five columns match, including
                     // Description. Its Idx is reused instead of inserting a new row. The SELECT 0
                     // branch tells the loop to insert.
-                    string VisitorID = "IF EXISTS ( SELECT * FROM TBL_D_VisitStatus" +
+                    string CheckQuery = "IF EXISTS ( SELECT * FROM TBL_D_VisitStatus" +
                             "\tWHERE VID = @VID AND AccountSyscode = @AccountSyscode AND Date = @Date AND VisitType = @VisitType AND Description = @Description) \r\n" +
                             "                   SELECT Idx FROM TBL_D_VisitStatus WHERE VID = @VID AND AccountSyscode = @AccountSyscode AND Date = @Date AND VisitType = @VisitType AND Description = @Description ELSE SELECT 0";
 
                     // This connection is closed once the check is read.
                     SqlConnection CheckConnection = new SqlConnection(PublicFeilds.connetionString_CustomerDB);
                     CheckConnection.Open();
-                    SqlCommand Check_CheckCommand = new SqlCommand(VisitorID, CheckConnection);
-                    Check_CheckCommand.Parameters.Add("@VID", System.Data.SqlDbType.Int).Value = VisitorSyscode;
-                    Check_CheckCommand.Parameters.Add("@AccountSyscode", System.Data.SqlDbType.Int).Value = Visit.VisitMaster[i].customer_code;
-                    Check_CheckCommand.Parameters.Add("@Date", System.Data.SqlDbType.NChar, 10).Value = Visit.VisitMaster[i].visit_date;
+                    SqlCommand CheckCommand = new SqlCommand(CheckQuery, CheckConnection);
+                    CheckCommand.Parameters.Add("@VID", System.Data.SqlDbType.Int).Value = VisitorSyscode;
+                    CheckCommand.Parameters.Add("@AccountSyscode", System.Data.SqlDbType.Int).Value = Visit.VisitMaster[i].customer_code;
+                    CheckCommand.Parameters.Add("@Date", System.Data.SqlDbType.NChar, 10).Value = Visit.VisitMaster[i].visit_date;
                     // visit_type arrives as text. A null value or non-numeric text throws here,
                     // and the outer catch returns "NULL".
-                    Check_CheckCommand.Parameters.Add("@VisitType", System.Data.SqlDbType.Int).Value = Convert.ToInt32(Visit.VisitMaster[i].visit_type.Trim());
-                    Check_CheckCommand.Parameters.Add("@Description", System.Data.SqlDbType.NVarChar, 300).Value = PublicMethods.NullFilter(Visit.VisitMaster[i].visit_description, "");
-                    int IfexistsVisit = Convert.ToInt32(Check_CheckCommand.ExecuteScalar());
+                    CheckCommand.Parameters.Add("@VisitType", System.Data.SqlDbType.Int).Value = Convert.ToInt32(Visit.VisitMaster[i].visit_type.Trim());
+                    CheckCommand.Parameters.Add("@Description", System.Data.SqlDbType.NVarChar, 300).Value = PublicMethods.NullFilter(Visit.VisitMaster[i].visit_description, "");
+                    int IfexistsVisit = Convert.ToInt32(CheckCommand.ExecuteScalar());
                     CheckConnection.Close();
 
 
@@ -151,7 +151,7 @@ namespace Bazaryab_Server
                                 FCON.Open();
                                 using (var LastIDCommand = new SqlCommand(LastIDQuery, FCON))
                                 {
-                                    foreach (SqlParameter parameter in Check_CheckCommand.Parameters)
+                                    foreach (SqlParameter parameter in CheckCommand.Parameters)
                                         LastIDCommand.Parameters.Add(((ICloneable)parameter).Clone());
                                     SqlDataReader CmdReader = LastIDCommand.ExecuteReader();
                                     CmdReader.Read();

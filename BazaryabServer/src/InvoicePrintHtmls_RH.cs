@@ -121,9 +121,9 @@ namespace Bazaryab_Server
             // The outer catch records that the database could not be reached.
             try
             {
-                string tmp = null;
+                string query = null;
 
-                tmp = "EXEC [dbo].[STP_D_ListInvoiceHtmls] @VisitorID = @VisID";
+                query = "EXEC [dbo].[STP_D_ListInvoiceHtmls] @VisitorID = @VisID";
 
                 InvoiceHtml _invoiceHtml;
                 using (SqlConnection cnn = new SqlConnection(PublicFeilds.connetionString_CustomerDB))
@@ -132,12 +132,12 @@ namespace Bazaryab_Server
                     {
                         //ini
                         cnn.Open();
-                        SqlCommand command = new SqlCommand(tmp, cnn);
+                        SqlCommand command = new SqlCommand(query, cnn);
                         //Add Parameter Visitor
-                        SqlParameter parameterSalePeriod = new SqlParameter();
-                        parameterSalePeriod.ParameterName = "@VisID";
-                        parameterSalePeriod.Value = visitorID;
-                        command.Parameters.Add(parameterSalePeriod);
+                        SqlParameter parameterVisitorID = new SqlParameter();
+                        parameterVisitorID.ParameterName = "@VisID";
+                        parameterVisitorID.Value = visitorID;
+                        command.Parameters.Add(parameterVisitorID);
 
                         SqlDataReader reader = command.ExecuteReader();
                         System.Data.DataTable dt = new System.Data.DataTable();

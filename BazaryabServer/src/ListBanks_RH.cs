@@ -131,9 +131,9 @@ namespace Bazaryab_Server
             ListBanks _Banks = null;
             using (SqlConnection cnn = new SqlConnection(PublicFeilds.connetionString_CustomerDB))
             {
-                string tmp = null;
+                string query = null;
 
-                tmp = "EXEC	[dbo].[STP_D_ListBanks] @VisitorID = @VisitorId";
+                query = "EXEC	[dbo].[STP_D_ListBanks] @VisitorID = @VisitorId";
 
                 try
                 {
@@ -141,7 +141,7 @@ namespace Bazaryab_Server
                     cnn.Open();
                     // The SQL text is fixed and the visitor ID is passed as a parameter, never
                     // concatenated.
-                    SqlCommand command = new SqlCommand(tmp, cnn);
+                    SqlCommand command = new SqlCommand(query, cnn);
                     //Add Parameter visitorId
                     SqlParameter parameter1 = new SqlParameter();
                     parameter1.ParameterName = "@VisitorId";

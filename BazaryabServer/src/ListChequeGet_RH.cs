@@ -130,15 +130,15 @@ namespace Bazaryab_Server
             ListChequeGet _ListChequeGet = null;
             using (SqlConnection cnn = new SqlConnection(PublicFeilds.connetionString_CustomerDB))
             {
-                string tmp = null;
+                string query = null;
 
-                tmp = "EXEC	[dbo].[STP_D_ListChequeGet] @VisitorID = @VisitorId";
+                query = "EXEC	[dbo].[STP_D_ListChequeGet] @VisitorID = @VisitorId";
 
                 try
                 {
                     //ini
                     cnn.Open();
-                    SqlCommand command = new SqlCommand(tmp, cnn);
+                    SqlCommand command = new SqlCommand(query, cnn);
                     //Add Parameter visitorId
                     SqlParameter parameter1 = new SqlParameter();
                     parameter1.ParameterName = "@VisitorId";

@@ -132,15 +132,15 @@ namespace Bazaryab_Server
             ListInvoiceDetails _invoiceDetails = null;
             using (SqlConnection cnn = new SqlConnection(PublicFeilds.connetionString_CustomerDB))
             {
-                string tmp = null;
+                string query = null;
 
-                tmp = "EXEC	[dbo].[STP_D_ListInvoiceDetails] @VisitorID = @VisitorId,@ShowAllCustomers = @ShowAllCust";
+                query = "EXEC	[dbo].[STP_D_ListInvoiceDetails] @VisitorID = @VisitorId,@ShowAllCustomers = @ShowAllCust";
 
                 try
                 {
                     //ini
                     cnn.Open();
-                    SqlCommand command = new SqlCommand(tmp, cnn);
+                    SqlCommand command = new SqlCommand(query, cnn);
                     //Add Parameter ShowAllCustomers
                     string paramshowAllCust = "1";
                     if (ShowAllCustomers == false) { paramshowAllCust = "0"; }

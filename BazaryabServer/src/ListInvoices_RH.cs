@@ -123,17 +123,17 @@ namespace Bazaryab_Server
         {
             List<ListInvoices> objlistInvoices = new List<ListInvoices>();
             ListInvoices listinvoices;
-            SqlConnection tnx;
+            SqlConnection con;
             string strSQL = null;
             // @ShowAllCust is sent as the string "1" or "0"; the procedure must accept that for
             // its flag.
             strSQL = "EXEC\t[dbo].[STP_D_ListInvoices] @VisitorID = @VisitorId,@ShowAllCustomers = @ShowAllCust";
-            tnx = new SqlConnection(PublicFeilds.connetionString_CustomerDB);
+            con = new SqlConnection(PublicFeilds.connetionString_CustomerDB);
             DataTable dt;
             try
             {
-                tnx.Open();
-                SqlCommand CMD = new SqlCommand(strSQL, tnx);
+                con.Open();
+                SqlCommand CMD = new SqlCommand(strSQL, con);
                 SqlDataReader dr;
                 string ShowAllCust = "1";
                 if (ShowAllCustomers == false)
@@ -182,7 +182,7 @@ namespace Bazaryab_Server
             {
                 PublicFeilds.ErrorOnException = "Error in ListInvoices !" + ex.Message;
             }
-            finally { tnx.Close(); }
+            finally { con.Close(); }
             return objlistInvoices;
         }
     }

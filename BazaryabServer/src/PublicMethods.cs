@@ -48,33 +48,33 @@ namespace Bazaryab_Server
                 CommandSql.Parameters.Add(parameter);
                 MyReader = CommandSql.ExecuteReader();
 
-                DataTable DurationDataTable = new DataTable();
-                DurationDataTable.Load(MyReader);
-                if (DurationDataTable.Rows.Count <= 0) return VisitorParams;
-                VisitorParams.VisitorName = GetUnicodeString(Convert.ToString(DurationDataTable.Rows[0]["Title"]).Trim());
-                VisitorParams.LisenceCode = (!Convert.IsDBNull(DurationDataTable.Rows[0]["LisenceCode"])) ? Convert.ToString(DurationDataTable.Rows[0]["LisenceCode"]) : "";
-                VisitorParams.GpsInterval = (!Convert.IsDBNull(DurationDataTable.Rows[0]["GpsInterval"])) ? Convert.ToInt32(DurationDataTable.Rows[0]["GpsInterval"]) : 0;
-                VisitorParams.Enable = (!Convert.IsDBNull(DurationDataTable.Rows[0]["Enable"])) ? Convert.ToBoolean(DurationDataTable.Rows[0]["Enable"]) : false;
-                VisitorParams.AccDefCustomer = (!Convert.IsDBNull(DurationDataTable.Rows[0]["AccDefCustomer"])) ? Convert.ToBoolean(DurationDataTable.Rows[0]["AccDefCustomer"]) : false;
-                VisitorParams.AccViewFactor = (!Convert.IsDBNull(DurationDataTable.Rows[0]["AccViewFactor"])) ? Convert.ToBoolean(DurationDataTable.Rows[0]["AccViewFactor"]) : false;
-                VisitorParams.AccViewRemainHesab = (!Convert.IsDBNull(DurationDataTable.Rows[0]["AccViewRemainHesab"])) ? Convert.ToBoolean(DurationDataTable.Rows[0]["AccViewRemainHesab"]) : false;
-                VisitorParams.AccInsertFactor = (!Convert.IsDBNull(DurationDataTable.Rows[0]["AccInsertFactor"])) ? Convert.ToBoolean(DurationDataTable.Rows[0]["AccInsertFactor"]) : false;
-                VisitorParams.AccInsertFactorBG = (!Convert.IsDBNull(DurationDataTable.Rows[0]["AccInsertFactorBG"])) ? Convert.ToBoolean(DurationDataTable.Rows[0]["AccInsertFactorBG"]) : false;
-                VisitorParams.AccViewVisitList = (!Convert.IsDBNull(DurationDataTable.Rows[0]["AccViewVisitList"])) ? Convert.ToBoolean(DurationDataTable.Rows[0]["AccViewVisitList"]) : false;
-                VisitorParams.AccViewRemainKala = (!Convert.IsDBNull(DurationDataTable.Rows[0]["AccViewRemainKala"])) ? Convert.ToBoolean(DurationDataTable.Rows[0]["AccViewRemainKala"]) : false;
-                VisitorParams.AccView5Price = (!Convert.IsDBNull(DurationDataTable.Rows[0]["AccView5Price"])) ? Convert.ToBoolean(DurationDataTable.Rows[0]["AccView5Price"]) : false;
-                VisitorParams.AccViewDiscountPercent = (!Convert.IsDBNull(DurationDataTable.Rows[0]["AccViewDiscountPercent"])) ? Convert.ToBoolean(DurationDataTable.Rows[0]["AccViewDiscountPercent"]) : false;
-                VisitorParams.AccChangeSettings = (!Convert.IsDBNull(DurationDataTable.Rows[0]["AccChangeSettings"])) ? Convert.ToBoolean(DurationDataTable.Rows[0]["AccChangeSettings"]) : false;
-                VisitorParams.AccChangePrice = (!Convert.IsDBNull(DurationDataTable.Rows[0]["AccChangePrice"])) ? Convert.ToBoolean(DurationDataTable.Rows[0]["AccChangePrice"]) : false;
-                VisitorParams.AccSetDiscount = (!Convert.IsDBNull(DurationDataTable.Rows[0]["AccSetDiscount"])) ? Convert.ToBoolean(DurationDataTable.Rows[0]["AccSetDiscount"]) : false;
-                VisitorParams.AccViewReports = (!Convert.IsDBNull(DurationDataTable.Rows[0]["AccViewReports"])) ? Convert.ToBoolean(DurationDataTable.Rows[0]["AccViewReports"]) : false;
-                VisitorParams.AccManagerAssistant = (!Convert.IsDBNull(DurationDataTable.Rows[0]["AccManagerAssistant"])) ? Convert.ToBoolean(DurationDataTable.Rows[0]["AccManagerAssistant"]) : false;
-                VisitorParams.ShowAllCustomers = (!Convert.IsDBNull(DurationDataTable.Rows[0]["ShowAllCustomers"])) ? Convert.ToBoolean(DurationDataTable.Rows[0]["ShowAllCustomers"]) : false;
-                VisitorParams.AccViewListInvoices = (!Convert.IsDBNull(DurationDataTable.Rows[0]["AccViewListInvoices"])) ? Convert.ToBoolean(DurationDataTable.Rows[0]["AccViewListInvoices"]) : false;
-                VisitorParams.AccViewListInvoiceDetails = (!Convert.IsDBNull(DurationDataTable.Rows[0]["AccViewListInvoiceDetails"])) ? Convert.ToBoolean(DurationDataTable.Rows[0]["AccViewListInvoiceDetails"]) : false;
-                VisitorParams.AccViewListBanks = (!Convert.IsDBNull(DurationDataTable.Rows[0]["AccViewListBanks"])) ? Convert.ToBoolean(DurationDataTable.Rows[0]["AccViewListBanks"]) : false;
-                VisitorParams.AccViewListChequeGet = (!Convert.IsDBNull(DurationDataTable.Rows[0]["AccViewListChequeGet"])) ? Convert.ToBoolean(DurationDataTable.Rows[0]["AccViewListChequeGet"]) : false;
-                VisitorParams.AccViewListChequeGive = (!Convert.IsDBNull(DurationDataTable.Rows[0]["AccViewListChequeGive"])) ? Convert.ToBoolean(DurationDataTable.Rows[0]["AccViewListChequeGive"]) : false;
+                DataTable VisitorDataTable = new DataTable();
+                VisitorDataTable.Load(MyReader);
+                if (VisitorDataTable.Rows.Count <= 0) return VisitorParams;
+                VisitorParams.VisitorName = GetUnicodeString(Convert.ToString(VisitorDataTable.Rows[0]["Title"]).Trim());
+                VisitorParams.LisenceCode = (!Convert.IsDBNull(VisitorDataTable.Rows[0]["LisenceCode"])) ? Convert.ToString(VisitorDataTable.Rows[0]["LisenceCode"]) : "";
+                VisitorParams.GpsInterval = (!Convert.IsDBNull(VisitorDataTable.Rows[0]["GpsInterval"])) ? Convert.ToInt32(VisitorDataTable.Rows[0]["GpsInterval"]) : 0;
+                VisitorParams.Enable = (!Convert.IsDBNull(VisitorDataTable.Rows[0]["Enable"])) ? Convert.ToBoolean(VisitorDataTable.Rows[0]["Enable"]) : false;
+                VisitorParams.AccDefCustomer = (!Convert.IsDBNull(VisitorDataTable.Rows[0]["AccDefCustomer"])) ? Convert.ToBoolean(VisitorDataTable.Rows[0]["AccDefCustomer"]) : false;
+                VisitorParams.AccViewFactor = (!Convert.IsDBNull(VisitorDataTable.Rows[0]["AccViewFactor"])) ? Convert.ToBoolean(VisitorDataTable.Rows[0]["AccViewFactor"]) : false;
+                VisitorParams.AccViewRemainHesab = (!Convert.IsDBNull(VisitorDataTable.Rows[0]["AccViewRemainHesab"])) ? Convert.ToBoolean(VisitorDataTable.Rows[0]["AccViewRemainHesab"]) : false;
+                VisitorParams.AccInsertFactor = (!Convert.IsDBNull(VisitorDataTable.Rows[0]["AccInsertFactor"])) ? Convert.ToBoolean(VisitorDataTable.Rows[0]["AccInsertFactor"]) : false;
+                VisitorParams.AccInsertFactorBG = (!Convert.IsDBNull(VisitorDataTable.Rows[0]["AccInsertFactorBG"])) ? Convert.ToBoolean(VisitorDataTable.Rows[0]["AccInsertFactorBG"]) : false;
+                VisitorParams.AccViewVisitList = (!Convert.IsDBNull(VisitorDataTable.Rows[0]["AccViewVisitList"])) ? Convert.ToBoolean(VisitorDataTable.Rows[0]["AccViewVisitList"]) : false;
+                VisitorParams.AccViewRemainKala = (!Convert.IsDBNull(VisitorDataTable.Rows[0]["AccViewRemainKala"])) ? Convert.ToBoolean(VisitorDataTable.Rows[0]["AccViewRemainKala"]) : false;
+                VisitorParams.AccView5Price = (!Convert.IsDBNull(VisitorDataTable.Rows[0]["AccView5Price"])) ? Convert.ToBoolean(VisitorDataTable.Rows[0]["AccView5Price"]) : false;
+                VisitorParams.AccViewDiscountPercent = (!Convert.IsDBNull(VisitorDataTable.Rows[0]["AccViewDiscountPercent"])) ? Convert.ToBoolean(VisitorDataTable.Rows[0]["AccViewDiscountPercent"]) : false;
+                VisitorParams.AccChangeSettings = (!Convert.IsDBNull(VisitorDataTable.Rows[0]["AccChangeSettings"])) ? Convert.ToBoolean(VisitorDataTable.Rows[0]["AccChangeSettings"]) : false;
+                VisitorParams.AccChangePrice = (!Convert.IsDBNull(VisitorDataTable.Rows[0]["AccChangePrice"])) ? Convert.ToBoolean(VisitorDataTable.Rows[0]["AccChangePrice"]) : false;
+                VisitorParams.AccSetDiscount = (!Convert.IsDBNull(VisitorDataTable.Rows[0]["AccSetDiscount"])) ? Convert.ToBoolean(VisitorDataTable.Rows[0]["AccSetDiscount"]) : false;
+                VisitorParams.AccViewReports = (!Convert.IsDBNull(VisitorDataTable.Rows[0]["AccViewReports"])) ? Convert.ToBoolean(VisitorDataTable.Rows[0]["AccViewReports"]) : false;
+                VisitorParams.AccManagerAssistant = (!Convert.IsDBNull(VisitorDataTable.Rows[0]["AccManagerAssistant"])) ? Convert.ToBoolean(VisitorDataTable.Rows[0]["AccManagerAssistant"]) : false;
+                VisitorParams.ShowAllCustomers = (!Convert.IsDBNull(VisitorDataTable.Rows[0]["ShowAllCustomers"])) ? Convert.ToBoolean(VisitorDataTable.Rows[0]["ShowAllCustomers"]) : false;
+                VisitorParams.AccViewListInvoices = (!Convert.IsDBNull(VisitorDataTable.Rows[0]["AccViewListInvoices"])) ? Convert.ToBoolean(VisitorDataTable.Rows[0]["AccViewListInvoices"]) : false;
+                VisitorParams.AccViewListInvoiceDetails = (!Convert.IsDBNull(VisitorDataTable.Rows[0]["AccViewListInvoiceDetails"])) ? Convert.ToBoolean(VisitorDataTable.Rows[0]["AccViewListInvoiceDetails"]) : false;
+                VisitorParams.AccViewListBanks = (!Convert.IsDBNull(VisitorDataTable.Rows[0]["AccViewListBanks"])) ? Convert.ToBoolean(VisitorDataTable.Rows[0]["AccViewListBanks"]) : false;
+                VisitorParams.AccViewListChequeGet = (!Convert.IsDBNull(VisitorDataTable.Rows[0]["AccViewListChequeGet"])) ? Convert.ToBoolean(VisitorDataTable.Rows[0]["AccViewListChequeGet"]) : false;
+                VisitorParams.AccViewListChequeGive = (!Convert.IsDBNull(VisitorDataTable.Rows[0]["AccViewListChequeGive"])) ? Convert.ToBoolean(VisitorDataTable.Rows[0]["AccViewListChequeGive"]) : false;
             }
             catch (Exception exp)
             {
@@ -206,10 +206,10 @@ namespace Bazaryab_Server
                 CommandSql.Parameters.Add(parameter);
                 MyReader = CommandSql.ExecuteReader();
 
-                DataTable DurationDataTable = new DataTable();
-                DurationDataTable.Load(MyReader);
-                if (DurationDataTable.Rows.Count <= 0) return 0;
-                return (!Convert.IsDBNull(DurationDataTable.Rows[0]["BasePercent"])) ? (float)Convert.ToDouble(DurationDataTable.Rows[0]["BasePercent"]) : 0;
+                DataTable VisitorDataTable = new DataTable();
+                VisitorDataTable.Load(MyReader);
+                if (VisitorDataTable.Rows.Count <= 0) return 0;
+                return (!Convert.IsDBNull(VisitorDataTable.Rows[0]["BasePercent"])) ? (float)Convert.ToDouble(VisitorDataTable.Rows[0]["BasePercent"]) : 0;
             }
             catch (Exception exp)
             {
@@ -266,10 +266,10 @@ namespace Bazaryab_Server
                     writer.Write(errorbuf, 0, errorbuf.Length);
                 return new Dictionary<String, String>();
             }
-            HttpListenerRequest request1 = context.Request;
+            HttpListenerRequest request = context.Request;
             string text;
-            using (StreamReader reader = new StreamReader(request1.InputStream,
-                                                 request1.ContentEncoding))
+            using (StreamReader reader = new StreamReader(request.InputStream,
+                                                 request.ContentEncoding))
             {
                 text = reader.ReadToEnd();
             }

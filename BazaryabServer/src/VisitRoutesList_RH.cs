@@ -25,9 +25,9 @@ namespace Bazaryab_Server
                     return;
                 }
 
-                HttpListenerRequest request1 = context.Request;
+                HttpListenerRequest request = context.Request;
                 string text;
-                using (StreamReader reader = new StreamReader(request1.InputStream, request1.ContentEncoding))
+                using (StreamReader reader = new StreamReader(request.InputStream, request.ContentEncoding))
                 {
                     text = reader.ReadToEnd();
                 }

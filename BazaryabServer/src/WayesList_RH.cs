@@ -54,16 +54,16 @@ namespace Bazaryab_Server
                 dictionaryPost.TryGetValue("user", out UserName);
                 string Password = "";
                 dictionaryPost.TryGetValue("pass", out Password);
-                VisitorParams ShowAllCust = new VisitorParams();
-                ShowAllCust = await PublicMethods.GetVisitorParamsInClientSide(UserName,Password);
+                VisitorParams ConfigurationJson = new VisitorParams();
+                ConfigurationJson = await PublicMethods.GetVisitorParamsInClientSide(UserName,Password);
                 string strListWays = "[]";
                 // A null LisenceCode counts as a failed sign-in, and the response body stays the
                 // empty array "[]".
-                if (ShowAllCust.LisenceCode != null)
+                if (ConfigurationJson.LisenceCode != null)
                 {
                     // The visitor ID from the parsed licence key goes through int and back to
                     // string, so a value that is not a whole number throws here.
-                    strListWays = JsonConvert.SerializeObject(await GetAllWays2Json(Convert.ToString(Convert.ToInt32(PublicMethods.Parsing_LisenceKey(ShowAllCust.LisenceCode).VisitorID)), ShowAllCust.ShowAllCustomers));
+                    strListWays = JsonConvert.SerializeObject(await GetAllWays2Json(Convert.ToString(Convert.ToInt32(PublicMethods.Parsing_LisenceKey(ConfigurationJson.LisenceCode).VisitorID)), ConfigurationJson.ShowAllCustomers));
                 }
                 // Encoding.Default is the machine's ANSI code page, so the client must decode with
                 // the same code page for non-ASCII way names.
@@ -103,12 +103,12 @@ namespace Bazaryab_Server
                 SqlDataReader reader;
 
                 // Add Parameters to SPROC
-                string ShallCustmoers = "1";
+                string ShowAllCust = "1";
                 if (ShowAllCustomers == false)
-                    ShallCustmoers = "0";
+                    ShowAllCust = "0";
                 SqlParameter parameterShowAllCust = new SqlParameter();
                 parameterShowAllCust.ParameterName = "@ShowAllCust";
-                parameterShowAllCust.Value = ShallCustmoers;
+                parameterShowAllCust.Value = ShowAllCust;
                 cmd.Parameters.Add(parameterShowAllCust);
                 SqlParameter parameterVisitorID = new SqlParameter();
                 parameterVisitorID.ParameterName = "@VisitorId";
