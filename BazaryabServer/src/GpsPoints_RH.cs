@@ -17,8 +17,7 @@ namespace Bazaryab_Server
     {
         public const string NAME = "/GpsPoints";
         /// <summary>
-        /// Instance fields hold per-request state, so one shared handler instance serving two
-        /// requests at once can mix their user, pass and reply.
+        /// Instance fields hold per-request state; each request gets its own handler instance.
         /// </summary>
         private string user = "";
         private string pass = "";

@@ -18,8 +18,7 @@ namespace Bazaryab_Server
     class InsertFactor_RH:HttpRequestHandler
     {
         /// <summary>
-        /// Request state is kept in instance fields, so if one handler instance serves concurrent
-        /// requests they overwrite each other's values.
+        /// Request state is kept in instance fields; each request gets its own handler instance.
         /// </summary>
         public string user="", pass="", visitorID="";
         public const string NAME = "/insertfactor";

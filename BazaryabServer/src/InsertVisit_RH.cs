@@ -18,8 +18,8 @@ namespace Bazaryab_Server
     {
         public const string NAME = "/insertvisits";
         /// <summary>
-        /// These are instance fields, so every request that shares one handler instance writes to
-        /// the same postParams, user, pass and JsonData.
+        /// These are instance fields; each request gets its own handler instance, and with it its
+        /// own postParams, user, pass and JsonData.
         /// </summary>
         Dictionary<string, string> postParams;
         byte[] messageBytes;

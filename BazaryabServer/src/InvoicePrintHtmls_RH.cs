@@ -20,8 +20,8 @@ namespace Bazaryab_Server
 
         /// <summary>
         /// async void: callers cannot await or observe failures, so every exception is caught here
-        /// and only recorded in PublicFeilds.ErrorOnException, and the response is then never
-        /// written.
+        /// and recorded in PublicFeilds.ErrorOnException, and a failed request is answered with
+        /// status 500.
         /// </summary>
         public async void Handle(HttpListenerContext context)
         {

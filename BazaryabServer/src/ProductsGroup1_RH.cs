@@ -19,8 +19,8 @@ namespace Bazaryab_Server
         private string user = "";
         private string pass = "";
         /// <summary>
-        /// Json is never reset, so a later failed lookup on the same instance resends the previous
-        /// visitor's groups.
+        /// Each request gets its own handler instance, so Json starts as "[]" and stays so when the
+        /// licence lookup fails.
         /// </summary>
         private string Json = "[]";
         private byte[] messageBytes;

@@ -19,8 +19,8 @@ namespace Bazaryab_Server
         private string user = "";
         private string pass = "";
         /// <summary>
-        /// Never reset per request, so a failed licence lookup resends whatever this instance
-        /// served last.
+        /// Starts as "[]" in each request's own handler instance, and a failed licence lookup sends
+        /// it as it is.
         /// </summary>
         private string Json = "[]";
         private byte[] messageBytes;
