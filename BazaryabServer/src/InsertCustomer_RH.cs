@@ -48,10 +48,10 @@ namespace Bazaryab_Server
                 var postParams = new Dictionary<string, string>();
                 // The body is split by hand: a pair without '=' is skipped, and a repeated key
                 // keeps its last value.
-                string[] arrArrs = text.Split('&');
-                for (int i = 0; i < arrArrs.Length; i++)
+                string[] pairs = text.Split('&');
+                for (int i = 0; i < pairs.Length; i++)
                 {
-                    var pair = arrArrs[i].Split('=');
+                    var pair = pairs[i].Split('=');
                     if (pair.Length < 2) continue;
 
                     var key = pair[0];
